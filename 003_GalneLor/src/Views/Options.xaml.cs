@@ -1,0 +1,26 @@
+using System;
+using System.Windows;
+using GalneLor.Data;
+
+namespace GalneLor.Views
+{
+    public partial class Options : Window
+    {
+        private ViewModel.Options _vm { get; set; }
+
+        public Options(IUiConnection cacheConnection)
+        {
+            InitializeComponent();
+            // The view model gets this window as well as the connection.
+            _vm = new ViewModel.Options(this, cacheConnection);
+            DataContext = _vm;
+            // The view model closes the window by raising CloseEvent.
+            _vm.CloseEvent += new EventHandler(Adm_CloseEvent);
+        }
+
+        void Adm_CloseEvent(object sender, EventArgs e)
+        {
+            Close();
+        }
+    }
+}

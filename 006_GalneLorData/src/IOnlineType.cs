@@ -1,0 +1,10 @@
+namespace GalneLor.Data
+{
+    /// <summary>
+    /// Contract implemented by the online side.
+    /// </summary>
+    public interface IOnlineType
+    {
+        void MarkFolderToDelete(string path);
+    }
+}

@@ -1,0 +1,59 @@
+using GalneLor.Common;
+using GalneLor.Common.Tools;
+using GalneLor.Data;
+using GalneLor.Data.Database;
+using GalneLor.Offline.MetaDataEvent;
+using GalneLor.Offline.Synchronization;
+using System.Threading;
+
+namespace GalneLor.Offline.UserIPC
+{
+    public class UserCommandFactory
+    {
+        private UserCommandFactory()
+        {
+        }
+
+        /// <summary>
+        /// Only the commands handled here are supported, and any other value throws. The optional
+        /// dependencies must be passed for the commands that use them.
+        /// </summary>
+        public static IExCommand MakeCommand(IOfflineType offtype, ExtensionCommands cmd, IFileSystemHelper FSHelper, IDatabaseHelper dbhelper, ICommunicationService comm,
+            Semaphore SyncSemaphore, OfflinePathConverter pathConverter = null, SynchronizationManager syncWorker = null, SynchronizedManager syncManager = null)
+        {
+            AOfflinePath ret = null;
+            switch (cmd)
+            {
+                case ExtensionCommands.CheckOfflinePath:
+                    {
+                        ret = new CheckOfflinePath(comm, pathConverter);
+                        break;
+                    }
+                case ExtensionCommands.SynchronizedIcon:
+                case ExtensionCommands.UnSynchronizedIcon:
+                    {
+                        // Both icon queries use the same handler, which decides which of the two
+                        // icons applies.
+                        ret = new CheckIconSynchronized(syncManager);
+                        break;
+                    }
+                case ExtensionCommands.SynchronizationRunning:
+                    {
+                        ret = new CheckSynchronizationRunning(syncManager);
+                        break;
+                    }
+                case ExtensionCommands.StartFolderMapping:
+                    {
+                        ret = new StartFolderMapping();
+                        break;
+                    }
+                default:
+                    throw new GalneLor.Common.DOWException("Not implemented");
+            }
+            // Every command gets its own new database context through Init.
+            ret.Init(dbhelper, offtype);
+
+            return ret;
+        }
+    }
+}
