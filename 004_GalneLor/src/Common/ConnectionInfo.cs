@@ -3,7 +3,6 @@ using GalneLor.Logging;
 using System;
 using System.Security.Cryptography;
 
-using GalneLor.Connect;
 
 namespace GalneLor.Common
 {

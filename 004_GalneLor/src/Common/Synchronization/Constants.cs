@@ -38,7 +38,7 @@ namespace GalneLor.Common
     /// <summary>
     /// The numbers are codes for the user; the values at 400 and above reuse the HTTP status
     /// numbers, and the lower ranges group causes: 9–14 access and connection, 20–22 naming, 30
-    /// local disk.
+    /// local disk, 40 the application itself.
     /// </summary>
     public enum WarningEnum
     {
@@ -56,6 +56,8 @@ namespace GalneLor.Common
         InvalidFileCharacter = 22,
 
         NotEnoughDiskSpace = 30,
+
+        ApplicationUpdateFailed = 40,
 
         //from http://de.wikipedia.org/wiki/HTTP-Statuscode
         ElementLocked = 423,

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 
-namespace GalneLor.Tools
+namespace GalneLor.Common
 {
     public static class EnumTools
     {
