@@ -11,13 +11,13 @@ namespace GalneLor.Data
         protected OnlineConnection()
         {
             // Set after the base constructor runs, so ConType is ONLINE once construction ends.
-            this.ConType = Common.ConnectionType.ONLINE;
+            this.ConType = Common.ConnectionType.WEBDAV;
         }
 
         protected OnlineConnection(Common.ICommunicationService communication, String connName, String _login, String _pass, String _rootUrl, String _rootPath, int _timeout = 100000)
             : base(communication, connName, _login, _pass, _rootUrl, _rootPath, _timeout)
         {
-            ConType = Common.ConnectionType.ONLINE;
+            ConType = Common.ConnectionType.WEBDAV;
         }
 
         public override String GetPathExtension()

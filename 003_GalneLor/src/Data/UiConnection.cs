@@ -605,7 +605,7 @@ namespace GalneLor.Data
 			// The online connection gets info.drive in the slot where the offline one got
 			// info.startPath.
 			this.OnlineConnection = ConnectionFactory.GetInstance().Create(
-				ConnectionType.ONLINE,
+				ConnectionType.WEBDAV,
 				new WebCommunicationService(),
 				info.name,
 				info.login,

@@ -4,6 +4,8 @@ using System.Data.EntityClient;
 using System.Data.Objects;
 using System.Data.Objects.DataClasses;
 
+[assembly: EdmSchema]
+
 namespace GalneLor.Data.Database
 {
     /// <summary>

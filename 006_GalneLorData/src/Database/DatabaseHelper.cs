@@ -445,11 +445,12 @@ namespace GalneLor.Data.Database
         {
             DateTime now = DateTime.Now;
             now = now.ToUniversalTime();
-            // Cut-off is now minus the delay in UTC ticks: a 30000 ms delay keeps only files last
-            // modified more than 30 seconds ago, oldest first.
+            // Cut-off is now minus the delay in UTC, in whole seconds since 1970 as LastModifiedLong
+            // holds it: a 30000 ms delay keeps only files last modified more than 30 seconds ago,
+            // oldest first.
             DateTime time = now.AddMilliseconds(-timeoutInMillis);
 
-            long nowDelayed = time.Ticks;
+            long nowDelayed = (time.Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerSecond;
 
             List<MetaData> rslt;
 

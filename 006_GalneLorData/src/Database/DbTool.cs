@@ -35,6 +35,13 @@ namespace GalneLor.Data.Database
         /// </summary>
         public object Updating { get; } = new object();
 
+        static DbTool()
+        {
+            // Sets up the SQLite provider's host support (stubs/sqlite) before the first database
+            // is opened.
+            SQLiteMono.SQLiteSupport.Install();
+        }
+
         public DbTool(string dbPath)
         {
             // A new tool starts marked as changed, so anything watching HasChanges treats the
