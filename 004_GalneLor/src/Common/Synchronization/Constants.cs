@@ -167,7 +167,11 @@ namespace GalneLor.Common
         /// <summary>
         /// Version 4
         /// </summary>
-        REMOVEINVITATION
+        REMOVEINVITATION,
+        /// <summary>
+        /// POST and UPDATE listed together
+        /// </summary>
+        UPDATE
     }
 #pragma warning restore 1591
 

@@ -51,15 +51,15 @@ namespace GalneLor.WebCommunication
                 switch (one)
                 {
                     case "OPTIONS": optionList.Add(ComEntryOptions.OPTIONS); break;
-                    case "GET": optionList.Add(ComEntryOptions.GET); break;
-                    case "HEAD": optionList.Add(ComEntryOptions.HEAD); break;
-                    case "PROPFIND": optionList.Add(ComEntryOptions.PROPFIND); break;
+                    case "GET": optionList.Add(ComEntryOptions.DOWNLOAD); break;
+                    case "HEAD": optionList.Add(ComEntryOptions.EXISTS); break;
+                    case "PROPFIND": optionList.Add(ComEntryOptions.DIR); break;
                     case "COPY": optionList.Add(ComEntryOptions.COPY); break;
                     case "DELETE": optionList.Add(ComEntryOptions.DELETE); break;
                     case "POST": optionList.Add(ComEntryOptions.POST); break;
-                    case "PROPPATCH": optionList.Add(ComEntryOptions.PROPPATCH); break;
+                    case "PROPPATCH": optionList.Add(ComEntryOptions.SETPROPERTIES); break;
                     case "MOVE": optionList.Add(ComEntryOptions.MOVE); break;
-                    case "PUT": optionList.Add(ComEntryOptions.PUT); break;
+                    case "PUT": optionList.Add(ComEntryOptions.CREATE); break;
                     case "VERSION-CONTROL": optionList.Add(ComEntryOptions.VERSIONCONTROL); break;
                     case "CHECKOUT": optionList.Add(ComEntryOptions.CHECKOUT); break;
                     case "UNCHECKOUT": optionList.Add(ComEntryOptions.UNCHECKOUT); break;
@@ -69,11 +69,11 @@ namespace GalneLor.WebCommunication
                     case " CHECKIN": optionList.Add(ComEntryOptions.CHECKIN); break;
                     case " LOCK": optionList.Add(ComEntryOptions.LOCK); break;
                     case "UNLOCK": optionList.Add(ComEntryOptions.UNLOCK); break;
-                    case "MKCOL": optionList.Add(ComEntryOptions.MKCOL); break;
-                    case "PUBLISH": optionList.Add(ComEntryOptions.LINKFILE); break;
-                    case "DROPPOINT-VALID": optionList.Add(ComEntryOptions.DROPPOINT); break;
+                    case "MKCOL": optionList.Add(ComEntryOptions.MKDIR); break;
+                    case "PUBLISH": optionList.Add(ComEntryOptions.PUBLISH); break;
+                    case "DROPPOINT-VALID": optionList.Add(ComEntryOptions.DROPPOINTVALID); break;
                     case "INVITE": optionList.Add(ComEntryOptions.INVITE); break;
-                    case "REMOVE-INV": optionList.Add(ComEntryOptions.REMOVEINV); break;
+                    case "REMOVE-INV": optionList.Add(ComEntryOptions.REMOVEINVITATION); break;
                 }
             }
 

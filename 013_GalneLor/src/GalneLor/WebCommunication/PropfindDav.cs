@@ -156,8 +156,8 @@ namespace GalneLor.WebCommunication
                     // 12-character name.
                     if (clientPath.Length > 259 || (!isDocument && clientPath.Length > 247))
                     {
-                        Log.Write("WebDav", LogLevel.Warn, "Path too long: " + clientPath, clientPath);
-                        Log.WarnUser(new Warning(WarningEnum.PATH_TOO_LONG, "Path too long", clientPath));
+                        Log.Write("WebDav", LogLevel.Warning, "Path too long: " + clientPath, clientPath);
+                        Log.WarnUser(new Warning(WarningEnum.PathTooLong, "Path too long", clientPath));
                         continue;
                     }
 
@@ -168,14 +168,14 @@ namespace GalneLor.WebCommunication
                     // not be stored locally as named.
                     if (onlyLastName.EndsWith(" ") || onlyLastName.StartsWith(" "))
                     {
-                        Log.Write("WebDav", LogLevel.Warn, "Space in element name: \"" + onlyLastName + "\"", clientPath);
-                        Log.WarnUser(new Warning(WarningEnum.SPACE_IN_NAME, "Space in element name", clientPath));
+                        Log.Write("WebDav", LogLevel.Warning, "Space in element name: \"" + onlyLastName + "\"", clientPath);
+                        Log.WarnUser(new Warning(WarningEnum.SpacesInElement, "Space in element name", clientPath));
                         continue;
                     }
                     else if (onlyLastName.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0)
                     {
-                        Log.Write("WebDav", LogLevel.Warn, "Invalid character in element name: \"" + onlyLastName + "\"", clientPath);
-                        Log.WarnUser(new Warning(WarningEnum.INVALID_CHAR_IN_NAME, "Invalid character in element name", clientPath));
+                        Log.Write("WebDav", LogLevel.Warning, "Invalid character in element name: \"" + onlyLastName + "\"", clientPath);
+                        Log.WarnUser(new Warning(WarningEnum.InvalidFileCharacter, "Invalid character in element name", clientPath));
                         continue;
                     }
 

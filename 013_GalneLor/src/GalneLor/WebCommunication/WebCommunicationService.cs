@@ -10,8 +10,7 @@ using GalneLor.WebCommunication.Dav;
 using RalraRo.Rest;
 using RalraRo.Rest.Json;
 using GalneLor.Logging;
-using GalneLor.Common.Data;
-using GalneLor.WebCommunication.Exceptions;
+using static GalneLor.Common.Data;
 
 namespace GalneLor.WebCommunication
 {
@@ -174,7 +173,7 @@ namespace GalneLor.WebCommunication
                 if (info == null
                     || info.Parent == null)
                 {
-                    res.ServerEx = new ServerException("no element received", ServerExceptionType.Element404Exception);
+                    res.ServerEx = new ServerException("no element received", ServerExceptionType.NotFound);
                     return res;
                 }
 
@@ -203,7 +202,7 @@ namespace GalneLor.WebCommunication
                 eip = RestService.GetPath(ce.id, ce.isfile);
                 if (eip == null || String.IsNullOrWhiteSpace(eip.Path))
                 {
-                    res.ServerEx = new ServerException("no element received", ServerExceptionType.Element404Exception);
+                    res.ServerEx = new ServerException("no element received", ServerExceptionType.NotFound);
                     return res;
                 }
 
@@ -249,7 +248,7 @@ namespace GalneLor.WebCommunication
             // any other lock failure aborts before anything is sent.
             if (temp != null &&
                 temp.ServerEx != null &&
-                temp.ServerEx.Code != ServerExceptionType.Element404Exception)
+                temp.ServerEx.Code != ServerExceptionType.NotFound)
                 return temp;
 
             // Declared as null first so the lambda can refer to itself and detach after its single
@@ -675,7 +674,7 @@ namespace GalneLor.WebCommunication
                         if (wex.Status == WebExceptionStatus.NameResolutionFailure)
                         {
                             Log.Trace(LogSource, "Exception:(DAV) status=" + wex.Status + " " + ex.Message, ce.url, ce.id);
-                            throw new WebCommunicationException("Exception:" + dav.ToString() + " status=" + ServerExceptionType.ServiceUnavailableException, 503, ex);
+                            throw new WebCommunicationException("Exception:" + dav.ToString() + " status=" + ServerExceptionType.ServiceNotAvailable, 503, ex);
                         }
                         else
                         {

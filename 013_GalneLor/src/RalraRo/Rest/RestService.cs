@@ -283,7 +283,7 @@ namespace RalraRo.Rest {
 
             if (expirationDate != null) {
                 // The server expects the expiry as milliseconds since the Unix epoch.
-                sharedLink.ExpirationDate = Tools.DateTimeTools.DateTimeToEpochMilliseconds((DateTime) expirationDate);
+                sharedLink.ExpirationDate = GalneLor.Common.Tools.DateTimeTools.DateTimeToEpochMilliseconds((DateTime) expirationDate);
             }
 
             try {
