@@ -31,7 +31,7 @@ namespace GalneLor.Offline {
                 ce.id = id;
             }
             Result res = Manager.Communication.GetInfo(ce);
-            if (res.ServerEx != null && res.ServerEx.Code != ServerException.StatusCodes.NotFound && res.ServerEx.Code != ServerException.StatusCodes.Forbidden) {
+            if (res.ServerEx != null && res.ServerEx.Code != ServerExceptionType.NotFound && res.ServerEx.Code != ServerExceptionType.Forbidden) {
                 return new ServerPath(md.PathString) { HasException = true };
             }
             // NotFound and Forbidden end here as null, meaning no server path is known.

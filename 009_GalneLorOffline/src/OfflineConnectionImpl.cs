@@ -28,7 +28,7 @@ namespace GalneLor.Offline
         
         public static void Init()
         {
-            ConnectionFactory.GetInstance().RegisterConnection(ConnectionType.Offline, new OfflineConnectionImpl());
+            ConnectionFactory.GetInstance().RegisterConnection(ConnectionType.OFFLINE, new OfflineConnectionImpl());
         }
 
         /// <summary>
@@ -466,7 +466,7 @@ namespace GalneLor.Offline
                                         catch (Exception e)
                                         {
                                             Log.Write(OfflineManager.LogSource, LogLevel.Error, "Error unmapping directory: " + e, path);
-                                            Log.WarnUser(new Warning(WarningEnum.CouldNotDeleteDirectory, e.ToString(), path));
+                                            Log.WarnUser(new Warning(WarningEnum.ElementInUse, e.ToString(), path));
                                             transaction.Rollback();
                                             return false;
                                         }
@@ -522,7 +522,7 @@ namespace GalneLor.Offline
                                     {
                                         Log.Write(OfflineManager.LogSource, LogLevel.Error, "Error deleting directory: " + e,
                                             path);
-                                        Log.WarnUser(new Warning(WarningEnum.CouldNotDeleteDirectory, e.ToString(), path));
+                                        Log.WarnUser(new Warning(WarningEnum.ElementInUse, e.ToString(), path));
                                         transaction.Rollback();
                                         return false;
                                     }
@@ -615,7 +615,7 @@ namespace GalneLor.Offline
                                     {
                                         Log.Write(OfflineManager.LogSource, LogLevel.Error, "Error deleting element: " + e,
                                             elementToDeleteAbsolutePath);
-                                        Log.WarnUser(new Warning(WarningEnum.CouldNotDeleteDirectory, e.ToString(), elementToDeleteAbsolutePath));
+                                        Log.WarnUser(new Warning(WarningEnum.ElementInUse, e.ToString(), elementToDeleteAbsolutePath));
                                         transaction.Rollback();
                                         return false;
                                     }
@@ -912,20 +912,20 @@ namespace GalneLor.Offline
         {
             foreach (var conflict in conflicts)
             {
-                var warning = new Warning(WarningEnum.ConflictOccured, "Conflict occured: " + conflict, dowid: conflict.GetDowId());
+                var warning = new Warning(WarningEnum.ConflictsOccurred, "Conflict occured: " + conflict, null, dowId: conflict.GetDowId());
                 warning.Identifier = conflict.ToString();
-                Log.Write(OfflineManager.LogSource, LogLevel.Warn, warning);
+                Log.Write(OfflineManager.LogSource, LogLevel.Warning, warning);
                 Log.WarnUser(warning);
             }
 
             // In both automatic modes every conflict gets the same solution and the manager
             // resumes immediately. Otherwise the conflicts are forwarded, and if nobody subscribes
             // they stay unsolved.
-            if (AutoConflictSolving == ConflictSolvingMode.AutoUpload || AutoConflictSolving == ConflictSolvingMode.AutoDownload)
+            if (AutoConflictSolving == ConflictSolvingMode.Client || AutoConflictSolving == ConflictSolvingMode.Server)
             {
                 Log.WriteInfo(OfflineManager.LogSource, "Auto-solving of conflicts active: " + AutoConflictSolving);
                 var solveAction = ConflictObject.SolveAction.PushToServer;
-                if (AutoConflictSolving == ConflictSolvingMode.AutoDownload)
+                if (AutoConflictSolving == ConflictSolvingMode.Server)
                 {
                     solveAction = ConflictObject.SolveAction.PullFromServer;
                 }

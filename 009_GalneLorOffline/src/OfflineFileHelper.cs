@@ -25,7 +25,7 @@ namespace GalneLor.Offline {
             } catch (Exception e) {
                 // A failed delete is only logged; creation is still attempted and its result
                 // returned.
-                Log.Write("SYNC", LogLevel.ERROR, "Error deleting hidden file: " + e.ToString(), null, null, dowId);
+                Log.Write("SYNC", LogLevel.Error, "Error deleting hidden file: " + e.ToString(), null, null, dowId);
             }
             return CreateByIdAndFolderPath(dowId, pathString);
         }
@@ -43,13 +43,13 @@ namespace GalneLor.Offline {
                     return true;
                 }
             } catch (Exception ex) {
-                Log.Write("SYNC", LogLevel.ERROR, "Error creating hidden file: " + ex.ToString(), null, null, dowId);
+                Log.Write("SYNC", LogLevel.Error, "Error creating hidden file: " + ex.ToString(), null, null, dowId);
                 // A partly written marker is removed so a later read cannot see a half-written id.
                 if (FileSystemService.ExistsFile(path)) {
                     try {
                         FileSystemService.DeleteFile(path, false);
                     } catch (Exception ex2) {
-                        Log.Write("SYNC", LogLevel.ERROR, "Error deleting old hidden file: " + ex2.ToString(), null, null, dowId);
+                        Log.Write("SYNC", LogLevel.Error, "Error deleting old hidden file: " + ex2.ToString(), null, null, dowId);
                     }
                 }
                 return false;

@@ -155,7 +155,7 @@ namespace GalneLor.Offline
                         {
                                 //StartPath is not in proper capitalization
                                 string oldRoot = ((ConnectionInfo)Connection).startPath;
-                                RegistryHelper.ChangeValue(DOWRegistryKeys.startPath, properRootCapitalization);
+                                RegistryHelper.ChangeValue(DOWRegistryKeys.OfflinePath, properRootCapitalization);
                                 ((ConnectionInfo)Connection).startPath = properRootCapitalization;
                                 DBHelper.UpdateRootPath(oldRoot, properRootCapitalization);
                         }
@@ -167,7 +167,7 @@ namespace GalneLor.Offline
                                 //delete folder if it exists
                                 try
                                 {
-                                        FileSystemService.DeleteDirectory(DeleteDirectory, recursive: true, ignoreReadonly: false);
+                                        FileSystemService.DeleteDirectory(DeleteDirectory, recursive: true);
                                 }
                                 catch (Exception)
                                 {
@@ -432,7 +432,7 @@ namespace GalneLor.Offline
                         // The service is matched by its exact, case-sensitive service name.
                         if (ServiceController.GetServices().FirstOrDefault(s => s.ServiceName.Equals("GalneLor Client Service")) == null)
                         {
-                                Log.Write(LogSource, LogLevel.High, "GalneLor Client Service is not running");
+                                Log.Write(LogSource, LogLevel.Warning, "GalneLor Client Service is not running");
                                 return false;
                         }
                         else
@@ -446,7 +446,7 @@ namespace GalneLor.Offline
                                 }
                                 else
                                 {
-                                        Log.Write(LogSource, LogLevel.High, "GalneLor Client Service is not running");
+                                        Log.Write(LogSource, LogLevel.Warning, "GalneLor Client Service is not running");
                                         return false;
                                 }
                         }

@@ -58,7 +58,7 @@ namespace GalneLor.Offline
         private void displayStatus()
         {
             OnElementChanged(RootPath);
-            Status.Reset(synchronizing: true, currentProcess: SyncProcess.LOGGING);
+            Status.Reset(true, SyncProcess.LocalDBSync);
         }
 
         /// <summary>
@@ -398,7 +398,7 @@ namespace GalneLor.Offline
 
         private void ProcessQueueIgnoreingSemaphore()
         {
-            FSHelper.ProcessQueueIgnoreingSemaphore();
+            FSHelper.ProcessQueueIgnoreingSemaphore(false);
         }
 
         /// <summary>

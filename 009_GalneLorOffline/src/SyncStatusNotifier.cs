@@ -71,7 +71,7 @@ namespace GalneLor.Offline {
                 // Once a stop is requested, listeners always see an idle, complete state no matter
                 // what progress was recorded.
                 if (SyncStop) {
-                    Status.Process = SyncProcess.IDLE;
+                    Status.Process = SyncProcess.None;
                     Status.CurrentElement = null;
                     Status.HasProgress = false;
                     Status.CurrentProgress = 100;
@@ -85,7 +85,7 @@ namespace GalneLor.Offline {
         /// finished.
         /// </summary>
         public void ResetStatus(bool hasProgress) {
-            Status.Process = SyncProcess.IDLE;
+            Status.Process = SyncProcess.None;
             Status.CurrentElement = null;
             if (hasProgress) {
                 Status.HasProgress = true;

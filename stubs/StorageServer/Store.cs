@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 
@@ -202,11 +201,13 @@ namespace StorageServer
             return Force.Crc32.Crc32Algorithm.Compute(Encoding.UTF8.GetBytes(text.ToString()));
         }
 
+        /// <summary>
+        /// The ETag of a file: its CRC-32 as a signed decimal number, the form the client computes
+        /// to compare.
+        /// </summary>
         public static string Hash(string file)
         {
-            using (var md5 = MD5.Create())
-            using (Stream stream = File.OpenRead(file))
-                return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+            return ((int)Force.Crc32.Crc32Algorithm.Compute(File.ReadAllBytes(file))).ToString();
         }
     }
 }

@@ -6,15 +6,10 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using GalneLor.Common;
-using GalneLor.Common.ComObject;
 using GalneLor.Common.Synchronization;
 using GalneLor.Common.Tools;
 using GalneLor.Data.Database;
-using GalneLor.Data.Database.Model;
 using GalneLor.Logging;
-using GalneLor.Offline.Database;
-using GalneLor.Offline.Dtos;
-using GalneLor.Offline.Execution.SharedObject;
 using GalneLor.Offline.Helper;
 
 namespace GalneLor.Offline.MetaDataEvent
@@ -236,7 +231,7 @@ namespace GalneLor.Offline.MetaDataEvent
                 if (EventQueue.Count == 0) return true;
                 if (resetStartupSyncWhenCompleted)
                 {
-                    Status.Reset(false, SyncProcess.StartupSync);
+                    Status.Reset(false, SyncProcess.LocalDBSync);
                     OnStatusChanged();
                 }
                 ChangedDirectories.Clear();
@@ -807,7 +802,7 @@ namespace GalneLor.Offline.MetaDataEvent
                 MetaData metaData = DBHelper.GetMetaDataByPath(ctx, relativePath);
                 if (metaData == null)
                 {
-                    Log.Write(LogSource, LogLevel.Warn, "Element to delete does not exist in database", mdEvent.FullPath);
+                    Log.Write(LogSource, LogLevel.Warning, "Element to delete does not exist in database", mdEvent.FullPath);
                     return false;
                 }
 

@@ -158,7 +158,7 @@ namespace GalneLor.Offline.Synchronization
             Result result = CommunicationService.Exists(ce);
             // Only 404 means the element is absent. Any other server error ends this element's run
             // and returns the HTTP code.
-            if (result.ServerEx != null && result.ServerEx.Code != HttpStatusCode.NotFound)
+            if (result.ServerEx != null && result.ServerEx.Code != ServerExceptionType.NotFound)
             {
                 Log.WriteException(LogSource, "Server error: ", result.ServerEx, relativePath, ce.id);
                 Log.WarnUser(result.ServerEx, result.ServerEx.ToString(), relativePath, null, ce.id);
@@ -315,10 +315,10 @@ namespace GalneLor.Offline.Synchronization
             ComEntry oldCE = Manager.GetComEntry(md, true);
             oldCE.id = 0; // do not use local ID: proof with server
             Result oldResult = CommunicationService.Exists(oldCE);
-            if (oldResult.ServerEx != null && oldResult.ServerEx.Code != HttpStatusCode.NotFound)
+            if (oldResult.ServerEx != null && oldResult.ServerEx.Code != ServerExceptionType.NotFound)
             {
                 Log.Write(LogSource, LogLevel.Error, oldResult.ServerEx.ToString(), oldCE.url, oldResult.ServerEx.GetNumericCode(), oldCE.id);
-                Log.WarnUser(new Warning(WarningEnum.GENERIC, oldResult.ServerEx.Message, oldCE.url, oldResult.ServerEx.GetNumericCode(), oldCE.id));
+                Log.WarnUser(new Warning(WarningEnum.UnexpectedError, oldResult.ServerEx.Message, oldCE.url, oldResult.ServerEx.GetNumericCode(), oldCE.id));
                 // Returning true here keeps the caller from recreating the entry while the old
                 // path's state is unknown.
                 return new ElementSynchronizerResult(relativePath, true);//fallback - set to true to prevent recreation of entry
@@ -909,7 +909,7 @@ namespace GalneLor.Offline.Synchronization
                                 if (Manager.StatusInfo != null)
                                 {
                                     Manager.StatusInfo.CurrentElement = PathConverter.RelativeToAbsolute(target.PathString);
-                                    Manager.StatusInfo.Process = SyncProcess.Upload;
+                                    Manager.StatusInfo.Process = SyncProcess.Push;
                                 }
                                 // Registers the caller's context for UploadAsyncCompleted. The
                                 // upload call below may complete on another thread. Add throws if
@@ -1238,7 +1238,7 @@ namespace GalneLor.Offline.Synchronization
                                 else
                                 {
                                     Log.Write(LogSource, LogLevel.Error, "Upload exception: " + par.DowId + "\n" + par.ServerException, par.ServerException + " " + par.RealPath, par.ServerException.GetNumericCode());
-                                    Log.WarnUser(new Warning(WarningEnum.GENERIC, par.ServerException.ToString(), par.RealPath, par.ServerException.GetNumericCode(), par.DowId));
+                                    Log.WarnUser(new Warning(WarningEnum.UnexpectedError, par.ServerException.ToString(), par.RealPath, par.ServerException.GetNumericCode(), par.DowId));
                                 }
                             }
                             else
@@ -1306,7 +1306,7 @@ namespace GalneLor.Offline.Synchronization
                         if (Manager.StatusInfo != null)
                         {
                             Manager.StatusInfo.CompletedElement = par.RealPath;
-                            Manager.StatusInfo.Process = SyncProcess.Upload;
+                            Manager.StatusInfo.Process = SyncProcess.Push;
                         }
                         OnElementSynchronized(par.RealPath);
                     }
@@ -1425,7 +1425,7 @@ namespace GalneLor.Offline.Synchronization
                                 if (Manager.StatusInfo != null)
                                 {
                                     Manager.StatusInfo.CurrentElement = PathConverter.RelativeToAbsolute(target.PathString);
-                                    Manager.StatusInfo.Process = SyncProcess.Download;
+                                    Manager.StatusInfo.Process = SyncProcess.Pull;
                                 }
                                 // This registration must come before the Download call, because
                                 // DownloadAsyncCompleted looks the context up by the same relative
@@ -1968,9 +1968,9 @@ namespace GalneLor.Offline.Synchronization
                             {
                                 // A 404 during download is not counted as an error. The pull still
                                 // reports success, and the user warning is flagged as not found.
-                                HasError = par.ServerException.Code != HttpStatusCode.NotFound;
+                                HasError = par.ServerException.Code != ServerExceptionType.NotFound;
                                 Log.WriteException(LogSource, "Download exception: ", par.ServerException, par.RealPath, par.DowId);
-                                Log.WarnUser(par.ServerException, par.ServerException.Message, par.RealPath, null, par.DowId, par.ServerException.Code == HttpStatusCode.NotFound);
+                                Log.WarnUser(par.ServerException, par.ServerException.Message, par.RealPath, null, par.DowId, par.ServerException.Code == ServerExceptionType.NotFound);
                             }
 
                             // If the download failed and nothing was left on disk, the row created
@@ -2036,7 +2036,7 @@ namespace GalneLor.Offline.Synchronization
                             if (Manager.StatusInfo != null)
                             {
                                 Manager.StatusInfo.CompletedElement = par.RealPath;
-                                Manager.StatusInfo.Process = SyncProcess.Download;
+                                Manager.StatusInfo.Process = SyncProcess.Pull;
                             }
                             OnElementSynchronized(par.RealPath);
                         }
@@ -2206,7 +2206,7 @@ namespace GalneLor.Offline.Synchronization
             if (ce.isfile && IsFileTooLarge(ce.fileSize))
             {
                 Log.Write(LogSource, LogLevel.Debug, "Not enough disk space for download, skipping file.", ce.url, null, ce.id);
-                Log.WarnUser(new Warning(WarningEnum.NO_SPACE_FOR_DOWNLOAD));
+                Log.WarnUser(new Warning(WarningEnum.NotEnoughDiskSpace));
                 return true;
             }
             return false;
@@ -2379,7 +2379,7 @@ namespace GalneLor.Offline.Synchronization
         {
             EntryServerInfo info = obj as EntryServerInfo;
             Log.Write(LogSource, LogLevel.Error, "Upload exception: " + info.DowId, "\n" + info.RealPath, 507);
-            Log.WarnUser(new Warning(WarningEnum.OFFLINE_QUOTA, "", info.RealPath, 507, info.DowId));
+            Log.WarnUser(new Warning(WarningEnum.QuotaExceeded, "", info.RealPath, 507, info.DowId));
         }
 
         private void UpdateSameUrlMove(IDOWContext ctx, MetaData md)

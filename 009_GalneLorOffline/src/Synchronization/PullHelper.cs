@@ -66,7 +66,7 @@ namespace GalneLor.Offline.Synchronization
                 if (FileSystemService.GetFreeSpace(PathConverter.DriveLetter) < 20971520L)
                 {
                     Log.WriteWarning(LogSource, "Not enough disk space, skipping pull.");
-                    Log.WarnUser(new Warning(WarningEnum.NotEnoughSpace) { ShowBalloon = true });
+                    Log.WarnUser(new Warning(WarningEnum.NotEnoughDiskSpace) { ShowBalloon = true });
 
                     // Return to not dispose filesystem monitoring
                     return;
@@ -151,8 +151,8 @@ namespace GalneLor.Offline.Synchronization
                     this.Communication.connInfo.Crc = currentCrc;
                     if (result.ServerEx != null)
                     {
-                        Log.WriteException(LogSource, "Running pull failed: " + result.ServerEx, result.ServerEx);
-                        Log.WarnUser(result.ServerEx, result.ServerEx.ToString());
+                        Log.WriteException(LogSource, "Running pull failed: " + result.ServerEx, result.ServerEx, null);
+                        Log.WarnUser(result.ServerEx, result.ServerEx.ToString(), null);
 
                         return;
                     }
@@ -182,7 +182,7 @@ namespace GalneLor.Offline.Synchronization
                     // synchronize folders marked to synchronize even if no changes
                     this.ProcessFoldersMarkedToSynchronize(ctx);
 
-                    this.bSuccess = this.bSuccess && !this.SyncStatusNotifier.SyncStop;
+                    this.bSuccess = this.bSuccess && !SyncStop;
                     this.Status.HasErrorPull = !this.bSuccess;
                     this.Status.Complete();
                     this.OnStatusChanged();
@@ -230,7 +230,7 @@ namespace GalneLor.Offline.Synchronization
             {
                 if (((GalneLor.Data.Connection)this.Manager.Connection).NeedsStartUpSynch)
                 {
-                    Log.Write(LogSource, LogLevel.Button, "Starting startup synchronization...");
+                    Log.Write(LogSource, LogLevel.Info, "Starting startup synchronization...");
 
                     this.Manager.StartStartUpSynchronization();
                     if (su.UpdateMetaData())
@@ -240,7 +240,7 @@ namespace GalneLor.Offline.Synchronization
 
                     this.Manager.CompleteStartUpSynchronization();
 
-                    Log.Write(LogSource, LogLevel.Button, "Startup synchronization finished");
+                    Log.Write(LogSource, LogLevel.Info, "Startup synchronization finished");
                 }
 
                 ((GalneLor.Data.Connection)this.Manager.Connection).NeedsStartUpSynch = true;
@@ -276,7 +276,7 @@ namespace GalneLor.Offline.Synchronization
                 {
                     foreach (MetaData folderMD in mappedFolders)
                     {
-                        Log.Write(LogSource, LogLevel.Button, "Folder mapped for synchronization: " + folderMD.PathString + " DowId = " + folderMD.DowId);
+                        Log.Write(LogSource, LogLevel.Info, "Folder mapped for synchronization: " + folderMD.PathString + " DowId = " + folderMD.DowId);
                     }
                 }
 
@@ -285,13 +285,13 @@ namespace GalneLor.Offline.Synchronization
                 var mappedFiles = this.DBHelper.GetMappedFiles(ctx);
                 if (mappedFiles.Count == 0)
                 {
-                    Log.Write(LogSource, LogLevel.Button, "No files mapped for synchronization");
+                    Log.Write(LogSource, LogLevel.Info, "No files mapped for synchronization");
                 }
                 else
                 {
                     foreach (MetaData fileMD in mappedFiles)
                     {
-                        Log.Write(LogSource, LogLevel.Button, "Files mapped for synchronization: " + fileMD.PathString + " DowId = " + fileMD.DowId);
+                        Log.Write(LogSource, LogLevel.Info, "Files mapped for synchronization: " + fileMD.PathString + " DowId = " + fileMD.DowId);
                     }
                 }
             }
@@ -367,7 +367,7 @@ namespace GalneLor.Offline.Synchronization
             {
                 // A stop request ends list building early. The caller still sends whatever was
                 // collected so far.
-                if (this.SyncStatusNotifier.SyncStop)
+                if (SyncStop)
                 {
                     return;
                 }
@@ -569,7 +569,7 @@ namespace GalneLor.Offline.Synchronization
         /// <returns>True if files were synchronized</returns>
         private bool ProcessMappedFiles(IDOWContext ctx)
         {
-            if (this.SyncStatusNotifier.SyncStop)
+            if (SyncStop)
             {
                 return false;
             }
@@ -622,7 +622,7 @@ namespace GalneLor.Offline.Synchronization
         {
             try
             {
-                if (this.SyncStatusNotifier.SyncStop)
+                if (SyncStop)
                 {
                     return false;
                 }
@@ -641,7 +641,7 @@ namespace GalneLor.Offline.Synchronization
 
                 foreach (MetaData md in notExistingFiles)
                 {
-                    if (this.SyncStatusNotifier.SyncStop)
+                    if (SyncStop)
                     {
                         return false;
                     }
@@ -696,7 +696,7 @@ namespace GalneLor.Offline.Synchronization
 
                 this.ProcessFoldersMarkedToSynchronize(ctx);
 
-                this.bSuccess = this.bSuccess && !this.SyncStatusNotifier.SyncStop;
+                this.bSuccess = this.bSuccess && !SyncStop;
                 this.Status.HasErrorPull = !this.bSuccess;
                 this.Status.Complete();
                 this.OnStatusChanged();
@@ -710,7 +710,7 @@ namespace GalneLor.Offline.Synchronization
         /// <returns>True if folders were changed</returns>
         private bool ProcessFoldersMarkedToSynchronize(IDOWContext ctx)
         {
-            if (this.SyncStatusNotifier.SyncStop)
+            if (SyncStop)
             {
                 return false;
             }
@@ -753,7 +753,7 @@ namespace GalneLor.Offline.Synchronization
 
             foreach (ComEntry ce in ceList)
             {
-                if (this.SyncStatusNotifier.SyncStop)
+                if (SyncStop)
                 {
                     break;
                 }
@@ -784,7 +784,7 @@ namespace GalneLor.Offline.Synchronization
                 string path = null;
                 try
                 {
-                    if (this.SyncStatusNotifier.SyncStop)
+                    if (SyncStop)
                     {
                         break;
                     }
@@ -857,7 +857,7 @@ namespace GalneLor.Offline.Synchronization
             MetaData md = null;
             try
             {
-                if (this.SyncStatusNotifier.SyncStop)
+                if (SyncStop)
                 {
                     successfull = false;
                     return successfull;
@@ -886,7 +886,7 @@ namespace GalneLor.Offline.Synchronization
                     // 404: folder not found, 403: folder deleted
                     if ((int)resultLocalDirectory.ServerEx.Code != 404 && (int)resultLocalDirectory.ServerEx.Code != 403)
                     {
-                        Log.Write(LogSource, LogLevel.Warn, resultLocalDirectory.ServerEx.ToString());
+                        Log.Write(LogSource, LogLevel.Warning, resultLocalDirectory.ServerEx.ToString());
                         return false;
                     }
 
@@ -907,7 +907,7 @@ namespace GalneLor.Offline.Synchronization
                 int childCounter = 0;
                 foreach (ComEntry child in children)
                 {
-                    if (this.SyncStatusNotifier.SyncStop)
+                    if (SyncStop)
                     {
                         successfull = false;
                         return successfull;
@@ -982,19 +982,19 @@ namespace GalneLor.Offline.Synchronization
             {
                 successfull = false;
 
-                Log.Write(LogSource, LogLevel.Warn, "Error ProcessChildRecursive: " + e, ce.url, null, ce.id);
+                Log.Write(LogSource, LogLevel.Warning, "Error ProcessChildRecursive: " + e, ce.url, null, ce.id);
             }
             finally
             {
                 // If successfull mark with DowId and LastSynch
-                if (this.SyncStatusNotifier.SyncStop)
+                if (SyncStop)
                 {
                     successfull = false;
                 }
 
                 // A folder's remote sync date is advanced only after a full, unstopped success. A
                 // failed folder keeps its old date and is fetched again next time.
-                if (!this.SyncStatusNotifier.SyncStop && successfull)
+                if (!SyncStop && successfull)
                 {
                     this.SetSuccessfullFolderSync(ctx, ce);
                 }
@@ -1018,7 +1018,7 @@ namespace GalneLor.Offline.Synchronization
         private bool ProcessLocalDirectory(IDOWContext ctx, ComEntry ce, string path, IList<ComEntry> children)
         {
             var successfull = true;
-            if (this.SyncStatusNotifier.SyncStop)
+            if (SyncStop)
             {
                 return false;
             }

@@ -85,7 +85,7 @@ namespace GalneLor.Offline.Synchronization
                     // folders just created.
                     var changedObjects = DBHelper.GetChangedObjects(context).OrderByDescending(m => m.IsFolder).ThenByDescending(md => md.IsDeleted).ThenBy(m => m.LastModifiedLong).ToList();
                     var hasChanges = false;
-                    Status.Reset(true, SyncProcess.Upload);
+                    Status.Reset(true, SyncProcess.Push);
                     // Each element is an equal share of 100 percent. With 4 changes, progress
                     // reads 0, 25, 50 and 75 before each element, and completion is left to
                     // Status.Complete.
@@ -109,7 +109,7 @@ namespace GalneLor.Offline.Synchronization
                             // never counts itself.
                             Manager.StatusInfo.CurrentProgress = cnt * base_perc;
                             Manager.StatusInfo.CurrentElement = PathConverter.RelativeToAbsolute(md.PathString);
-                            Manager.StatusInfo.Process = SyncProcess.Upload;
+                            Manager.StatusInfo.Process = SyncProcess.Push;
                             OnStatusChanged();
                         }
 
@@ -125,7 +125,7 @@ namespace GalneLor.Offline.Synchronization
                             var result = ElementSynchronizer.Synchronize(context, md);
                             // An unreachable service aborts the whole run. Work already done is
                             // saved, and the finally block still completes the status.
-                            if (result.ServerExceptionType == ServiceErrorType.ServiceNotAvailable)
+                            if (result.ServerExceptionType == ServerExceptionType.ServiceNotAvailable)
                             {
                                 OnElementSynchronized(Manager.StatusInfo.CurrentElement);
                                 if (hasChanges)

@@ -24,25 +24,25 @@ namespace GalneLor.Offline.UserIPC
             AOfflinePath ret = null;
             switch (cmd)
             {
-                case ExtensionCommands.CheckOfflinePath:
+                case ExtensionCommands.FOLDER_OFFLINE_CHECK:
                     {
                         ret = new CheckOfflinePath(comm, pathConverter);
                         break;
                     }
-                case ExtensionCommands.SynchronizedIcon:
-                case ExtensionCommands.UnSynchronizedIcon:
+                case ExtensionCommands.ICON_SYNCHRONIZED:
+                case ExtensionCommands.ICON_UNSYNCHRONIZED:
                     {
                         // Both icon queries use the same handler, which decides which of the two
                         // icons applies.
                         ret = new CheckIconSynchronized(syncManager);
                         break;
                     }
-                case ExtensionCommands.SynchronizationRunning:
+                case ExtensionCommands.SYNCHRONIZATIONRUNNING:
                     {
                         ret = new CheckSynchronizationRunning(syncManager);
                         break;
                     }
-                case ExtensionCommands.StartFolderMapping:
+                case ExtensionCommands.FOLDER_OFFLINE_STARTMAPPING:
                     {
                         ret = new StartFolderMapping();
                         break;

@@ -256,7 +256,10 @@ namespace GalneLor.Common
         SymbolicLink,
         // Localisation
         [Description("Language")]
-        Language
+        Language,
+        // set when the offline folder's thumbnails cache is to be rebuilt
+        [Description("DOWOfflineUpdateThumbnailsCache")]
+        DOWOfflineUpdateThumbnailsCache
     }
 
     /// <summary>
@@ -401,5 +404,17 @@ namespace GalneLor.Common
         /// open online dashboard (version 2)
         /// </summary>
         CLIENT_OPEN_DASHBOARD = 500
+    }
+
+    /// <summary>
+    /// Replies to the shell extensions' queries; an icon reply is the number of its command.
+    /// </summary>
+    public enum ExtensionCommandReturnCodes : uint
+    {
+        UNSET = 0,
+        SET = 1,
+        SynchronizedIcon = ExtensionCommands.ICON_SYNCHRONIZED,
+        UnSynchronizedIcon = ExtensionCommands.ICON_UNSYNCHRONIZED,
+        SynchronizationRunning = ExtensionCommands.SYNCHRONIZATIONRUNNING
     }
 }
