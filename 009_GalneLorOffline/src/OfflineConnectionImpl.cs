@@ -32,14 +32,13 @@ namespace GalneLor.Offline
         }
 
         /// <summary>
-        /// Runs once per process. It fixes the database folder before Init registers a prototype
-        /// instance, and ConnectionFactory later uses that instance's ConnectionBuilder to create
-        /// real connections.
+        /// Runs once per process, before the program's start calls Init, which registers a
+        /// prototype instance; ConnectionFactory later uses that instance's ConnectionBuilder to
+        /// create real connections.
         /// </summary>
         static OfflineConnectionImpl()
         {
             DatabaseFolder = Path.Combine(Common.Data.MainDirectory, "SyncDBs");
-            Init();
         }
 
         #region properties

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using GalneLor.Common;
 using GalneLor.Common.Tools;
@@ -13,14 +14,16 @@ namespace GalneLor.Tests
         [Fact]
         public void OfflinePathConverterMapsPathsAndUrls()
         {
-            var converter = new OfflinePathConverter(@"c:\Sync", "https://storage.example/probdav/home");
-            Assert.Equal(@"\docs\a.txt", converter.AbsoluteToRelative(@"c:\Sync\docs\a.txt"));
-            Assert.Null(converter.AbsoluteToRelative(@"d:\Other\a.txt"));
-            Assert.Equal("https://storage.example/probdav/home/docs/a.txt", converter.GetUrlFromPath(@"C:\SYNC\docs\a.txt"));
-            Assert.Equal("https://storage.example/probdav/home", converter.GetUrlFromPath(@"c:\Sync\"));
-            Assert.Equal(@"c:\Sync\docs", converter.GetPathFromUrl("https://storage.example/probdav/home/docs/"));
+            string root = Path.Combine(Path.GetTempPath(), "Sync");
+            var converter = new OfflinePathConverter(root, "https://storage.example/probdav/home");
+            Assert.Equal(@"\docs\a.txt", converter.AbsoluteToRelative(Path.Combine(root, "docs", "a.txt")));
+            Assert.Null(converter.AbsoluteToRelative(Path.Combine(Path.GetTempPath(), "Other", "a.txt")));
+            Assert.Equal("https://storage.example/probdav/home/docs/a.txt", converter.GetUrlFromPath(Path.Combine(root.ToUpper(), "docs", "a.txt")));
+            Assert.Equal("https://storage.example/probdav/home", converter.GetUrlFromPath(root + Path.DirectorySeparatorChar));
+            Assert.Equal(Path.Combine(root, "docs"), converter.GetPathFromUrl("https://storage.example/probdav/home/docs/"));
             Assert.Equal(@"\docs\a.txt", converter.GetRelativePathFromUrl("https://storage.example/probdav/home/docs/a.txt"));
-            Assert.Equal(@"c:\Sync", converter.RelativeToAbsolute(@"\"));
+            Assert.Equal(Path.Combine(root, "docs", "a.txt"), converter.RelativeToAbsolute(@"\docs\a.txt"));
+            Assert.Equal(root, converter.RelativeToAbsolute(@"\"));
             Assert.Equal(@"\docs", converter.GetRelativeParentPath(@"\docs\a.txt"));
         }
 

@@ -20,6 +20,7 @@ namespace GalneLor.Tests
     public sealed class StorageServerFixture : IDisposable
     {
         public readonly string Data = Path.Combine(Path.GetTempPath(), "store-" + Guid.NewGuid().ToString("N"));
+        public static readonly string StartPath = Path.Combine(Path.GetTempPath(), "Sync");
         public readonly string RootUrl;
         private readonly StorageServer.Server _server;
 
@@ -36,7 +37,7 @@ namespace GalneLor.Tests
 
         public WebCommunicationService Client(string login = "alice", string password = "secret")
         {
-            return new WebCommunicationService(login, password, "test", RootUrl, @"c:\Sync");
+            return new WebCommunicationService(login, password, "test", RootUrl, StartPath);
         }
 
         public void Dispose()
@@ -90,7 +91,8 @@ namespace GalneLor.Tests
             Result result = _client.Dir(new ComEntry(Url("/docs"), false), entries);
 
             Assert.Equal(0, result.code);
-            Assert.Equal(new[] { @"c:\Sync\docs", @"c:\Sync\docs\report #1.txt", @"c:\Sync\docs\sub folder" }, entries.Select(e => e.url).OrderBy(u => u));
+            string docs = Path.Combine(StorageServerFixture.StartPath, "docs");
+            Assert.Equal(new[] { docs, Path.Combine(docs, "report #1.txt"), Path.Combine(docs, "sub folder") }, entries.Select(e => e.url).OrderBy(u => u));
             ComEntry file = entries.Single(e => e.isfile);
             Assert.Equal(5, file.fileSize);
             Assert.NotNull(file.hash);

@@ -47,7 +47,7 @@ namespace GalneLor.Common.Tools
             {
                 // Replace removes every occurrence of OfflinePath, not just the leading one, so a
                 // path that repeats the root text further on is shortened more than once.
-                result = absolute.Replace(OfflinePath, "");
+                result = absolute.Replace(OfflinePath, "").Replace(Path.DirectorySeparatorChar, '\\');
             }
             else
                 return null;
@@ -79,7 +79,8 @@ namespace GalneLor.Common.Tools
             {
                 rel = rel.Substring( 1);
             }
-            return Path.Combine(OfflinePath, rel);
+            // Absolute paths use the platform's separator ("\" on Windows).
+            return Path.Combine(OfflinePath, rel.Replace('\\', Path.DirectorySeparatorChar));
         }
 
         /// <summary>
@@ -95,11 +96,12 @@ namespace GalneLor.Common.Tools
             // trailing slash by default.
             if(path.ToLower().StartsWith(OfflinePath.ToLower()))
             {
-                if(!url.EndsWith("/") && !path.Substring(OfflinePath.Length).StartsWith("\\"))
+                string rest = path.Substring(OfflinePath.Length).Replace('\\', '/');
+                if(!url.EndsWith("/") && !rest.StartsWith("/"))
                 {
                     url += "/";
                 }
-                url += path.Substring(OfflinePath.Length).Replace('\\', '/');
+                url += rest;
             }
 
             // Strips only one trailing slash, so a folder URL and its file form compare the same.
@@ -132,14 +134,15 @@ namespace GalneLor.Common.Tools
         public String GetPathFromUrl(String url)
         {
             String result;
-            result = (this.OfflinePath + url.Substring(this.RootURL.Length)).Replace('/', '\\');
-            if(result.EndsWith("\\"))
+            char separator = Path.DirectorySeparatorChar;
+            result = (this.OfflinePath + url.Substring(this.RootURL.Length)).Replace('/', '\\').Replace('\\', separator);
+            if(result.EndsWith(separator.ToString()))
             {
                 result = result.Substring(0, result.Length - 1);
             }
-            // Collapses doubled separators that appear when OfflinePath ends with a backslash and
+            // Collapses doubled separators that appear when OfflinePath ends with a separator and
             // the URL remainder starts with a slash.
-            return result.Replace("\\\\", "\\");
+            return result.Replace(new string(separator, 2), separator.ToString());
         }
 
         /// <summary>

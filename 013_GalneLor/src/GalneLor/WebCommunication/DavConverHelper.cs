@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using GalneLor.Common;
 using GalneLor.Common.Tools;
 
@@ -34,13 +35,13 @@ namespace GalneLor.WebCommunication
         }
 
         /// <summary>
-        /// The local path of a server url below the connection's root, e.g. root
-        /// "https://host/probdav" and start path "c:\Sync" give "c:\Sync\docs\a.txt" for
-        /// "https://host/probdav/docs/a.txt".
+        /// The local path of a server url below the connection's folder (start path and the
+        /// connection's path extension), e.g. root "https://host/probdav", start path "c:\Sync"
+        /// and no extension give "c:\Sync\docs\a.txt" for "https://host/probdav/docs/a.txt".
         /// </summary>
         public static string GetFileNameFromUrl(ConnectionInfo connInfo, string url)
         {
-            return new OfflinePathConverter(connInfo.startPath, connInfo.rootUrl).GetPathFromUrl(url);
+            return new OfflinePathConverter(Path.Combine(connInfo.startPath, connInfo.GetPathExtension()), connInfo.rootUrl).GetPathFromUrl(url);
         }
 
         private static DateTime ToUniversal(DateTime date)

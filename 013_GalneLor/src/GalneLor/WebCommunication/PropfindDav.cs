@@ -161,9 +161,9 @@ namespace GalneLor.WebCommunication
                         continue;
                     }
 
-                    // The name is taken after the last backslash, so clientPath is expected in
-                    // Windows form.
-                    string onlyLastName = clientPath.Substring(clientPath.LastIndexOf("\\") + 1);
+                    // The name is taken after the last separator of the local path ("\\" on
+                    // Windows).
+                    string onlyLastName = clientPath.Substring(clientPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
                     // Windows trims leading and trailing spaces from names, so such entries could
                     // not be stored locally as named.
                     if (onlyLastName.EndsWith(" ") || onlyLastName.StartsWith(" "))
