@@ -35,7 +35,11 @@ namespace GalneLor.Offline {
         public static void SendChangeNotify(string path) {
             // SHCNF_FLUSH is not passed, so the shell may queue the notification rather than
             // delivering it at once.
-            SHChangeNotify(ExplorerNotifyHelper.SHCNE_UPDATEITEM, ExplorerNotifyHelper.SHCNF_PATH, Marshal.StringToHGlobalUni(path), IntPtr.Zero);
+            try {
+                SHChangeNotify(ExplorerNotifyHelper.SHCNE_UPDATEITEM, ExplorerNotifyHelper.SHCNF_PATH, Marshal.StringToHGlobalUni(path), IntPtr.Zero);
+            } catch (DllNotFoundException) {
+                // No shell to notify where Shell32 is missing; synchronization goes on.
+            }
         }
     }
 }
