@@ -75,13 +75,15 @@ namespace GalneLor.Tests
         /// As the GUI does: the factory makes the connection, Connect starts it, the GUI helper is
         /// handed in, and the root is mapped for synchronization.
         /// </summary>
-        private void Connect(bool mapRoot = true, ConflictSolvingMode conflictSolving = ConflictSolvingMode.Manual)
+        private void Connect(bool mapRoot = true, ConflictSolvingMode conflictSolving = ConflictSolvingMode.Manual, OfflineManager.ConflictOccuredEventHandler onConflict = null)
         {
             _connection = (OfflineConnectionImpl)ConnectionFactory.GetInstance().Create(ConnectionType.OFFLINE, new WebCommunicationService(),
                 _name, "alice", "secret", 10000, _store.RootUrl, _startPath, "OFFLINE alice");
             _connection.SynchronizationUpload = 2;
             _connection.SynchronizationDownload = 2;
             _connection.AutoConflictSolving = conflictSolving;
+            if (onConflict != null)
+                _connection.ConflictOccured += onConflict;
             Assert.Equal(0, _connection.Connect());
             _connection.OfflineManager.GuiHelper = _gui;
             if (!mapRoot)
@@ -196,16 +198,18 @@ namespace GalneLor.Tests
         /// <summary>
         /// The same file changed on both sides while the connection was down.
         /// </summary>
-        private void MakeConflict(ConflictSolvingMode mode)
+        private void MakeConflict(ConflictSolvingMode mode, OfflineManager.ConflictOccuredEventHandler onConflict = null)
         {
             Connect();
             File.WriteAllText(Local("c.txt"), "base");
             WaitFor(() => ServerText("/c.txt") == "base" && Synced("c.txt"), "the first upload");
             _connection.Disconnect(true);
+            // server times have whole seconds: each change lands in a later second
+            Thread.Sleep(1100);
             ServerUpload("/c.txt", "server side");
             Thread.Sleep(1100);
             File.WriteAllText(Local("c.txt"), "local side");
-            Connect(true, mode);
+            Connect(true, mode, onConflict);
         }
 
         /// <summary>
@@ -252,12 +256,11 @@ namespace GalneLor.Tests
         public void ManualConflictGoesToTheGui()
         {
             var reported = new List<ConflictObject>();
-            MakeConflict(ConflictSolvingMode.Manual);
-            _connection.ConflictOccured += (sender, conflicts) =>
+            MakeConflict(ConflictSolvingMode.Manual, (sender, conflicts) =>
             {
                 lock (reported)
                     reported.AddRange(conflicts);
-            };
+            });
             WaitFor(() => { lock (reported) return reported.Count > 0; }, "the conflict report");
             Assert.Contains("c.txt", reported[0].ToString());
         }

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 using SharpShell.SharpContextMenu;
-using SharpShell.Attributes;
 
 using GalneLor.Common;
 using System.Drawing;

@@ -50,14 +50,14 @@ namespace GalneLorCommunication.Communication
             var connection = ConnectionFactory.GetInstance().FindByPath(path);
 
             if (connection == null)
-                return new ExtensionCommands[] { ExtensionCommands.IGNORE };
+                return new ExtensionCommands[] { ExtensionCommands.RESERVED };
             
             var url = connection.GetUrlFromPath(path);
             ComEntryOptions[] options = null;
-            var result = connection.Communication.GetOptions(new ComEntry(url, true), out options);
+            var result = connection.Communication.GetOptions(new ComEntry(url, true), ref options);
 
             if (result.code != 0 || options == null || options.Count() == 0)
-                return new ExtensionCommands[] { ExtensionCommands.IGNORE };
+                return new ExtensionCommands[] { ExtensionCommands.RESERVED };
             #endregion
 
             List<ExtensionCommands> commands = new List<ExtensionCommands>();
@@ -66,37 +66,37 @@ namespace GalneLorCommunication.Communication
             {
                 switch (o)
                 {
-                    case ComEntryOptions.EXECUTE: continue;
-                    case ComEntryOptions.CHECKIN: commands.Add(ExtensionCommands.CHECK_IN); break;
-                    case ComEntryOptions.DELETE: commands.Add(ExtensionCommands.DELETE); break;
-                    case ComEntryOptions.LOCK: commands.Add(ExtensionCommands.LOCK_FILE); break;
-                    case ComEntryOptions.UNLOCK: commands.Add(ExtensionCommands.UNLOCK_FILE); break;
-                    case ComEntryOptions.REVISION: commands.Add(ExtensionCommands.VERSIONS); break;
-                    case ComEntryOptions.UNCHECKOUT: commands.Add(ExtensionCommands.UNCHECK_OUT); break;
-                    case ComEntryOptions.PUT: commands.Add(ExtensionCommands.INVITE_TO_PATH); break;
-                    case ComEntryOptions.MKCOL: commands.Add(ExtensionCommands.DROPPOINT_IN_PERSONAL_FOLDER); break;
-                    case ComEntryOptions.NOTIFICATION:
-                        commands.Add(ExtensionCommands.SHARE);
-                        commands.Add(ExtensionCommands.DROPPOINT);
+                    case ComEntryOptions.POST: continue;
+                    case ComEntryOptions.CHECKIN: commands.Add(ExtensionCommands.FILE_CHECKIN); break;
+                    case ComEntryOptions.DELETE: commands.Add(ExtensionCommands.DELETE_FOLDER_EVENT); break;
+                    case ComEntryOptions.LOCK: commands.Add(ExtensionCommands.FILE_LOCK); break;
+                    case ComEntryOptions.UNLOCK: commands.Add(ExtensionCommands.FILE_UNLOCK); break;
+                    case ComEntryOptions.VERSIONCONTROL: commands.Add(ExtensionCommands.FILE_REPORT); break;
+                    case ComEntryOptions.UNCHECKOUT: commands.Add(ExtensionCommands.FILE_UNCHECKOUT); break;
+                    case ComEntryOptions.CREATE: commands.Add(ExtensionCommands.FOLDER_INVITE); break;
+                    case ComEntryOptions.MKDIR: commands.Add(ExtensionCommands.FOLDER_DROPPOINTVALID); break;
+                    case ComEntryOptions.PUBLISH:
+                        commands.Add(ExtensionCommands.FILE_SHARE);
+                        commands.Add(ExtensionCommands.FOLDER_PUBLISH);
                         break;
-                    case ComEntryOptions.RESTORE: commands.Add(ExtensionCommands.RESTORE); break;
+                    case ComEntryOptions.RESTORE: commands.Add(ExtensionCommands.FILE_RESTORE); break;
                 }
             }
 
-            if (connection.ConType == ConnectionType.Folder)
-                commands.Add(ExtensionCommands.SYNCHRONIZATION);
+            if (connection.ConType == ConnectionType.OFFLINE)
+                commands.Add(ExtensionCommands.FOLDER_MARK_TO_SYNCHRONIZE);
 
 
             if (!options.Contains(ComEntryOptions.CHECKIN))
             {
-                if (options.Contains(ComEntryOptions.CHECKOUT) || options.Contains(ComEntryOptions.REVISION))
-                    commands.Add(ExtensionCommands.CHECK_OUT);
+                if (options.Contains(ComEntryOptions.CHECKOUT) || options.Contains(ComEntryOptions.VERSIONCONTROL))
+                    commands.Add(ExtensionCommands.FILE_CHECKOUT);
             }
 
-            commands.Add(ExtensionCommands.COPY_OFFLINE);
-            commands.Add(ExtensionCommands.BRING_BACK_ONLINE);
-            commands.Add(ExtensionCommands.ALIVE);
-            commands.Add(ExtensionCommands.REFRESH);
+            commands.Add(ExtensionCommands.FOLDER_OFFLINE_STARTMAPPING);
+            commands.Add(ExtensionCommands.FOLDER_OFFLINE_UNMAP);
+            commands.Add(ExtensionCommands.SYNCHRONIZATIONRUNNING);
+            commands.Add(ExtensionCommands.FOLDER_OFFLINE_SYNCHRONIZE);
 
             return commands.ToArray();
         }
@@ -105,7 +105,7 @@ namespace GalneLorCommunication.Communication
         {
 
             // Separated here to make it easier to read
-            if (operation == ExtensionCommands.DASHBOARD)
+            if (operation == ExtensionCommands.CLIENT_OPEN_DASHBOARD)
             {
                 GalneLor.Common.Data.OnOpenDashboard();
                 return uint.MaxValue;
@@ -123,66 +123,62 @@ namespace GalneLorCommunication.Communication
             Result result = new Result();
 
             switch(operation){
-                case ExtensionCommands.LOCK_FILE:
+                case ExtensionCommands.FILE_LOCK:
                     result = connection.Communication.Lock(new ComEntry(url, true));
                     break;
-                case ExtensionCommands.UNLOCK_FILE:
+                case ExtensionCommands.FILE_UNLOCK:
                     result = connection.Communication.Unlock(new ComEntry(url, true));
                     break;   
-                case ExtensionCommands.RESTORE:
+                case ExtensionCommands.FILE_RESTORE:
                     result = connection.Communication.Restore(new ComEntry(url, true));
                     break;   
-                case ExtensionCommands.CHECK_IN:
+                case ExtensionCommands.FILE_CHECKIN:
                     result = connection.Communication.CheckIn(new ComEntry(url, true));
                     break;   
-                case ExtensionCommands.CHECK_OUT:
+                case ExtensionCommands.FILE_CHECKOUT:
                     result = connection.Communication.CheckOut(new ComEntry(url, true));
                     break;   
-                case ExtensionCommands.UNCHECK_OUT:
+                case ExtensionCommands.FILE_UNCHECKOUT:
                     result = connection.Communication.UnCheckOut(new ComEntry(url, true));
                     break;   
-                case ExtensionCommands.VERSIONS:
+                case ExtensionCommands.FILE_REPORT:
                     return connection.ShowVersionHistory(url);   
-                case ExtensionCommands.SHARE:
+                case ExtensionCommands.FILE_SHARE:
                     return connection.Share(url, true, false);   
-                case ExtensionCommands.SHARE_CHANGE_BUTTON_BACKGROUND:
+                case ExtensionCommands.FILE_SHARE_MAIL:
                     return connection.Share(url, true, true);
-                case ExtensionCommands.REFRESH:
+                case ExtensionCommands.FOLDER_OFFLINE_SYNCHRONIZE:
                     return 0;
-                case ExtensionCommands.DROPPOINT:
+                case ExtensionCommands.FOLDER_PUBLISH:
                     return connection.Share(url, false, false);
-                case ExtensionCommands.TREEVIEW:
+                case ExtensionCommands.FOLDER_OFFLINE_MAP:
                     connection.OpenTreeView(path);
                     return 0;
-                case ExtensionCommands.SYNCHRONIZATION:
+                case ExtensionCommands.FOLDER_MARK_TO_SYNCHRONIZE:
                     connection.MarkFolderToSych(url);
                     return 0;
-                case ExtensionCommands.UNDO_CHECKOUT:
-                case ExtensionCommands.DISCARD:
-                case ExtensionCommands.MOVE:
-                case ExtensionCommands.CHECK_AVAILABILITY:
-                case ExtensionCommands.COPY_OFFLINE:
-                case ExtensionCommands.BRING_BACK_ONLINE:
-                case ExtensionCommands.ALIVE:
+                case ExtensionCommands.ICON_UNSYNCHRONIZED:
+                case ExtensionCommands.ICON_SYNCHRONIZED:
+                case ExtensionCommands.FOLDER_OFFLINE_CHECK:
+                case ExtensionCommands.FOLDER_OFFLINE_STARTMAPPING:
+                case ExtensionCommands.FOLDER_OFFLINE_UNMAP:
+                case ExtensionCommands.SYNCHRONIZATIONRUNNING:
                     var offlineExt = connection.GetOfflineExt();
                     if (offlineExt == null)
                         return 0xFFFFFFF1u;
                     return offlineExt.ExecuteCommand(operation, path);
-                case ExtensionCommands.INVITE_TO_PATH:
+                case ExtensionCommands.FOLDER_INVITE:
                     return connection.InviteToPath(path);
-                case ExtensionCommands.DROPPOINT_IN_PERSONAL_FOLDER:
+                case ExtensionCommands.FOLDER_DROPPOINTVALID:
                     return connection.CreateDroppoint(url);
-                case ExtensionCommands.WEBOPEN:
+                case ExtensionCommands.FOLDER_OPENWEBCLIENT:
                     return connection.OpenWebclient(url);
                     
-                case ExtensionCommands.MARK_DELETE:
+                case ExtensionCommands.DELETE_FOLDER_EVENT:
                     var onlineExt = connection.GetOnlineExt();
                     if (onlineExt != null)
                         onlineExt.MarkFolderToDelete(path);
                     return 0;          
-                case ExtensionCommands.DELETE:
-                    result = connection.Communication.Delete(new ComEntry(url, true));
-                    break;              
             }
 
             return (uint)result.code; 
