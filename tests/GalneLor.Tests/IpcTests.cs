@@ -19,7 +19,7 @@ namespace GalneLor.Tests
     /// <summary>
     /// The client's IPC_Message over a connected sync folder, as the extensions reach it.
     /// </summary>
-    [Collection("shell")]
+    [Collection("engine")]
     public class IpcMessageTests : IDisposable
     {
         private readonly StorageServerFixture _store = new StorageServerFixture();

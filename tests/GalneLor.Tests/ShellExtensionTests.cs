@@ -17,7 +17,7 @@ namespace GalneLor.Tests
     /// Each extension with its IPC_Client replaced through its seam by one that answers as told
     /// and records what is sent.
     /// </summary>
-    [Collection("shell")]
+    [Collection("engine")]
     public class ShellExtensionTests
     {
         private class FolderMenuClient : foldermenu::GalneLor.Common.IPC_Client

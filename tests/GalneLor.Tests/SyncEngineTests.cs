@@ -38,6 +38,11 @@ namespace GalneLor.Tests
         }
     }
 
+    /// <summary>
+    /// The engine's stop flag is process-wide, so tests that run a connection share one
+    /// collection and never run side by side.
+    /// </summary>
+    [Collection("engine")]
     public class SyncEngineTests : IDisposable
     {
         private readonly StorageServerFixture _store = new StorageServerFixture();
