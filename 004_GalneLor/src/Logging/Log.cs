@@ -267,12 +267,12 @@ namespace GalneLor.Logging
         }
 
         /// <summary>
-        /// Each writer first sets the global Source property so the layout can print the caller's
-        /// source name.
+        /// Each writer first sets the Source property of its own thread, so the layout prints the
+        /// caller's source name even while other threads log.
         /// </summary>
         public static void WriteDebug(string source, string message)
         {
-            GlobalContext.Properties[SOURCE] = source;
+            ThreadContext.Properties[SOURCE] = source;
 
             if (_logger.IsEnabledFor(L4N.Core.Level.Debug))
             {
@@ -282,7 +282,7 @@ namespace GalneLor.Logging
 
         public static void WriteError(string source, string message)
         {
-            GlobalContext.Properties[SOURCE] = source;
+            ThreadContext.Properties[SOURCE] = source;
 
             if (_logger.IsEnabledFor(L4N.Core.Level.Error))
             {
@@ -292,7 +292,7 @@ namespace GalneLor.Logging
 
         public static void WriteFatal(string source, string message)
         {
-            GlobalContext.Properties[SOURCE] = source;
+            ThreadContext.Properties[SOURCE] = source;
 
             if (_logger.IsEnabledFor(L4N.Core.Level.Fatal))
             {
@@ -302,7 +302,7 @@ namespace GalneLor.Logging
 
         public static void WriteInfo(string source, string message)
         {
-            GlobalContext.Properties[SOURCE] = source;
+            ThreadContext.Properties[SOURCE] = source;
 
             if (_logger.IsEnabledFor(L4N.Core.Level.Info))
             {
@@ -312,7 +312,7 @@ namespace GalneLor.Logging
 
         public static void WriteWarning(string source, string message)
         {
-            GlobalContext.Properties[SOURCE] = source;
+            ThreadContext.Properties[SOURCE] = source;
 
             if (_logger.IsEnabledFor(L4N.Core.Level.Warn))
             {
