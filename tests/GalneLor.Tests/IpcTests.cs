@@ -66,16 +66,6 @@ namespace GalneLor.Tests
             return Path.Combine(new[] { _connection.ConnectionRoot }.Concat(parts).ToArray());
         }
 
-        private void WaitFor(Func<bool> condition, string what)
-        {
-            DateTime end = DateTime.Now.AddSeconds(40);
-            while (!condition())
-            {
-                Assert.True(DateTime.Now < end, "timed out waiting for " + what);
-                Thread.Sleep(250);
-            }
-        }
-
         [Fact]
         public void AllowedCommandsComeFromTheServerForPathsOfAConnection()
         {
@@ -93,11 +83,11 @@ namespace GalneLor.Tests
         public void IconStateFollowsTheSynchronization()
         {
             string file = Local("docs", "a.txt");
-            WaitFor(() => File.Exists(file) && _ipc.GetStatus(ExtensionCommands.ICON_SYNCHRONIZED, file) == (uint)ExtensionCommands.ICON_SYNCHRONIZED, "the downloaded file shown synchronized");
+            SyncEngineTests.WaitFor(() => File.Exists(file) && _ipc.GetStatus(ExtensionCommands.ICON_SYNCHRONIZED, file) == (uint)ExtensionCommands.ICON_SYNCHRONIZED, "the downloaded file shown synchronized");
             // past the moment in which the download's own writes are ignored
             Thread.Sleep(1000);
             File.WriteAllText(file, "changed");
-            WaitFor(() => _ipc.GetStatus(ExtensionCommands.ICON_SYNCHRONIZED, file) == (uint)ExtensionCommands.ICON_UNSYNCHRONIZED, "the pending change");
+            SyncEngineTests.WaitFor(() => _ipc.GetStatus(ExtensionCommands.ICON_SYNCHRONIZED, file) == (uint)ExtensionCommands.ICON_UNSYNCHRONIZED, "the pending change");
         }
 
         [Fact]

@@ -99,7 +99,7 @@ namespace GalneLor.Tests
             _connection.MapPath(root, new List<ComEntry>());
         }
 
-        private static void WaitFor(Func<bool> condition, string what)
+        internal static void WaitFor(Func<bool> condition, string what)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())

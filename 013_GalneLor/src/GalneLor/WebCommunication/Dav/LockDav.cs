@@ -30,7 +30,7 @@ namespace GalneLor.WebCommunication.Dav
         protected override WebResponse DoSend(WebRequest request)
         {
             request.Headers["Timeout"] = "Infinite";
-            byte[] body = Encoding.UTF8.GetBytes("<?xml version='1.0' encoding='utf-8'?><D:lockinfo xmlns:D='DAV:'><D:lockscope><D:exclusive/></D:lockscope><D:locktype><D:write/></D:locktype><D:owner>" + SecurityElementEscape(connInfo.login) + "</D:owner></D:lockinfo>");
+            byte[] body = Encoding.UTF8.GetBytes("<?xml version='1.0' encoding='utf-8'?><D:lockinfo xmlns:D='DAV:'><D:lockscope><D:exclusive/></D:lockscope><D:locktype><D:write/></D:locktype><D:owner>" + System.Security.SecurityElement.Escape(connInfo.login ?? "") + "</D:owner></D:lockinfo>");
             using (Stream stream = request.GetRequestStream())
             {
                 stream.Write(body, 0, body.Length);
@@ -66,11 +66,6 @@ namespace GalneLor.WebCommunication.Dav
             {
                 return null;
             }
-        }
-
-        private static string SecurityElementEscape(string text)
-        {
-            return System.Security.SecurityElement.Escape(text ?? "");
         }
     }
 }
