@@ -10,7 +10,7 @@ packages="${NUGET_PACKAGES:-$HOME/.nuget/packages}"
 runner="$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 log=$(mktemp)
 status=0
-MONO_IOMAP=all xvfb-run -a mono "$runner" tests/*/bin/Debug/net48/*.Tests.dll 2>&1 | tee "$log" || status=$?
+MONO_IOMAP=all xvfb-run -a mono "$runner" tests/*/bin/Debug/net48/*.Tests.dll -noshadow 2>&1 | tee "$log" || status=$?
 totals=$(grep -E "Total: [0-9]+" "$log" | tail -n 1)
 count() { echo "$totals" | sed -E "s/.*$1: ([0-9]+).*/\1/"; }
 if [ -n "$totals" ]; then

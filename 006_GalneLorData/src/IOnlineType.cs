@@ -1,3 +1,5 @@
+using GalneLor.Common;
+
 namespace GalneLor.Data
 {
     /// <summary>
@@ -6,5 +8,6 @@ namespace GalneLor.Data
     public interface IOnlineType
     {
         void MarkFolderToDelete(string path);
+        uint ExecuteCommand(ExtensionCommands cmd, string path);
     }
 }

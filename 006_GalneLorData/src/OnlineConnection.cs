@@ -40,5 +40,7 @@ namespace GalneLor.Data
 
 
         public abstract void MarkFolderToDelete(String path);
+
+        public abstract uint ExecuteCommand(Common.ExtensionCommands cmd, String path);
     }
 }

@@ -26,6 +26,32 @@ namespace NordeTor
 
         private FileHelper() { }
 
+        /// <summary>
+        /// The entry's open cache file, opened (and made, in the connection's cache folder, the
+        /// first time) for reading and writing; the handle is kept in dir.writeHandle until
+        /// CloseCacheFile. INVALID_HANDLE_VALUE when it cannot be opened.
+        /// </summary>
+        public static IntPtr OpenCacheFile(Connection con, DirEntry dir)
+        {
+            if (dir.writeHandle != INVALID_HANDLE_VALUE)
+                return dir.writeHandle;
+            if (dir.localpath == null)
+            {
+                string folder = System.IO.Path.Combine(GalneLor.Common.Data.MainDirectory, "OnlineCache", con.name);
+                System.IO.Directory.CreateDirectory(folder);
+                dir.localpath = System.IO.Path.Combine(folder, Guid.NewGuid().ToString("N"));
+            }
+            unsafe
+            {
+                fixed (char* path = dir.localpath)
+                {
+                    dir.writeHandle = (IntPtr)MyWorkerClass.CreateFileW(path, MyWorkerClass.GENERIC_READ | MyWorkerClass.GENERIC_WRITE,
+                        MyWorkerClass.FILE_SHARE_READ | MyWorkerClass.FILE_SHARE_WRITE, null, MyWorkerClass.OPEN_ALWAYS, 0, null);
+                }
+            }
+            return dir.writeHandle;
+        }
+
         public static void CloseCacheFile(Connection con, DirEntry dir)
         {
             IntPtr h = dir.writeHandle; // get WriteHandle from DirEntry 

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace NordeTor
 {
@@ -16,6 +17,31 @@ namespace NordeTor
 
     partial class ExplorerMsgEH
     {
+        public const uint SHCNE_RENAMEITEM = 0x1, SHCNE_CREATE = 0x2, SHCNE_DELETE = 0x4, SHCNE_MKDIR = 0x8, SHCNE_RMDIR = 0x10,
+            SHCNE_UPDATEDIR = 0x1000, SHCNE_UPDATEITEM = 0x2000;
+        private const uint SHCNF_PATHW = 0x5;
+
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+        private static extern void SHChangeNotify(uint eventId, uint flags, string item1, string item2);
+
+        /// <summary>
+        /// Hands a message for the shell to Explorer (SHChangeNotify with the message's event
+        /// and paths).
+        /// </summary>
+        private void DoProcessEvent(object sender, ExplorerMsg msg)
+        {
+            if (!msg.bShell)
+                return;
+            try
+            {
+                SHChangeNotify(msg.type, SHCNF_PATHW, msg.name, msg.oldname);
+            }
+            catch (DllNotFoundException)
+            {
+                // No shell to notify where shell32 is missing.
+            }
+        }
+
         /// <summary>
         /// Singleton created eagerly, with DoProcessEvent subscribed once in the private
         /// constructor.

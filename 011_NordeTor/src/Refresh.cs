@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using GalneLor.Common;
+using GalneLor.Common.Tools;
 using GalneLor.Online;
 
 namespace NordeTor
@@ -98,6 +102,63 @@ namespace NordeTor
             return false;
         }
 
+
+        /// <summary>
+        /// Reads the folder's listing from the server into the connection's entries: new ones are
+        /// added, known ones take the server's values unless they are written here, and those
+        /// gone from the server are dropped unless new here or open.
+        /// </summary>
+        public int refreshDir(bool bF5)
+        {
+            var list = new List<ComEntry>();
+            int x = chService.Dir(dir, list);
+            if (x != MyWorkerClass.STATUS_SUCCESS)
+                return x;
+
+            // The listing names entries by their local path below the connection's folder, in the
+            // form the path converter gives it.
+            var local = new OfflinePathConverter(Path.Combine(conn.startPath, conn.GetPathExtension()), conn.rootUrl);
+            var converter = new OfflinePathConverter(local.GetPathFromUrl(conn.rootUrl), conn.rootUrl);
+            var seen = new HashSet<string>();
+            foreach (ComEntry ce in list)
+            {
+                ce.url = converter.GetUrlFromPath(ce.url);
+                string childPath = conn.GetPathFromUrl(ce.url);
+                if (childPath.TrimEnd('\\') == dir.path.TrimEnd('\\'))
+                {
+                    dir.id = ce.id;
+                    continue;
+                }
+                DirEntry child = conn.FindDirEntryByName(childPath);
+                if (child == null)
+                {
+                    child = conn.CreateDirEntry(ce, childPath);
+                }
+                else if (0 == (child.Options & (DirEntry.OverlayOption.cFlaggedDirty | DirEntry.OverlayOption.cFlaggedAdded)) && child.dref == 0)
+                {
+                    child.id = ce.id;
+                    child.hash = ce.hash;
+                    child.fileSize = child.ServerEndOfFile = ce.fileSize;
+                    child.changeDate = ce.changeDate;
+                    child.creationDate = ce.creationDate;
+                }
+                child.serverChangeTime = ce.changeDate;
+                child.parent = dir;
+                child.Options |= DirEntry.OverlayOption.cCheckedExists;
+                seen.Add(childPath);
+            }
+
+            string prefix = dir.path.TrimEnd('\\') + "\\";
+            foreach (DirEntry gone in conn.Upper_bound(prefix, true).Where(e => e.path.IndexOf('\\', prefix.Length) < 0 && !seen.Contains(e.path)
+                && 0 == (e.Options & (DirEntry.OverlayOption.cFlaggedAdded | DirEntry.OverlayOption.cFlaggedDirty)) && e.UseCount == 0).ToList())
+            {
+                conn.DeleteDirEntry(gone);
+            }
+
+            dir.refreshStamp = DateTime.UtcNow;
+            dir.Options |= DirEntry.OverlayOption.cCheckedExists;
+            return MyWorkerClass.STATUS_SUCCESS;
+        }
 
         #region IDisposable Support
 

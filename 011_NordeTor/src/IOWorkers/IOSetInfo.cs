@@ -27,6 +27,34 @@ namespace NordeTor.IOWorkers
         {
 
         }
+
+        /// <summary>
+        /// Answers FileBasicInformation (times, attributes) and FileStandardInformation (sizes,
+        /// delete pending, folder); a file with a cache reports the cache's size.
+        /// </summary>
+        unsafe public override int ProcessIO(_IO_STACK_LOCATION* io, _COMM_BUFFER_OUT* pcomOutBuf, _COMM_BUFFER_IN* pcomInBuf, _IO_STATUS_BLOCK* sBlck)
+        {
+            byte* data = (byte*)pcomInBuf + sizeof(_COMM_BUFFER_IN);
+            switch (io->FileInformationClass)
+            {
+                case MyWorkerClass.FileBasicInformation:
+                    *(long*)data = ConvertHelper.ToFileTime(dir.creationDate);
+                    *(long*)(data + 8) = *(long*)(data + 16) = *(long*)(data + 24) = ConvertHelper.ToFileTime(dir.changeDate);
+                    *(long*)(data + 32) = dir.isfile ? MyWorkerClass.FILE_ATTRIBUTE_NORMAL : MyWorkerClass.FILE_ATTRIBUTE_DIRECTORY;
+                    sBlck->Information = 40;
+                    return MyWorkerClass.STATUS_SUCCESS;
+                case MyWorkerClass.FileStandardInformation:
+                    if (dir.isfile && dir.localpath != null && dir.writeHandle == new IntPtr(MyWorkerClass.INVALID_HANDLE))
+                        FileHelper.SetRealCacheFileSize(conn, dir);
+                    *(long*)data = *(long*)(data + 8) = dir.isfile ? dir.fileSize : 0;
+                    *(uint*)(data + 16) = 1;
+                    data[20] = (byte)(0 != (dir.Options & DirEntry.OverlayOption.cFlaggedDeleted) ? 1 : 0);
+                    data[21] = (byte)(dir.isfile ? 0 : 1);
+                    sBlck->Information = 24;
+                    return MyWorkerClass.STATUS_SUCCESS;
+            }
+            return MyWorkerClass.STATUS_INVALID_PARAMETER;
+        }
     }
 
     partial class IOSetInfo : AIOBase
@@ -111,6 +139,65 @@ namespace NordeTor.IOWorkers
         public IOSetInfo(ValueType pars) : base(pars)
         {
 
+        }
+
+        /// <summary>
+        /// Delete (FileDispositionInformation), rename, and the end of file of a cached file;
+        /// times (FileBasicInformation) are kept by the server and accepted without change.
+        /// </summary>
+        unsafe public override int ProcessIO(_IO_STACK_LOCATION* io, _COMM_BUFFER_OUT* pcomOutBuf, _COMM_BUFFER_IN* pcomInBuf, _IO_STATUS_BLOCK* sBlck)
+        {
+            switch (io->FileInformationClass)
+            {
+                case MyWorkerClass.FileDispositionInformation:
+                    return Delete(io, pcomOutBuf, pcomInBuf, sBlck);
+                case MyWorkerClass.FileRenameInformation:
+                    return Rename(pcomOutBuf);
+                case MyWorkerClass.FileEndOfFileInformation:
+                    if (!dir.isfile || dir.localpath == null)
+                        return MyWorkerClass.STATUS_NOT_SUPPORTED;
+                    FileHelper.TruncateCacheFile(conn, dir, *(long*)((byte*)pcomOutBuf + 60));
+                    dir.Options |= DirEntry.OverlayOption.cFlaggedDirty;
+                    return MyWorkerClass.STATUS_SUCCESS;
+                case MyWorkerClass.FileBasicInformation:
+                    return MyWorkerClass.STATUS_SUCCESS;
+            }
+            return MyWorkerClass.STATUS_INVALID_PARAMETER;
+        }
+
+        /// <summary>
+        /// FILE_RENAME_INFORMATION at offset 60: ReplaceIfExists (byte 0), FileNameLength in bytes
+        /// (at 16) and the new name of the drive (at 20). An entry already on the server is moved
+        /// there; the entry then stands under its new path, and a folder's contents are listed
+        /// anew.
+        /// </summary>
+        unsafe private int Rename(_COMM_BUFFER_OUT* pcomOutBuf)
+        {
+            byte* info = (byte*)pcomOutBuf + 60;
+            string newName = new string((char*)(info + 20), 0, (int)(*(uint*)(info + 16) / 2));
+            string newUrl = conn.rootUrl + newName.TrimEnd('\\').Replace('\\', '/');
+            string newPath = conn.GetPathFromUrl(newUrl);
+            DirEntry existing = conn.FindDirEntryByName(newPath);
+            if (existing != null && existing != dir && 0 == info[0])
+                return MyWorkerClass.STATUS_OBJECT_NAME_COLLISION;
+
+            if (0 == (dir.Options & DirEntry.OverlayOption.cFlaggedAdded))
+            {
+                int x = chService.Move(dir, url, newUrl);
+                if (x != MyWorkerClass.STATUS_SUCCESS)
+                    return x;
+            }
+
+            if (existing != null && existing != dir)
+                conn.DeleteDirEntry(existing);
+            conn.DeleteDirEntry(dir);
+            dir.path = newPath;
+            dir.url = newUrl;
+            dir.parent = null;
+            if (!dir.isfile)
+                dir.Options &= ~DirEntry.OverlayOption.cCheckedExists;
+            conn.AddDirEntry(dir);
+            return MyWorkerClass.STATUS_SUCCESS;
         }
     }
 

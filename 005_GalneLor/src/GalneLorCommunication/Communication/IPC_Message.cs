@@ -8,6 +8,9 @@ namespace GalneLorCommunication.Communication
 
     public class IPC_Message : IPC
     {
+        private static readonly ExtensionCommands[] OnlineCommands = {
+            ExtensionCommands.FILE_LOCK, ExtensionCommands.FILE_UNLOCK, ExtensionCommands.FILE_RESTORE,
+            ExtensionCommands.FILE_CHECKIN, ExtensionCommands.FILE_CHECKOUT };
 
         public long? GetDowId(string path, bool isFile){
 
@@ -118,6 +121,11 @@ namespace GalneLorCommunication.Communication
 
             if (connection == null)
                 return 0xFFFFFFF0u;
+
+            // The online drive runs the file commands through its own command factory.
+            var online = connection.GetOnlineExt();
+            if (online != null && OnlineCommands.Contains(operation))
+                return online.ExecuteCommand(operation, path);
 
             var url = connection.GetUrlFromPath(path);
             Result result = new Result();

@@ -16,6 +16,27 @@ namespace GalneLor.Online {
     private const int INVALID_HANDLE_VALUE = -1;
 
     /// <summary>
+    /// Bits of Options; 0x10 marks a folder (see Init).
+    /// </summary>
+    public static class OverlayOption {
+      public const long cFlaggedDirty = 0x1;            // written since the last upload
+      public const long cFlaggedAdded = 0x2;            // created on the drive, not yet on the server
+      public const long cFlaggedDeleted = 0x4;          // delete requested, done at cleanup
+      public const long cFlaggedDeleteWhenClose = 0x8;  // opened with delete-on-close
+      public const long cCheckedExists = 0x20;          // known to the server (listed or asked)
+      public const long cDirDeleted = 0x40;             // deleted on the server
+      public const long cF5Pressed = 0x80;              // refreshed when Explorer's F5 is pressed
+    }
+
+    /// <summary>
+    /// What a message to Explorer says about the entry.
+    /// </summary>
+    public enum MessageType {
+      M_Changed,
+      M_Deleted
+    }
+
+    /// <summary>
     /// Handle for file opened to write.
     /// </summary>
     public IntPtr writeHandle = new IntPtr(INVALID_HANDLE_VALUE);
@@ -80,7 +101,7 @@ namespace GalneLor.Online {
 
     public long pirp { get; set; }
 
-    public EnumLockFlag LockToken { get; set; }
+    public EnumLockFlag LockToken { get; set; } = EnumLockFlag.cNone;
 
     /// <summary>
     ///   EndOfFile length on the server side

@@ -15,6 +15,8 @@ namespace GalneLor.Online
         LockFlagEraseDir ,        // remove dir s
         LockFlagRefresh ,         // Refresh shall stop....
         LockFlagOffline ,         // Flag to tell we are in OffLine
+        cNone ,                   // an entry holds no lock
+        cDelete ,                 // lock taken on the server for a delete
         /// <summary>
         /// Keep last: it marks the end of the list, so new flags go above it.
         /// </summary>

@@ -202,7 +202,7 @@ namespace GalneLor.Online {
             }
             // A failed Thumbs.db upload shows no message and keeps its uploading flag.
             if (esi.HasError && !esi.RealPath.EndsWith(@"\Thumbs.db")) {
-              conn.OnShowMessage(Error, esi.RealPath);
+              conn.OnShowMessage(UPLOAD_FAILED, esi.RealPath);
               var dowId = (mdout == null ? "" : mdout.PathString);
               if (esi.CustomException != null) {
                 Log.Write("ONLINE ", LogLevel.Error,

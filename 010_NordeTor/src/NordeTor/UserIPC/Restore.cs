@@ -5,10 +5,14 @@ namespace NordeTor.UserIPC {
   /// Restore command
   /// </summary>
   class Restore : OnlineCommand {
-    /// <summary>
-    /// Adds no Execute override of its own, so a restore request runs whatever the base command
-    /// does.
-    /// </summary>
     public Restore(ICommunicationService con) : base(con) { }
+
+    public override uint Execute(string path) {
+      var ce = new ComEntry(path, true);
+      var r = Connection.Restore(ce);
+
+      // 1 when the server restored the version, 0 when it reported an exception.
+      return r.ServerEx == null ? 1u : 0;
+    }
   }
 }

@@ -21,19 +21,19 @@ namespace NordeTor.UserIPC {
       OnlineCommand command = null;
 
       switch (cmd) {
-      case ExtensionCommands.CheckIn:
+      case ExtensionCommands.FILE_CHECKIN:
         command = new CheckIn(comm);
         break;
-      case ExtensionCommands.CheckOut:
+      case ExtensionCommands.FILE_CHECKOUT:
         command = new CheckOut(comm);
         break;
-      case ExtensionCommands.Lock:
+      case ExtensionCommands.FILE_LOCK:
         command = new Lock(comm);
         break;
-      case ExtensionCommands.Unlock:
+      case ExtensionCommands.FILE_UNLOCK:
         command = new Unlock(comm);
         break;
-      case ExtensionCommands.Restore:
+      case ExtensionCommands.FILE_RESTORE:
         command = new Restore(comm);
         break;
       default:
