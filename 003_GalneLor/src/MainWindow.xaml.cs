@@ -2,7 +2,7 @@ using GalneLor.Data;
 using GalneLor.Tools;
 using GalneLor.Views.Controls;
 using GalneLor.Wrapper;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System;
 using System.ComponentModel;
 using System.Linq;

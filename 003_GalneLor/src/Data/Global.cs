@@ -1,11 +1,10 @@
 using GalneLor.Common;
-using GalneLor.Common.Data;
 using GalneLor.Common.Tools;
 using GalneLor.Data;
 using GalneLor.Logging;
 using GalneLor.Tools;
-using GalneLor.Windows;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 using Microsoft.Win32;
 using System;
 using System.Collections.ObjectModel;
@@ -128,7 +127,7 @@ namespace GalneLor.Data
             DevMode = DeveloperMode.Production; //Default: Normales Release
 
             //Dev-Modus aus Registry lesen
-            object mode = RegistryHelper.GetValue(DOWRegistryKeys.DevMode);
+            object mode = RegistryHelper.GetValue(DOWRegistryKeys.DeveloperMode);
             if (mode != null && mode.ToString().Equals("DEV"))
             { //DEV in der Registry -> aktiviere developer mode
                 DevMode =  DeveloperMode.Developer;

@@ -7,7 +7,7 @@ using System.Threading;
 using GalneLor.Data;
 using System.Windows.Media.Imaging;
 using GalneLor.Views.Controls;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System.Windows.Controls.Primitives;
 using GalneLor.Logging;
 using GalneLor.Common;

@@ -11,7 +11,6 @@ namespace GalneLor.Data
 	using GalneLor.Common;
 	using GalneLor.Common.Synchronization;
 	using GalneLor.Common.Tools;
-	using GalneLor.DriveState;
 	using GalneLor.Events;
 	using GalneLor.Logging;
 	using GalneLor.Offline;
@@ -222,7 +221,7 @@ namespace GalneLor.Data
 				// Otherwise it is held only by the two connections.
 				if (SavePassword)
 				{
-					ConnectionRegistryHelper.ChangeValue(this, DOWRegistryKeys.Password, AESEncryptor.Encrypt(value));
+					ConnectionRegistryHelper.ChangeValue(this, DOWRegistryKeys.PasswordEncrypted, AESEncryptor.Encrypt(value));
 				}
 			}
 		}
@@ -330,7 +329,7 @@ namespace GalneLor.Data
 			set
 			{
 				_autoConflictSolving = value;
-				ConnectionRegistryHelper.ChangeValue(this, DOWRegistryKeys.ConflictSolvingMode, (int)value);
+				ConnectionRegistryHelper.ChangeValue(this, DOWRegistryKeys.AutoConflictSolving, (int)value);
 				OfflineConnectionImpl impl = CacheConnection as OfflineConnectionImpl;
 				if (impl != null)
 				{
@@ -412,11 +411,11 @@ namespace GalneLor.Data
 					// Turning saving on stores the current password. Turning it off overwrites the
 					// stored one with an encrypted empty string. The password is always written
 					// before the flag.
-					ConnectionRegistryHelper.ChangeValue(this, DOWRegistryKeys.Password, AESEncryptor.Encrypt(Password));
+					ConnectionRegistryHelper.ChangeValue(this, DOWRegistryKeys.PasswordEncrypted, AESEncryptor.Encrypt(Password));
 				}
 				else
 				{
-					ConnectionRegistryHelper.ChangeValue(this, DOWRegistryKeys.Password, AESEncryptor.Encrypt(""));
+					ConnectionRegistryHelper.ChangeValue(this, DOWRegistryKeys.PasswordEncrypted, AESEncryptor.Encrypt(""));
 				}
 				ConnectionRegistryHelper.ChangeValue(this, DOWRegistryKeys.SavePassword, intValue);
 			}
@@ -592,7 +591,7 @@ namespace GalneLor.Data
 			this.SynchronizationUpload = ConnectionRegistryHelper.GetSynchronizationUpload(this);
 			this.SynchronizationDownload = ConnectionRegistryHelper.GetSynchronizationDownload(this);
 			// A missing value defaults to 0. The stored value must be an int for the enum cast.
-			this.AutoConflictSolving = (ConflictSolvingMode)ConnectionRegistryHelper.GetValue(this, DOWRegistryKeys.ConflictSolvingMode, 0);
+			this.AutoConflictSolving = (ConflictSolvingMode)ConnectionRegistryHelper.GetValue(this, DOWRegistryKeys.AutoConflictSolving, 0);
 
 			OfflineConnectionImpl offlineCon = CacheConnection as OfflineConnectionImpl;
 			if (offlineCon != null)
@@ -619,6 +618,18 @@ namespace GalneLor.Data
 			// ignores the path.
 			this.CacheConnection.MappingAsked += new Connection.MappingAskedEventHandler(this.Impl_MappingAsked);
 			this.OnlineConnection.MappingAsked += new Connection.MappingAskedEventHandler(this.Impl_MappingAsked);
+
+			// The extensions' commands (through IPC_Message) reach either connection.
+			foreach (Connection connection in new[] { this.CacheConnection, this.OnlineConnection })
+			{
+				connection.ShareSelected += this.Impl_ShareSelected;
+				connection.CreateDroppointSelected += this.Impl_CreateDroppointSelected;
+				connection.OpenWebclientSelected += (c, url) => this.OpenWebclient(c, url, id => c.Communication.GetWebclientOpenFolderUri(id));
+				connection.VersionHistorySelected += (c, url) => this.OpenWebclient(c, url, id => c.Communication.GetWebClientVersionHistoryUri(id));
+				connection.InviteSelected += (c, url) => this.OpenWebclient(c, url, id => c.Communication.GetWebClientInviteUri(id));
+				connection.ShowMessage += (c, message, parameter) => MessageTool.ShowMessage(message, parameter);
+			}
+			this.CacheConnection.MarkFolderToSynchronize += (c, url) => (c as OfflineConnectionImpl)?.SynchronizeFolder(url);
 
 			// The proxy is applied only when a server name and a positive port are stored;
 			// useProxy is passed on as stored.
@@ -693,8 +704,8 @@ namespace GalneLor.Data
 				// do not open the dashboard. Every other server error is treated like wrong
 				// credentials.
 				if (result.ServerEx.Code == ServerExceptionType.Forbidden
-					|| result.ServerEx.Code == ServerExceptionType.MethodNotAllowed
-					|| result.ServerEx.Code == ServerExceptionType.ServiceUnavailable)
+					|| result.ServerEx.Code == ServerExceptionType.NotAllowed
+					|| result.ServerEx.Code == ServerExceptionType.ServiceNotAvailable)
 				{
 					// Errors are logged only when a message is shown, so a silent check leaves no
 					// log entry.
@@ -878,7 +889,7 @@ namespace GalneLor.Data
 			// Order of steps: disconnect, drop the status handler, notify, then close this
 			// connection's windows and report the stopped state to the service.
 			this.IsConnectingCache = true;
-			this.CacheConnection.Disconnect();
+			this.CacheConnection.Disconnect(true);
 			(this.CacheConnection as OfflineConnectionImpl).OfflineManager.StatusChanged -=
 				new GalneLor.Offline.OfflineManager.StatusChangedEventHandler(OfflineManager_StatusChanged);
 			this.RefreshConnectionState();
@@ -1433,6 +1444,94 @@ namespace GalneLor.Data
             // async void because it is an event handler; the requested path is not used.
             await this.ShowMapping();
         }
+
+		/// <summary>
+		/// The server's entry of a url with its id, or null (logged) when the server has none.
+		/// </summary>
+		private ComEntry GetServerEntry(Connection connection, string url, bool isFile)
+		{
+			var entry = new ComEntry(url, isFile);
+			Result result = connection.Communication.Exists(entry);
+			if (result.ServerEx != null || entry.id == 0)
+			{
+				Log.WriteError(this.LogSource, "No server element for " + url + ": " + result.ServerEx);
+				return null;
+			}
+			return entry;
+		}
+
+		/// <summary>
+		/// Opens the web client at the element (folder, version history or invitation).
+		/// </summary>
+		private void OpenWebclient(Connection connection, string url, Func<long, string> uri)
+		{
+			ComEntry entry = this.GetServerEntry(connection, url, false);
+			if (entry != null)
+			{
+				Process.Start(uri(entry.id));
+			}
+		}
+
+		/// <summary>
+		/// Shows the element's public link with its password and expiry; OK publishes it with the
+		/// values chosen, and asMail opens a mail with the link.
+		/// </summary>
+		private void Impl_ShareSelected(Connection connection, string url, bool isFile, bool asMail)
+		{
+			ComEntry entry = this.GetServerEntry(connection, url, isFile);
+			if (entry == null)
+			{
+				return;
+			}
+			var current = connection.Communication.GetShareInfo(entry).obj as RalraRo.Rest.Json.PublishContent;
+			Application.Current.Dispatcher.Invoke(() =>
+			{
+				var w = new Share(current?.Url, DateTimeTools.EpochMillisecondsToDateTime(current?.ExpirationDate), current != null && current.PasswordEnabled, current?.Password);
+				if (w.ShowDialog() != true)
+				{
+					return;
+				}
+				Result result = connection.Communication.Share(entry, w.Password, w.ExpirationDate);
+				if (result.ServerEx != null)
+				{
+					DOWMessageBox.ShowDialog(result.ServerEx.Message, Strings.Error, DOWMessageBox.Buttons.Ok, DOWMessageBox.Icons.Error);
+					return;
+				}
+				string link = (string)result.obj;
+				Clipboard.SetText(link);
+				if (asMail)
+				{
+					Process.Start("mailto:?body=" + Uri.EscapeDataString(link));
+				}
+			});
+		}
+
+		/// <summary>
+		/// Shows the folder's droppoint (made if it has none); OK keeps it with the mail setting
+		/// chosen, Delete removes it.
+		/// </summary>
+		private void Impl_CreateDroppointSelected(Connection connection, string url)
+		{
+			ComEntry entry = this.GetServerEntry(connection, url, false);
+			var droppoint = entry == null ? null : connection.Communication.GetOrCreateDroppoint(entry).obj as RalraRo.Rest.Json.Droppoint;
+			if (droppoint == null)
+			{
+				return;
+			}
+			Application.Current.Dispatcher.Invoke(() =>
+			{
+				var w = new Droppoint(droppoint.Url, droppoint.SendEmail);
+				w.ShowDialog();
+				if (w.Result == true)
+				{
+					connection.Communication.UpdateDroppoint(droppoint.Id, droppoint.Name, w.IsMailNotificationEnabled);
+				}
+				else if (w.Result == false)
+				{
+					connection.Communication.DeleteDroppoint(droppoint.Id);
+				}
+			});
+		}
 
 		private void FolderTree_Closed(object sender, System.EventArgs e)
 		{

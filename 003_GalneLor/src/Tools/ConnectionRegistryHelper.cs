@@ -24,7 +24,7 @@ namespace GalneLor.Tools
             if (_dowKey == null)
             {
                 _dowKey = Registry.CurrentUser.CreateSubKey(DOW_VELVAZA, RegistryKeyPermissionCheck.ReadWriteSubTree);
-                ChangeValue(DOWRegistryKeys.OfflineDrive, DEFAULT_OFFLINE_PATH);
+                ChangeValue(DOWRegistryKeys.OfflinePath, DEFAULT_OFFLINE_PATH);
                 ChangeValue(DOWRegistryKeys.OfflineFilterElements, 1);
             }
 
@@ -106,13 +106,13 @@ namespace GalneLor.Tools
             Log.Trace("Registry", "Reading connection info: " + con.Key);
 
             conInfo.name = (string)GetValue(con, DOWRegistryKeys.Name, name ?? "Account #1");
-            conInfo.login = (string)GetValue(con, DOWRegistryKeys.LoginEmail, "");
+            conInfo.login = (string)GetValue(con, DOWRegistryKeys.Login, "");
 
             conInfo.rootUrl = (string)GetValue(con, DOWRegistryKeys.Url, DEFAULT_URL);
             conInfo.drive = (string)GetValue(con, DOWRegistryKeys.Drive, "T") + ":\\";
             conInfo.startPath = GetSynchronizationPath();
 
-            // A value still stored under Password is encrypted into PasswordEnc and then blanked,
+            // A value still stored under Password is encrypted into PasswordEncrypted and then blanked,
             // so this migration runs only once per connection.
             var oldPassEnc = GetValue(con, DOWRegistryKeys.Password, null);
             if (oldPassEnc != null)
@@ -120,13 +120,13 @@ namespace GalneLor.Tools
                 string pwenc = (string)oldPassEnc;
                 if (!string.IsNullOrEmpty(pwenc))
                 {
-                    ChangeValue(con, DOWRegistryKeys.PasswordEnc, AESEncryptor.Encrypt(pwenc));
+                    ChangeValue(con, DOWRegistryKeys.PasswordEncrypted, AESEncryptor.Encrypt(pwenc));
                     ChangeValue(con, DOWRegistryKeys.Password, "");
                 }
             }
-            // A connection without PasswordEnc gets an empty string, which is then passed to
+            // A connection without PasswordEncrypted gets an empty string, which is then passed to
             // Decrypt.
-            var ennEncObj = GetValue(con, DOWRegistryKeys.PasswordEnc, "");
+            var ennEncObj = GetValue(con, DOWRegistryKeys.PasswordEncrypted, "");
             string encPw = (string)ennEncObj;
             conInfo.password = AESEncryptor.Decrypt(encPw);
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using GalneLor.Common.Data;
 using GalneLor.Common.Tools;
 using GalneLor.Data;
 using GalneLor.Logging;
@@ -16,7 +15,7 @@ namespace GalneLor.Tools
     {
         public const string GALNELOR_FAVORITE_NAME = "GalneLor.lnk";
 
-        private static IFileSystemService FileSystemService { get; } = CommonServiceLocator.FileSystemService;
+        private static IFileSystemService FileSystemService { get; } = GalneLor.Common.Data.FileSystemService;
 
         /// <summary>
         ///     Creates DOW favorite in User profile \ Links

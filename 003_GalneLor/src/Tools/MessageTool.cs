@@ -33,7 +33,7 @@ namespace GalneLor.Tools
 
             switch (message)
             {
-                case ConnectionMessage.UploadFailed:
+                case ConnectionMessage.UPLOAD_FAILED:
                     DOWMessageBox.Show(Strings.Message_UploadFailed, Strings.Error, DOWMessageBox.Buttons.Ok, DOWMessageBox.Icons.Error);
                     break;
             }

@@ -10,7 +10,6 @@ using System.Net;
 using System.Timers;
 using System.Windows;
 using System.Xml;
-using GalneLor.DependencyAccess;
 
 namespace GalneLor.Tools
 {
@@ -200,7 +199,7 @@ namespace GalneLor.Tools
 
             // A deprecated version is only reported when an expiration date exists; the date
             // replaces "???" in short date format.
-            if (result.State == RalraRo.Rest.Json.ClientVersionState.Deprecated
+            if (result.State == RalraRo.Rest.Json.ClientVersionState.DEPRECATED
                 && result.ExpirationDate.HasValue)
             {
                 var dateString = result.ExpirationDate.Value.ToString("d");
@@ -209,7 +208,7 @@ namespace GalneLor.Tools
                 DOWMessageBox.ShowDialog(message, Strings.Warning, DOWMessageBox.Buttons.Ok,
                     DOWMessageBox.Icons.None);
             }
-            else if (result.State == RalraRo.Rest.Json.ClientVersionState.Expired)
+            else if (result.State == RalraRo.Rest.Json.ClientVersionState.INVALID)
             {
                 var message = Strings.VersionCheck_Expired;
 

@@ -14,7 +14,7 @@ namespace GalneLor.Tools
         {
             switch (warning.Type)
             {
-                case WarningEnum.ElementNotFound:
+                case WarningEnum.NotFound:
                     return Strings.Warning_NotFound;
                 case WarningEnum.ConnectionLost:
                     return Strings.Warning_ConnectionLost;
@@ -30,13 +30,13 @@ namespace GalneLor.Tools
                     return Strings.Warning_PathTooLong;
                 case WarningEnum.SpacesInElement:
                     return Strings.Warning_SpacesInElement;
-                case WarningEnum.InvalidFileCharacters:
+                case WarningEnum.InvalidFileCharacter:
                     return Strings.Warning_InvalidFileCharacter;
                 case WarningEnum.Unauthorized:
                     return Strings.Warning_Unauthorized;
                 case WarningEnum.NotEnoughDiskSpace:
                     return Strings.Warning_NotEnoughDiskSpace;
-                case WarningEnum.QuotaFull:
+                case WarningEnum.QuotaExceeded:
                     return Strings.QuotaError;
                 default:
                     return Strings.Warning_UnexpectedError;

@@ -243,7 +243,7 @@ namespace GalneLor.ViewModel
 
             Thread.Sleep(500);
 
-            Log.Trace(Data.Global.LOG_SOURCE, "Setting synchronization path to " + OfflinePath);
+            Log.Trace(GalneLor.Data.Global.LOG_SOURCE, "Setting synchronization path to " + OfflinePath);
             bool ErrorOccured = false;
 
             bool sameRoot = FileSystemService.AreOnSamePartition(_originOfflinePath, OfflinePath);
@@ -276,7 +276,7 @@ namespace GalneLor.ViewModel
                     OfflinePath = OfflinePath.Substring(0, OfflinePath.Length - 1);
 
                 IsLoading = !sameRoot;
-                Log.Trace(Data.Global.LOG_SOURCE, "Moving elements in " + _originOfflinePath + " to " + OfflinePath);
+                Log.Trace(GalneLor.Data.Global.LOG_SOURCE, "Moving elements in " + _originOfflinePath + " to " + OfflinePath);
                 List<MovedElement> MovedElements = new List<MovedElement>();
 
                 List<System.IO.FileSystemInfo> MovedInfos = FileSystemService.GetFileSystemInfos(_originOfflinePath);
@@ -301,13 +301,13 @@ namespace GalneLor.ViewModel
                         {
                             if (!sameRoot)
                             {
-                                Log.Trace(Data.Global.LOG_SOURCE, "OfflinePath changed: Copying " + origin + " to " + target + " due to cross platform");
+                                Log.Trace(GalneLor.Data.Global.LOG_SOURCE, "OfflinePath changed: Copying " + origin + " to " + target + " due to cross platform");
                                 FileSystemService.CopyDirectory(origin, target, true);
                                 success = true;
                             }
                             else
                             {
-                                Log.Trace(Data.Global.LOG_SOURCE, "OfflinePath changed: Moving " + origin + " to " + target);
+                                Log.Trace(GalneLor.Data.Global.LOG_SOURCE, "OfflinePath changed: Moving " + origin + " to " + target);
                                 FileSystemService.MoveSecure(isFolder, origin, target);
                                 MovedElements.Add(new MovedElement(origin, target, !isFolder));
                                 success = true;
@@ -316,9 +316,9 @@ namespace GalneLor.ViewModel
                         catch (Exception ex)
                         {
                             if (!sameRoot)
-                                Log.WriteError(Data.Global.LOG_SOURCE, "OfflinePath changed: Error copying " + origin + ": " + ex.ToString());
+                                Log.WriteError(GalneLor.Data.Global.LOG_SOURCE, "OfflinePath changed: Error copying " + origin + ": " + ex.ToString());
                             else
-                                Log.WriteError(Data.Global.LOG_SOURCE, "OfflinePath changed: Error moving " + origin + ": " + ex.ToString());
+                                Log.WriteError(GalneLor.Data.Global.LOG_SOURCE, "OfflinePath changed: Error moving " + origin + ": " + ex.ToString());
                             retryCount++;
                             System.Threading.Thread.Sleep(500);
                         }

@@ -150,9 +150,9 @@ namespace GalneLor.ViewModel
             {
                 return new ObservableCollection<ConflictSolvingMode>
                 {
-                    ConflictSolvingMode.AskUser,
-                    ConflictSolvingMode.OnlineDrive,
-                    ConflictSolvingMode.OfflineDrive
+                    ConflictSolvingMode.Manual,
+                    ConflictSolvingMode.Server,
+                    ConflictSolvingMode.Client
                 };
             }
         }

@@ -6,11 +6,9 @@ using System.Linq;
 using GalneLor.Offline;
 using GalneLor.Data.Database;
 using GalneLor.Common;
-using GalneLor.Common.Exceptions;
 using System.Threading.Tasks;
 using GalneLor.Common.Tools;
 using GalneLor.Resources;
-using GalneLor.Windows;
 using System.Windows;
 
 namespace GalneLor.FolderTree.Model
@@ -57,7 +55,7 @@ namespace GalneLor.FolderTree.Model
             string path = conn.PathConverter.GetUrlFromRelativePath(rootPath, true);
 
             List<ComEntry> subDirs = new List<ComEntry>();
-            conn.Communication.Dir(new ComEntry(conn.rootUrl + "/" + rootPath, false), subDirs, false, log: 1);
+            conn.Communication.Dir(new ComEntry(conn.rootUrl + "/" + rootPath, false), subDirs, false, depth: 1);
             
             //remove first entry -> its the rootfolder -> it's not a child
             if (subDirs.Count > 0)
@@ -385,7 +383,7 @@ namespace GalneLor.FolderTree.Model
         {
             if (conn != null && conn.loaded == 0)
             {
-                await _uiConnection.SwitchSynchronizationAsync(toggle: false, sync: true);
+                await _uiConnection.SwitchSynchronizationAsync();
                 conn.OfflineManager.RunPull();
                 return true;
             }
@@ -399,7 +397,7 @@ namespace GalneLor.FolderTree.Model
         {
             if (conn != null && conn.loaded == 1)
             {
-                await _uiConnection.SwitchSynchronizationAsync(toggle: false, sync: false);
+                await _uiConnection.SwitchSynchronizationAsync();
                 return true;
             }
             return false;

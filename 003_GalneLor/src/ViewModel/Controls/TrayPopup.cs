@@ -7,7 +7,6 @@ using System.IO;
 using System.Windows.Input;
 using System.Diagnostics;
 using GalneLor.Data;
-using GalneLor.Common.Communi.WebService;
 using System.Resources;
 using System.Reflection;
 using System.Windows.Media.Imaging;
@@ -20,7 +19,6 @@ using GalneLor.Logging;
 using GalneLor.Views;
 using GalneLor.Common.Synchronization;
 using GalneLor.Common.Tools;
-using GalneLor.Common.Communi;
 
 namespace GalneLor.ViewModel.Controls
 {
@@ -322,9 +320,9 @@ namespace GalneLor.ViewModel.Controls
 
         private void OnShowLog(object par)
         {
-            // Opening the log marks every unhandled non-success warning as handled.
+            // Opening the log marks every unhandled warning as handled.
             foreach (Warning warn in from w in Global.Warnings
-                                     where !w.Handled && w.Type != WarningEnum.Success
+                                     where !w.Handled
                                      select w)
             {
                 warn.Handled = true;

@@ -1,5 +1,4 @@
 using GalneLor.Data;
-using GalneLor.Views.Controls.ListBoxElements;
 using System;
 using System.Windows;
 using System.Windows.Controls;

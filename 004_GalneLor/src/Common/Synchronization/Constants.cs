@@ -200,6 +200,8 @@ namespace GalneLor.Common
         Url,
         [Description("OfflinePath")]
         OfflinePath,
+        [Description("OfflineFilterElements")]
+        OfflineFilterElements,
         [Description("Drive")]
         Drive,
 

@@ -1,0 +1,33 @@
+using System.Linq;
+using System.Windows;
+using GalneLor.Common;
+
+namespace GalneLor.Views
+{
+    /// <summary>
+    /// The warnings the client has shown (ViewModel.UserLog).
+    /// </summary>
+    public partial class UserLog : Window
+    {
+        private readonly ViewModel.UserLog _vm;
+
+        public UserLog()
+        {
+            InitializeComponent();
+            _vm = new ViewModel.UserLog();
+            DataContext = _vm;
+        }
+
+        /// <summary>
+        /// Selects the row of the warning and scrolls it into view.
+        /// </summary>
+        public void ScrollToWarning(Warning warning)
+        {
+            ViewModel.UserLog.LogWarning row = _vm.Warnings.LastOrDefault(w => w.Warning == warning);
+            if (row == null)
+                return;
+            warningList.SelectedItem = row;
+            warningList.ScrollIntoView(row);
+        }
+    }
+}
