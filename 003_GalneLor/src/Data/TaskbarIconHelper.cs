@@ -103,9 +103,9 @@ namespace GalneLor.Data
                     case SynchronizationStatus.Synchronized:
                         {
                             StatusInformation info = ConnectionManager.GetSynchronizationStatusInfo();
-                            // The "synchronized" text shows only when none of these flags are set.
-                            // Otherwise the tooltip is blank.
-                            if (info.HasErrorPull || info.HasErrorPush || info.IsRunning || info.IsSynchronizedWithoutError)
+                            // The "synchronized" text shows only when the folder is synchronized
+                            // without errors and nothing runs. Otherwise the tooltip is blank.
+                            if (info.HasErrorPull || info.HasErrorPush || info.IsRunning || !info.IsSynchronizedWithoutError)
                             {
                                 Dowmodel.ToolTipText = string.Empty;
                             }

@@ -191,7 +191,7 @@ namespace GalneLor.Tools
                 return;
             }
 
-            RenameSubKey(connectionsKey, currentKey, "1");
+            RenameSubKey(connectionsKey, currentKey, newKey);
 
 
             connectionsKey.Close();

@@ -50,8 +50,14 @@ namespace GalneLor.ViewModel
 
         public bool CanKeepBoth => SelectedConflicts.Count > 0 && SelectedConflicts.All(c => c.HasLocalVersion && c.HasServerVersion);
 
+        /// <summary>
+        /// The first selected conflict, whose two versions the window compares.
+        /// </summary>
+        public ConflictInformation Selected => SelectedConflicts.FirstOrDefault();
+
         public void RefreshAvailableOptions()
         {
+            OnChanged(nameof(Selected));
             OnChanged(nameof(CanSolve));
             OnChanged(nameof(CanKeepBoth));
         }
@@ -107,6 +113,10 @@ namespace GalneLor.ViewModel
             public DateTime? ServerDate => HasServerVersion ? Conflict.ComEntry.changeDate.ToLocalTime() : (DateTime?)null;
             public long? LocalSize => HasLocalVersion && Conflict.FileSystemInfo is System.IO.FileInfo file ? file.Length : (long?)null;
             public long? ServerSize => HasServerVersion ? Conflict.ComEntry.fileSize : (long?)null;
+            public bool IsLocalLarger => LocalSize > ServerSize;
+            public bool IsServerLarger => ServerSize > LocalSize;
+            public bool IsLocalNewer => LocalDate > ServerDate;
+            public bool IsServerNewer => ServerDate > LocalDate;
         }
     }
 }

@@ -28,6 +28,14 @@ namespace GalneLor.Views.Wizard
             InitializeComponent();
             _vm = new GalneLor.ViewModel.Wizard(mdm, fileSystemService);
             DataContext = _vm;
+            // The pages in the order of the view model's steps; the host shows the current one.
+            var pages = new WizardPage[] { new AccountPage(_vm), new FolderPage(_vm), new FinishPage(_vm) };
+            pageHost.Content = pages[_vm.Page];
+            _vm.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(_vm.Page))
+                    pageHost.Content = pages[_vm.Page];
+            };
             // Completion reaches the window only through this event; the window closes itself
             // rather than the view model touching the view.
             _vm.WizardCompleted += Vm_WizardCompleted;
