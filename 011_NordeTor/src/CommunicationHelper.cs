@@ -142,7 +142,7 @@ namespace NordeTor
             if (dir.isfile || 0 != (dir.Options & DirEntry.OverlayOption.cFlaggedAdded))
                 return MyWorkerClass.STATUS_SUCCESS;
             var entries = new List<ComEntry>();
-            int x = ToStatus(service.Dir(Entry(dir, url), entries));
+            int x = Dir(dir, entries);
             if (x != MyWorkerClass.STATUS_SUCCESS)
                 return x;
             return entries.Count > 1 ? unchecked((int)MyWorkerClass.STATUS_DIRECTORY_NOT_EMPTY) : MyWorkerClass.STATUS_SUCCESS;

@@ -72,7 +72,7 @@ namespace NordeTor
             sBlck->Information = 0;
 
             string name = new string((char*)(outbuf + sizeof(_COMM_BUFFER_OUT) + pcomOutBuf->DataLength), 0, (int)pcomOutBuf->FileNameLength);
-            string url = conn.rootUrl + name.TrimEnd('\\').Replace('\\', '/');
+            string url = conn.GetUrlFromDriveName(name);
             DirEntry dir = conn.FindDirEntryByName(conn.GetPathFromUrl(url));
             byte mj = irpSp->MajorFunction;
             if (dir == null && mj != (byte)MajorFunction.IRP_MJ_CREATE)

@@ -148,8 +148,7 @@ namespace NordeTor
                 seen.Add(childPath);
             }
 
-            string prefix = dir.path.TrimEnd('\\') + "\\";
-            foreach (DirEntry gone in conn.Upper_bound(prefix, true).Where(e => e.path.IndexOf('\\', prefix.Length) < 0 && !seen.Contains(e.path)
+            foreach (DirEntry gone in conn.GetChildren(dir).Where(e => !seen.Contains(e.path)
                 && 0 == (e.Options & (DirEntry.OverlayOption.cFlaggedAdded | DirEntry.OverlayOption.cFlaggedDirty)) && e.UseCount == 0).ToList())
             {
                 conn.DeleteDirEntry(gone);

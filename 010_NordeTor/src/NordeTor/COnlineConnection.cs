@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using GalneLor.Common;
 using GalneLor.Data;
 using GalneLor.Online;
@@ -61,6 +62,20 @@ namespace NordeTor
         /// The drive's root in the online tree, e.g. "k:\Repo" (start path plus name).
         /// </summary>
         public string RootPath => GetPathFromUrl(rootUrl);
+
+        /// <summary>
+        /// The server url of a name of the drive, e.g. "\docs\a.txt" (the root is "\").
+        /// </summary>
+        public string GetUrlFromDriveName(string name) => rootUrl + name.TrimEnd('\\').Replace('\\', '/');
+
+        /// <summary>
+        /// The entries directly below a folder, in path order.
+        /// </summary>
+        public IEnumerable<DirEntry> GetChildren(DirEntry dir)
+        {
+            string prefix = dir.path.TrimEnd('\\') + "\\";
+            return Upper_bound(prefix, true).Where(e => e.path.IndexOf('\\', prefix.Length) < 0);
+        }
 
         /// <summary>
         /// Opens the database and the upload queue, mounts the drive and starts its thread;

@@ -40,11 +40,10 @@ namespace NordeTor.IOWorkers
                 }
             }
 
-            string prefix = dir.path.TrimEnd('\\') + "\\";
+            string NameOf(DirEntry e) => e.path.Substring(e.path.LastIndexOf('\\') + 1);
             var match = new Regex("^" + Regex.Escape(file.Pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase);
-            var children = conn.Upper_bound(prefix, true)
-                .Where(e => e.path.IndexOf('\\', prefix.Length) < 0 && 0 == (e.Options & DirEntry.OverlayOption.cFlaggedDeleted)
-                    && match.IsMatch(e.path.Substring(prefix.Length)))
+            var children = conn.GetChildren(dir)
+                .Where(e => 0 == (e.Options & DirEntry.OverlayOption.cFlaggedDeleted) && match.IsMatch(NameOf(e)))
                 .ToList();
 
             byte* data = (byte*)pcomInBuf + sizeof(_COMM_BUFFER_IN);
@@ -54,7 +53,7 @@ namespace NordeTor.IOWorkers
             for (; file.NextIndex < children.Count; file.NextIndex++)
             {
                 DirEntry child = children[file.NextIndex];
-                string name = child.path.Substring(prefix.Length);
+                string name = NameOf(child);
                 long size = (64 + name.Length * 2 + 7) & ~7;
                 if (used + 64 + name.Length * 2 > room)
                     break;

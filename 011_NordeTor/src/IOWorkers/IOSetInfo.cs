@@ -175,7 +175,7 @@ namespace NordeTor.IOWorkers
         {
             byte* info = (byte*)pcomOutBuf + 60;
             string newName = new string((char*)(info + 20), 0, (int)(*(uint*)(info + 16) / 2));
-            string newUrl = conn.rootUrl + newName.TrimEnd('\\').Replace('\\', '/');
+            string newUrl = conn.GetUrlFromDriveName(newName);
             string newPath = conn.GetPathFromUrl(newUrl);
             DirEntry existing = conn.FindDirEntryByName(newPath);
             if (existing != null && existing != dir && 0 == info[0])
