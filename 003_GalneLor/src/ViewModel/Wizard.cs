@@ -87,7 +87,8 @@ namespace GalneLor.ViewModel
         {
             if (Page == PAGE_ACCOUNT)
             {
-                if (string.IsNullOrWhiteSpace(AccountName) || AccountName.Trim().IndexOfAny(Path.GetInvalidFileNameChars().Concat(new[] { '\\', '/', ':' }).ToArray()) >= 0)
+                // The name is a folder's name: Windows' name rules, and no separator.
+                if (string.IsNullOrWhiteSpace(AccountName) || _fileSystemService.ContainsInvalidChars(AccountName.Trim()) || AccountName.IndexOfAny(new[] { '\\', '/' }) >= 0)
                     return Strings.Warning_ConnectionNameInvalidChars.Replace("???", AccountName?.Trim());
                 if (string.IsNullOrWhiteSpace(Login) || string.IsNullOrEmpty(Password))
                     return Strings.LoginFailed;
