@@ -23,6 +23,8 @@ namespace GalneLor
             OfflineConnectionImpl.Init();
             COnlineConnection.Init();
             IPC_Server.Start();
+            // The engine leaves the synchronization with the action that tells the user why.
+            GalneLor.Common.Data.OfflineExitEvent += (s, exit) => exit.action(exit.obj);
 
             MainWindow = new MainWindow();
         }

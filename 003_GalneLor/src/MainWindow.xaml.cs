@@ -69,7 +69,9 @@ namespace GalneLor
             _connectionManager = Global.Resolve<IUiConnectionManager>();
 
             _connectionManager.Start();
-            taskbarIcon.Icon = GalneLor.Tools.IconHelper.IconMain;
+            taskbarIcon.Icon = (System.Drawing.Icon)GalneLor.Tools.IconHelper.IconMain.Clone();
+            // The window stays hidden, so the icon is not created by loading it.
+            taskbarIcon.ForceCreate(enablesEfficiencyMode: false);
             IconHelper.Init();
 
             // Replacing the framework's Basic module makes every later Basic challenge in the

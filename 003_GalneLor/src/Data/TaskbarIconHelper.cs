@@ -262,7 +262,9 @@ namespace GalneLor.Data
             {
                 if (TaskbarIcon != null && icon != null)
                 {
-                    TaskbarIcon.Icon = icon;
+                    // Icon belongs to the UI thread, and the icon it replaces is disposed: it
+                    // gets a copy of the shared one.
+                    TaskbarIcon.Dispatcher.Invoke(() => TaskbarIcon.Icon = (Icon)icon.Clone());
                 }
             }
             catch { }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using System.Windows;
 using GalneLor.Common;
 using GalneLor.Common.Synchronization;
 using GalneLor.Common.Tools;
@@ -21,7 +22,11 @@ namespace GalneLor.Data
     {
         public virtual IUiConnection Create(string key)
         {
-            return new UiConnection(key);
+            var connection = new UiConnection(key);
+            // The start-up synchronization shows its progress until it completes.
+            connection.StartUpSyncStarted += (s, e) => Application.Current?.Dispatcher.Invoke(() => connection.ShowSyncProgress());
+            connection.StartUpSyncCompleted += (s, e) => Application.Current?.Dispatcher.Invoke(() => connection.SyncStateWindow?.Close());
+            return connection;
         }
     }
 

@@ -18,6 +18,12 @@ namespace GalneLor.Views
             DataContext = _vm;
         }
 
+        private void WarningList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            _vm.SelectedWarnings.Clear();
+            _vm.SelectedWarnings.AddRange(warningList.SelectedItems.Cast<ViewModel.UserLog.LogWarning>());
+        }
+
         /// <summary>
         /// Selects the row of the warning and scrolls it into view.
         /// </summary>

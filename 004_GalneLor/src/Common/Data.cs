@@ -147,9 +147,9 @@ namespace GalneLor.Common
     {
         #region OfflineExitEvent
 
-        /* OfflineExitAppListener and Data.OnOfflineExit() is for consistent shutdown of application.
+        /* The client's start (App) listens and Data.OnOfflineExit() raises it, for consistent shutdown of application.
          * Two parts assure that offline mode, or online mode if username or password have changed, are exited correctly. */
-        /* The event sending a message to OfflineExitAppListener.offlineExit when offline mode is exited. */
+        /* The event sending a message to the client's listener, which runs its action, when offline mode is exited. */
         public static event EventHandler<OfflineExitArgs> OfflineExitEvent;
 
         /* Method called when Offline mode is exited. */
