@@ -34,7 +34,7 @@ namespace GalneLor.Tests
             Upload("/docs/a.txt", "hello");
 
             _connection = (COnlineConnection)ConnectionFactory.GetInstance().Create(ConnectionType.WEBDAV, new WebCommunicationService(),
-                "drive" + Guid.NewGuid().ToString("N").Substring(0, 8), "alice", "secret", 10000, _store.RootUrl, "K:\\", "DAM alice");
+                "drive" + Guid.NewGuid().ToString("N").Substring(0, 8), "alice", "secret", 10000, _store.RootUrl, "K", "DAM alice");
             Assert.Equal(0, _connection.Connect());
             Assert.Equal(1, _connection.loaded);
             Assert.True(Ecvfs.IsMounted('K'));

@@ -1484,7 +1484,7 @@ namespace GalneLor.Data
 				return;
 			}
 			var current = connection.Communication.GetShareInfo(entry).obj as RalraRo.Rest.Json.PublishContent;
-			Application.Current.Dispatcher.Invoke(() =>
+			Application.Current.Dispatcher.InvokeAsync(() =>
 			{
 				var w = new Share(current?.Url, DateTimeTools.EpochMillisecondsToDateTime(current?.ExpirationDate), current != null && current.PasswordEnabled, current?.Password);
 				if (w.ShowDialog() != true)
@@ -1518,7 +1518,7 @@ namespace GalneLor.Data
 			{
 				return;
 			}
-			Application.Current.Dispatcher.Invoke(() =>
+			Application.Current.Dispatcher.InvokeAsync(() =>
 			{
 				var w = new Droppoint(droppoint.Url, droppoint.SendEmail);
 				w.ShowDialog();

@@ -132,8 +132,8 @@ namespace GalneLor.Data
         }
 
         /// <summary>
-        /// The drive letters that neither the system nor another account uses, with the account's
-        /// own (current) letter.
+        /// The drives ("E:\") whose letter neither the system nor another account uses, with the
+        /// account's own (current) drive.
         /// </summary>
         public List<string> GetAvailableDrives(string current)
         {
@@ -141,9 +141,9 @@ namespace GalneLor.Data
             var drives = new List<string>();
             for (char letter = 'D'; letter <= 'Z'; letter++)
             {
-                string drive = letter.ToString();
+                string drive = letter + ":\\";
                 if (drive.Equals(current, StringComparison.OrdinalIgnoreCase)
-                    || (!used.Contains(drive) && !_fileSystemService.IsDriveExisting(drive + ":")))
+                    || (!used.Contains(letter.ToString()) && !_fileSystemService.IsDriveExisting(letter + ":")))
                 {
                     drives.Add(drive);
                 }
@@ -199,15 +199,8 @@ namespace GalneLor.Data
             string link = RegistryHelper.GetValue(DOWRegistryKeys.SymbolicLink) as string;
             if (string.IsNullOrEmpty(link) || _fileSystemService.ExistsDirectory(link))
                 return;
-            try
-            {
-                if (!CreateSymbolicLink(link, RegistryHelper.GetSynchronizationPath(), 1))
-                    Log.WriteError(Global.LOG_SOURCE, "Could not create the link " + link + ": error " + Marshal.GetLastWin32Error());
-            }
-            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
-            {
-                Log.WriteError(Global.LOG_SOURCE, "Could not create the link " + link + ": " + ex.Message);
-            }
+            if (!CreateSymbolicLink(link, RegistryHelper.GetSynchronizationPath(), 1))
+                Log.WriteError(Global.LOG_SOURCE, "Could not create the link " + link + ": error " + Marshal.GetLastWin32Error());
         }
 
         private void PublishStatus()

@@ -26,6 +26,7 @@ namespace GalneLor.Tools
                 _dowKey = Registry.CurrentUser.CreateSubKey(DOW_VELVAZA, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 ChangeValue(DOWRegistryKeys.OfflinePath, DEFAULT_OFFLINE_PATH);
                 ChangeValue(DOWRegistryKeys.OfflineFilterElements, 1);
+                ChangeValue(DOWRegistryKeys.ShowWizard, 1);
             }
 
             if (_dowKey != null)

@@ -24,6 +24,9 @@ namespace GalneLor.ViewModel
         private readonly IFileSystemService _fileSystemService;
         private int _page = PAGE_ACCOUNT;
         private string _error;
+        private string _accountName = "Account #1";
+        private string _offlinePath;
+        private bool _startSynchronization = true;
 
         public event EventHandler WizardCompleted;
 
@@ -37,11 +40,26 @@ namespace GalneLor.ViewModel
             FinishCmd = new RelayCommand(p => Finish());
         }
 
-        public string AccountName { get; set; } = "Account #1";
+        public string AccountName
+        {
+            get { return _accountName; }
+            set { _accountName = value; OnChanged(); }
+        }
+
         public string Login { get; set; }
         public string Password { get; set; }
-        public string OfflinePath { get; set; }
-        public bool StartSynchronization { get; set; } = true;
+
+        public string OfflinePath
+        {
+            get { return _offlinePath; }
+            set { _offlinePath = value; OnChanged(); }
+        }
+
+        public bool StartSynchronization
+        {
+            get { return _startSynchronization; }
+            set { _startSynchronization = value; OnChanged(); }
+        }
 
         public ICommand NextCmd { get; private set; }
         public ICommand BackCmd { get; private set; }
@@ -87,8 +105,8 @@ namespace GalneLor.ViewModel
         {
             if (Page == PAGE_ACCOUNT)
             {
-                // The name is a folder's name: Windows' name rules, and no separator.
-                if (string.IsNullOrWhiteSpace(AccountName) || _fileSystemService.ContainsInvalidChars(AccountName.Trim()) || AccountName.IndexOfAny(new[] { '\\', '/' }) >= 0)
+                // The name is a folder's name: Windows' name rules.
+                if (string.IsNullOrWhiteSpace(AccountName) || _fileSystemService.ContainsInvalidChars(AccountName.Trim()))
                     return Strings.Warning_ConnectionNameInvalidChars.Replace("???", AccountName?.Trim());
                 if (string.IsNullOrWhiteSpace(Login) || string.IsNullOrEmpty(Password))
                     return Strings.LoginFailed;

@@ -142,7 +142,7 @@ namespace NordeTor
                     ? (dir.isfile ? ExplorerMsgEH.SHCNE_DELETE : ExplorerMsgEH.SHCNE_RMDIR)
                     : (dir.isfile ? ExplorerMsgEH.SHCNE_UPDATEITEM : ExplorerMsgEH.SHCNE_UPDATEDIR);
             }
-            string name = drive.Substring(0, 2) + dir.path.Substring(RootPath.Length);
+            string name = drive[0] + ":" + dir.path.Substring(RootPath.Length);
             ExplorerMsgEH.GetInstance().NewExplorerMsg(this, new ExplorerMsg { bShell = true, type = eventId, name = name.Length > 2 ? name : name + "\\", url = dir.url });
         }
 
