@@ -269,7 +269,7 @@ namespace GalneLor.Views.Controls
 
         /// <summary>
         /// PasswordBox.Password cannot be bound, so it is copied here whenever Connection changes.
-        /// A null connection clears the box.
+        /// A null connection clears the box. All the control's own properties are announced.
         /// </summary>
         public static void OnConnectionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -284,6 +284,8 @@ namespace GalneLor.Views.Controls
             {
                 control.ConnectionPasswordBox.Password = "";
             }
+            // The bindings to the control's own properties read the new connection.
+            control.OnChanged(string.Empty);
         }
 
         #endregion
