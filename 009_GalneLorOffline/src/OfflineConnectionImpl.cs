@@ -822,12 +822,13 @@ namespace GalneLor.Offline
             // Set only after a successful start. The guard at the top of Connect checks it.
             loaded = 1;
 
+            ConnectionFactory.GetInstance().Add(this);
+
             if (!DBHelper.GetHasMappedElements())
             {
                 Log.WriteInfo(OfflineManager.LogSource, "No folders mapped for synchronization, showing mapping window...");
+                OpenTreeView(ConnectionRoot);
             }
-
-            ConnectionFactory.GetInstance().Add(this);
             return 0;
         }
 

@@ -171,9 +171,9 @@ namespace StorageServer
         {
             string allow;
             if (element.IsFolder)
-                allow = "OPTIONS,HEAD,PROPFIND,PROPPATCH,PUT,MKCOL" + (element.Path == "/" ? "" : ",DELETE,MOVE");
+                allow = "OPTIONS,HEAD,PROPFIND,PROPPATCH,PUT,MKCOL" + (element.Path == "/" ? "" : ",DELETE,MOVE,PUBLISH");
             else
-                allow = "OPTIONS,GET,HEAD,PROPFIND,PROPPATCH,PUT,DELETE,MOVE,VERSION-CONTROL"
+                allow = "OPTIONS,GET,HEAD,PROPFIND,PROPPATCH,PUT,DELETE,MOVE,VERSION-CONTROL,PUBLISH"
                     + (element.Lock == null ? ", LOCK" : ",UNLOCK")
                     + (element.CheckedOutBy == null ? ", CHECKOUT" : ", CHECKIN,UNCHECKOUT");
             response.AddHeader("Allow", allow);

@@ -87,13 +87,13 @@ namespace GalneLor.Tests
         [Fact]
         public void OverlayShowsOnlyOnTheSynchronizedReplyInsideTheOfflineFolder()
         {
-            // Explorer's paths are Windows paths
-            string root = @"C:\Users\alice\Sync";
+            string home = Path.Combine(Path.GetTempPath(), "alice");
+            string root = Path.Combine(home, "Sync");
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\velvaza\GalneLor Client"))
                 key.SetValue("OfflinePath", root);
             var client = new OverlayClient();
             var handler = new overlay::GalneLorOverlayIcon.GalneLorOverlayIcon();
-            string file = root + @"\Docs\a.txt";
+            string file = Path.Combine(root, "Docs", "a.txt");
 
             client.Answer = (uint)overlay::GalneLor.Common.ExtensionCommands.ICON_SYNCHRONIZED;
             Assert.NotNull(handler.IsMemberOf(file, FILE_ATTRIBUTE.FILE_ATTRIBUTE_NORMAL));
@@ -101,7 +101,7 @@ namespace GalneLor.Tests
             Assert.Null(handler.IsMemberOf(file, FILE_ATTRIBUTE.FILE_ATTRIBUTE_NORMAL));
             client.Answer = uint.MaxValue;
             Assert.Null(handler.IsMemberOf(file, FILE_ATTRIBUTE.FILE_ATTRIBUTE_NORMAL));
-            Assert.Null(handler.IsMemberOf(@"C:\Users\alice\Other\a.txt", FILE_ATTRIBUTE.FILE_ATTRIBUTE_NORMAL));
+            Assert.Null(handler.IsMemberOf(Path.Combine(home, "Other", "a.txt"), FILE_ATTRIBUTE.FILE_ATTRIBUTE_NORMAL));
             Assert.Equal(3, client.Asked.Count);
             Assert.All(client.Asked, asked => Assert.StartsWith("ICON_SYNCHRONIZED ", asked));
         }

@@ -12,6 +12,7 @@ namespace GalneLorOverlayIcon
         protected static GalneLorOverlayHelper dowoh = new GalneLorOverlayHelper();
 		private string symbLink = null;
 		private string offlinePath = null;
+		private static readonly string separator = Path.DirectorySeparatorChar.ToString();
 
         public static GalneLorOverlayHelper GetInstance()
         {
@@ -55,10 +56,10 @@ namespace GalneLorOverlayIcon
 							// dropped; a path equal to the prefix throws and keeps the original
 							// path.
 							string fname = path.Substring(offlinePath.Length+1);
-							if (fname.Contains("\\"))
+							if (fname.Contains(separator))
                             {
 								// fname has offline path folder
-								fname = fname.Substring(fname.IndexOf("\\")+1);
+								fname = fname.Substring(fname.IndexOf(separator)+1);
                             }
                             else
                             {
@@ -68,7 +69,7 @@ namespace GalneLorOverlayIcon
 							// The client is asked about the linked location, not the offline one,
 							// when a link is configured.
 							path = Path.Combine(symbLink, fname);
-							if (path.EndsWith("\\"))
+							if (path.EndsWith(separator))
 							{
 								// cut back
 								path = path.Substring(0, path.Length -1);
@@ -130,10 +131,10 @@ namespace GalneLorOverlayIcon
 				{
 					offlinePath = null;
 				}
-				// A trailing backslash stops "c:\off" from matching a sibling such as
+				// A trailing separator stops "c:\off" from matching a sibling such as
 				// "c:\offline".
-				if (offlinePath != null && !offlinePath.EndsWith("\\")) offlinePath += "\\";
-                if (symbLink != null && !symbLink.EndsWith("\\")) symbLink += "\\";
+				if (offlinePath != null && !offlinePath.EndsWith(separator)) offlinePath += separator;
+                if (symbLink != null && !symbLink.EndsWith(separator)) symbLink += separator;
 				myKey.Close();
 			}
 		}

@@ -19,7 +19,7 @@ namespace GalneLor.FolderTree.Views
             IFolder root = WebDavFolder.CreateInstance("", _repository, null);
             root.IsMapped = _repository.IsMapped(root);
             root.SetChecked(root.IsMapped == true ? true : _repository.IsChildMapped(root) ? (bool?)null : false, false, false);
-            folderTree.ItemsSource = _repository.GetFolders("", root);
+            folderTree.ItemsSource = root.Folders;
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e)
