@@ -10,7 +10,7 @@ namespace GalneLor.Data
     {
         protected OnlineConnection()
         {
-            // Set after the base constructor runs, so ConType is ONLINE once construction ends.
+            // Set after the base constructor runs, so ConType is WEBDAV once construction ends.
             this.ConType = Common.ConnectionType.WEBDAV;
         }
 

@@ -17,7 +17,7 @@ namespace NordeTor
 
     partial class ExplorerMsgEH
     {
-        public const uint SHCNE_RENAMEITEM = 0x1, SHCNE_CREATE = 0x2, SHCNE_DELETE = 0x4, SHCNE_MKDIR = 0x8, SHCNE_RMDIR = 0x10,
+        public const uint SHCNE_DELETE = 0x4, SHCNE_RMDIR = 0x10,
             SHCNE_UPDATEDIR = 0x1000, SHCNE_UPDATEITEM = 0x2000;
         private const uint SHCNF_PATHW = 0x5;
 

@@ -11,7 +11,7 @@ namespace GalneLor.Data
     }
 
     /// <summary>
-    /// Production, or Developer where the registry's DevMode says "DEV".
+    /// Production, or Developer where the registry's DeveloperMode says "DEV".
     /// </summary>
     public enum DeveloperMode
     {
