@@ -135,11 +135,12 @@ namespace NordeTor
         }
 
         /// <summary>
-        /// A folder with anything in it on the server is refused.
+        /// A folder with anything in it on the server is refused, unless the copy hook's event
+        /// marked it for deletion.
         /// </summary>
         public unsafe int CanBeDeleted(DirEntry dir, char* url)
         {
-            if (dir.isfile || 0 != (dir.Options & DirEntry.OverlayOption.cFlaggedAdded))
+            if (dir.isfile || 0 != (dir.Options & DirEntry.OverlayOption.cFlaggedAdded) || conn.IsMarkedToDelete(dir))
                 return MyWorkerClass.STATUS_SUCCESS;
             var entries = new List<ComEntry>();
             int x = Dir(dir, entries);

@@ -162,6 +162,25 @@ namespace GalneLor.Tests
         }
 
         [Fact]
+        public void AFolderMarkedByTheCopyHookGoesWithItsContent()
+        {
+            _server.MkDir(new ComEntry(_store.RootUrl + "/newdir", false));
+            Upload("/newdir/n.txt", "n");
+            Assert.Equal(0u, new IPC_Message().GetStatus(ExtensionCommands.DELETE_FOLDER_EVENT, "K:\\newdir"));
+
+            EcvfsFile file = Open("K:\\newdir\\n.txt");
+            Assert.Equal(0, Ecvfs.Delete(file));
+            Assert.Equal(0, Ecvfs.Close(file));
+            Assert.Equal("n", ServerText("/newdir/n.txt"));
+
+            EcvfsFile folder = Open("K:\\newdir", OPEN, true);
+            Assert.Equal(0, Ecvfs.Delete(folder));
+            Assert.Equal(0, Ecvfs.Close(folder));
+            Assert.Null(ServerText("/newdir/n.txt"));
+            Assert.NotNull(_server.Exists(new ComEntry(_store.RootUrl + "/newdir", false)).ServerEx);
+        }
+
+        [Fact]
         public void RenamesOnTheServer()
         {
             EcvfsFile file = Open("K:\\docs\\a.txt");

@@ -78,6 +78,12 @@ namespace NordeTor
         }
 
         /// <summary>
+        /// True for a folder that the copy hook's event marked (MarkFolderToDelete), or one inside
+        /// it: its content goes with the marked folder's own delete on the server.
+        /// </summary>
+        public bool IsMarkedToDelete(DirEntry dir) => foldersToDelete.Any(p => (dir.path.TrimEnd('\\') + "\\").StartsWith(p));
+
+        /// <summary>
         /// Opens the database and the upload queue, mounts the drive and starts its thread;
         /// loaded is 1 while the drive runs. -1 when the driver refuses the drive.
         /// </summary>
