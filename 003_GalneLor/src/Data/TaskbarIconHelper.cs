@@ -28,6 +28,10 @@ namespace GalneLor.Data
         private volatile bool _shouldStop;
         public TaskbarIcon TaskbarIcon { get; set; }
         private Thread runThread;
+        /// <summary>
+        /// The shared IconHelper icon whose copy the tray shows, so the polling loop sets it once.
+        /// </summary>
+        private Icon shownIcon;
 
         public IEnumerable<Common.Warning> Warnings { get; internal set; }
         public TimeSpan WarningTimeout { get; set; }
@@ -253,18 +257,19 @@ namespace GalneLor.Data
         }
 
         /// <summary>
-        /// A null icon or a missing TaskbarIcon leaves the icon as it is. Exceptions are swallowed
-        /// so the polling loop keeps running.
+        /// A null icon, a missing TaskbarIcon or the icon already shown leaves the icon as it is.
+        /// Exceptions are swallowed so the polling loop keeps running.
         /// </summary>
         public void SetIconOverlay(Icon icon)
         {
             try
             {
-                if (TaskbarIcon != null && icon != null)
+                if (TaskbarIcon != null && icon != null && icon != shownIcon)
                 {
                     // Icon belongs to the UI thread, and the icon it replaces is disposed: it
                     // gets a copy of the shared one.
                     TaskbarIcon.Dispatcher.Invoke(() => TaskbarIcon.Icon = (Icon)icon.Clone());
+                    shownIcon = icon;
                 }
             }
             catch { }
