@@ -230,14 +230,14 @@ namespace GalneLor
             // duplicate of the same type and element is suppressed only within that window.
             foreach (var w in Global.Warnings.Reverse())
             {
-                if (w.Type == warning.Type && w.Element == warning.Element)
+                if (DateTime.Now - w.Timestamp > Global.WarningInterval)
                 {
-                    foundWarnings = true;
                     break;
                 }
 
-                if (DateTime.Now - w.Timestamp > Global.WarningInterval)
+                if (w.Type == warning.Type && w.Element == warning.Element)
                 {
+                    foundWarnings = true;
                     break;
                 }
             }
@@ -264,7 +264,8 @@ namespace GalneLor
             // background priority.
             Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
             {
-                tbIconHelper.ShowBalloonTip(msg, image, 6000);
+                // Without a passed client version check there is no balloon helper.
+                tbIconHelper?.ShowBalloonTip(msg, image, 6000);
             }));
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using GalneLor.Common;
 using GalneLor.Common.Tools;
@@ -80,6 +81,43 @@ namespace GalneLor.Tests
             Assert.Equal("old", ConnectionRegistryHelper.ReadConnectionInfo(account).password);
             Assert.Equal("", ConnectionRegistryHelper.GetValue(account, DOWRegistryKeys.Password));
             Assert.Equal("old", AESEncryptor.Decrypt((string)ConnectionRegistryHelper.GetValue(account, DOWRegistryKeys.PasswordEncrypted)));
+        }
+
+        [Fact]
+        public void FirstRunStoresTheDefaultSyncFolderBeforeItExists()
+        {
+            string stored = RegistryHelper.SettingOfflinePath;
+            if (stored != null)
+                RegistryHelper.DeleteValue(DOWRegistryKeys.OfflinePath);
+            try
+            {
+                string expected = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "DOW");
+                Assert.False(System.IO.Directory.Exists(expected));
+                var options = new ViewModel.AdvancedOptions(new Mock<IUiConnectionManager>().Object, Common.Data.FileSystemService);
+                Assert.Equal(expected, options.OfflinePath);
+                Assert.Equal(expected, RegistryHelper.SettingOfflinePath);
+            }
+            finally
+            {
+                RegistryHelper.SettingOfflinePath = stored;
+            }
+        }
+
+        [Fact]
+        public void TheFolderTreeCountsADeletedFolderAsUnmapped()
+        {
+            string start = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tree-" + Guid.NewGuid().ToString("N"));
+            var conn = new Offline.OfflineConnectionImpl(new WebCommunication.WebCommunicationService(), "tree", "alice", "secret", "http://127.0.0.1/probdav", start);
+            var account = new Mock<IUiConnection>();
+            account.Setup(a => a.CacheConnection).Returns(conn);
+            var folder = new Mock<FolderTree.Model.IFolder>();
+            folder.Setup(f => f.FullPath).Returns("docs");
+            var repository = new FolderTree.Model.WebDavRepository(account.Object);
+
+            var mapped = new Dictionary<string, Data.Database.MetaData> { [@"\docs"] = new Data.Database.MetaData() };
+            Assert.True(repository.IsMapped(mapped, folder.Object));
+            mapped[@"\docs"].IsDeleted = true;
+            Assert.False(repository.IsMapped(mapped, folder.Object));
         }
     }
 }

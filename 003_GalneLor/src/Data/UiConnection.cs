@@ -814,6 +814,7 @@ namespace GalneLor.Data
 			catch (Exception ex)
 			{
 				Log.WriteError(Global.LOG_SOURCE, ex.ToString());
+				this.IsConnectingCache = false;
 			}
 		}
 

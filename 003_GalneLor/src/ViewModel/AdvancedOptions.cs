@@ -191,7 +191,8 @@ namespace GalneLor.ViewModel
             _offlinePath = RegistryHelper.SettingOfflinePath;
             if (OfflinePath == null)
             {
-                OfflinePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "DOW");
+                // Set without the setter's checks: the default folder need not exist yet.
+                _offlinePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "DOW");
                 // Needed so that the user starting this programm at first time will have an offline path set
                 RegistryHelper.SettingOfflinePath = OfflinePath;
                 OnChanged("OfflinePath");
@@ -233,7 +234,12 @@ namespace GalneLor.ViewModel
             foreach (var connection in ConnectionManager.Connections)
             {
                 if(connection.IsCacheConnected)
+                {
+                    _offlinePath = _originOfflinePath;
+                    OnChanged("OfflinePath");
+                    DOWMessageBox.ShowDialog(Strings.ErrorMoveOfflinePath, Strings.Error, DOWMessageBox.Buttons.Ok, DOWMessageBox.Icons.Error);
                     return;
+                }
             }
 
             Thread MoveThread = new System.Threading.Thread(() =>
@@ -253,6 +259,8 @@ namespace GalneLor.ViewModel
                 DOWMessageBox.ShowDialog(Strings.FolderIsNotEmpty + Environment.NewLine + _offlinePath, Strings.Error, DOWMessageBox.Buttons.Ok, DOWMessageBox.Icons.Error);
                 _offlinePath = _originOfflinePath;
                 OnChanged("OfflinePath");
+                foreach (var connection in ConnectionManager.Connections)
+                    connection.IsBlocked = false;
                 return;
             }
 
@@ -264,6 +272,8 @@ namespace GalneLor.ViewModel
                 {
                     _offlinePath = _originOfflinePath;
                     OnChanged("OfflinePath");
+                    foreach (var connection in ConnectionManager.Connections)
+                        connection.IsBlocked = false;
                     return;
                 }
             }
@@ -302,7 +312,10 @@ namespace GalneLor.ViewModel
                             if (!sameRoot)
                             {
                                 Log.Trace(GalneLor.Data.Global.LOG_SOURCE, "OfflinePath changed: Copying " + origin + " to " + target + " due to cross platform");
-                                FileSystemService.CopyDirectory(origin, target, true);
+                                if (isFolder)
+                                    FileSystemService.CopyDirectory(origin, target, true);
+                                else
+                                    FileSystemService.CopyFile(origin, target);
                                 success = true;
                             }
                             else

@@ -104,6 +104,14 @@ namespace GalneLor.ViewModel
         {
             Log.Trace(Data.Global.LOG_SOURCE, "Processing update " + file);
 
+            // An update whose server info has no checksum is not run.
+            if (string.IsNullOrEmpty(UpdateInfo.CRC))
+            {
+                HasError = true;
+                Log.WriteWarning(GalneLor.Data.Global.LOG_SOURCE, "Update has no crc!");
+                return;
+            }
+
             if (!string.IsNullOrEmpty(UpdateInfo.CRC))
             {
                 Log.Trace(GalneLor.Data.Global.LOG_SOURCE, "Update server crc: " + UpdateInfo.CRC);
@@ -146,6 +154,8 @@ namespace GalneLor.ViewModel
 
         private void WebDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            // The download has ended either way, so a failed one can be retried.
+            IsDownloading = false;
             if (e.Error != null || e.Cancelled)
             {
                 HasError = true;

@@ -17,7 +17,7 @@ namespace GalneLor.ViewModel
     /// <summary>
     /// Presentation model of the user log.
     /// </summary>
-    public class UserLog : ViewModelBase
+    public class UserLog : ViewModelBase, IDisposable
     {
         #region fields
 
@@ -81,7 +81,15 @@ namespace GalneLor.ViewModel
         ~UserLog()
         {
             // The static collection holds a reference to this handler, so this only runs once that
-            // subscription is gone elsewhere.
+            // subscription is gone elsewhere (Dispose, when the log window closes).
+            Global.Warnings.CollectionChanged -= Warnings_CollectionChanged;
+        }
+
+        /// <summary>
+        /// Ends the subscription to the global warnings, so this instance and its rows can go.
+        /// </summary>
+        public void Dispose()
+        {
             Global.Warnings.CollectionChanged -= Warnings_CollectionChanged;
         }
 
@@ -148,6 +156,8 @@ namespace GalneLor.ViewModel
                 int index = Warnings.Count;
                 // Only added items are handled; NewItems is null for Reset or Remove
                 // notifications, and those changes are not reflected in this log.
+                if (e.NewItems == null)
+                    return;
                 foreach (Warning warning in e.NewItems)
                     Warnings.Add(new LogWarning(warning, ++index));
             }));

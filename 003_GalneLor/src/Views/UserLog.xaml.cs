@@ -16,6 +16,7 @@ namespace GalneLor.Views
             InitializeComponent();
             _vm = new ViewModel.UserLog();
             DataContext = _vm;
+            Closed += (s, e) => _vm.Dispose();
         }
 
         private void WarningList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)

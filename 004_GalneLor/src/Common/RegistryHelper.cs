@@ -148,8 +148,9 @@ namespace GalneLor.Common
 
             // CreateSubKey also opens an existing key, so copied values are merged into any
             // destination that is already there.
-            RegistryKey destinationKey = parentKey.CreateSubKey(newKeyName);
-            RecurseCopyKey(parentKey.OpenSubKey(keyNameToCopy), destinationKey);
+            using (RegistryKey destinationKey = parentKey.CreateSubKey(newKeyName))
+            using (RegistryKey sourceKey = parentKey.OpenSubKey(keyNameToCopy))
+                RecurseCopyKey(sourceKey, destinationKey);
 
             return true;
         }
@@ -178,12 +179,10 @@ namespace GalneLor.Common
             // do any sub keys
             foreach (var sourceSubKeyName in sourceKey.GetSubKeyNames())
             {
-                var sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName);
-
+                using (var sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName))
                 // create or open the sub key in the destination
-                var destSubKey = destinationKey.CreateSubKey(sourceSubKeyName);
-
-                RecurseCopyKey(sourceSubKey, destSubKey);
+                using (var destSubKey = destinationKey.CreateSubKey(sourceSubKeyName))
+                    RecurseCopyKey(sourceSubKey, destSubKey);
             }
         }
         #endregion

@@ -296,7 +296,7 @@ namespace GalneLor.FolderTree.Model
 
             // existiert ordner direkt?
             if (mappedFolders.ContainsKey(path))
-                return true;
+                return !mappedFolders[path].IsDeleted;
 
             // existiert ein parent-ordner gemappt?
             if (string.IsNullOrEmpty(path) || path.Equals("\\"))

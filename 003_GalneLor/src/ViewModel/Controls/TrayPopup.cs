@@ -238,13 +238,15 @@ namespace GalneLor.ViewModel.Controls
         public bool AddToSyncList(string filename, SyncProcess process)
         {
             bool bAdded = false;
-            if (filename != null && Path.HasExtension(filename))
+            if (filename != null)
             {
                 string file = string.Empty;
                 try
                 {
-                    // GetFileName throws on invalid path characters; such a name is rejected
-                    // rather than shown.
+                    // HasExtension and GetFileName throw on invalid path characters; such a name
+                    // is rejected rather than shown.
+                    if (!Path.HasExtension(filename))
+                        return false;
                     file += Path.GetFileName(filename);
                 }
                 catch

@@ -207,8 +207,14 @@ namespace GalneLor.Views.Controls
                 // happens if the user confirms in AskForLoginChange.
                 if (Connection.DoesSyncExist())
                 {
-                    AskForLoginChange(value);
-                    IsConnectionAvailable = true;
+                    try
+                    {
+                        AskForLoginChange(value);
+                    }
+                    finally
+                    {
+                        IsConnectionAvailable = true;
+                    }
                     return;
                 }
 
@@ -235,18 +241,18 @@ namespace GalneLor.Views.Controls
                 try
                 {
                     // The connection stays blocked while its data is deleted. The finally block
-                    // releases it even if DeleteAll throws. The login only changes when DeleteAll
-                    // returns true.
+                    // releases it and shows the connection's login even if DeleteAll throws. The
+                    // login only changes when DeleteAll returns true.
                     Connection.IsBlocked = true;
                     if (Connection.DeleteAll())
                     {
                         Connection.Login = newLogin;
-                        OnChanged(nameof(ConnectionLogin));
                     }
                 }
                 finally
                 {
                     Connection.IsBlocked = false;
+                    OnChanged(nameof(ConnectionLogin));
                 }
             }
             else

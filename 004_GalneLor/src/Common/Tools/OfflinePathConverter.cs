@@ -42,8 +42,9 @@ namespace GalneLor.Common.Tools
         public String AbsoluteToRelative(String absolute)
         {
             String result = "";
-            // Case-sensitive prefix test; "d:\sync\a" against OfflinePath "D:\Sync" returns null.
-            if (absolute.StartsWith(OfflinePath))
+            // Case-sensitive prefix test; "d:\sync\a" against OfflinePath "D:\Sync" returns null,
+            // and so does the sibling "D:\Sync2\a".
+            if (absolute.StartsWith(OfflinePath) && IsRootOrBelow(absolute))
             {
                 // Replace removes every occurrence of OfflinePath, not just the leading one, so a
                 // path that repeats the root text further on is shortened more than once.
@@ -58,6 +59,18 @@ namespace GalneLor.Common.Tools
                 result = "\\" + result;
             }
             return result;
+        }
+
+        /// <summary>
+        /// True when the path, which starts with OfflinePath, is the root itself or goes on at a
+        /// separator, not into a sibling whose name only begins the same.
+        /// </summary>
+        private bool IsRootOrBelow(string path)
+        {
+            string separators = "\\" + Path.DirectorySeparatorChar;
+            return path.Length == OfflinePath.Length || OfflinePath.Length == 0
+                || separators.IndexOf(OfflinePath[OfflinePath.Length - 1]) >= 0
+                || separators.IndexOf(path[OfflinePath.Length]) >= 0;
         }
 
         /// <summary>
@@ -92,9 +105,9 @@ namespace GalneLor.Common.Tools
         public String GetUrlFromPath( String path, bool replaceLastSlash = true)
         {
             String url = this.RootURL;
-            // Paths outside OfflinePath are not rejected; the result is then just RootURL, with no
-            // trailing slash by default.
-            if(path.ToLower().StartsWith(OfflinePath.ToLower()))
+            // Paths outside OfflinePath (a sibling such as "D:\Sync2" too) are not rejected; the
+            // result is then just RootURL, with no trailing slash by default.
+            if(path.ToLower().StartsWith(OfflinePath.ToLower()) && IsRootOrBelow(path))
             {
                 string rest = path.Substring(OfflinePath.Length).Replace('\\', '/');
                 if(!url.EndsWith("/") && !rest.StartsWith("/"))
