@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.ServiceModel;
 using System.Threading;
 using System.Windows.Forms;
 using GalneLor.Common;
@@ -105,6 +106,30 @@ namespace GalneLor.Tests
             ContextMenuStrip strip = new foldermenu::GalneLor.FolderExtHandler.DOWFolderContextMenu().QueryContextMenu(new[] { Local("docs") });
             ((ToolStripMenuItem)strip.Items[0]).DropDownItems.OfType<ToolStripMenuItem>().First(i => i.Text == "Synchronize folder").PerformClick();
             Assert.Equal(_store.RootUrl + "/docs", marked);
+        }
+    }
+
+    /// <summary>
+    /// The client side of the IPC pipe (005).
+    /// </summary>
+    public class IpcClientTests
+    {
+        private class Channels : IPC_Client
+        {
+            public readonly List<ICommunicationObject> Made = new List<ICommunicationObject>();
+            protected override IPC WCF_Client() => ShellExtensionTests.Channel<IPC>(Made);
+        }
+
+        [Fact]
+        public void EachCallClosesItsChannel()
+        {
+            var client = new Channels();
+            Assert.Empty(client.ProcessServerResults("/sync/a.txt"));
+            Assert.Equal(uint.MaxValue, client.SendCommand(ExtensionCommands.FILE_LOCK, "/sync/a.txt"));
+            Assert.Null(client.GetDowId("/sync/a.txt", true));
+            Assert.Null(client.GetDowUsername("/sync/a.txt"));
+            Assert.Equal(4, client.Made.Count);
+            Assert.All(client.Made, channel => Assert.Equal(CommunicationState.Closed, channel.State));
         }
     }
 

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.ServiceModel;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using SharpShell.Interop;
@@ -53,6 +54,41 @@ namespace GalneLor.Tests
             public override uint SendCommand(copyhook::GalneLor.Common.ExtensionCommands cmd, string selectedFile) { Sent.Add(cmd + " " + selectedFile); return 0; }
         }
 
+        /// <summary>
+        /// A real WCF channel, over HTTP to a port where no client listens (Mono opens no named-pipe
+        /// client channel); it is kept in the list to be looked at after the call.
+        /// </summary>
+        internal static T Channel<T>(List<ICommunicationObject> made)
+        {
+            T channel = new ChannelFactory<T>(new BasicHttpBinding(), new EndpointAddress("http://127.0.0.1:1/PipeIPC")).CreateChannel();
+            made.Add((ICommunicationObject)channel);
+            return channel;
+        }
+
+        private class CopyHookChannels : copyhook::GalneLor.Common.IPC_Client
+        {
+            public readonly List<ICommunicationObject> Made = new List<ICommunicationObject>();
+            protected override copyhook::GalneLor.Common.IPC WCF_Client() => Channel<copyhook::GalneLor.Common.IPC>(Made);
+        }
+
+        private class FileMenuChannels : filemenu::GalneLor.Common.IPC_Client
+        {
+            public readonly List<ICommunicationObject> Made = new List<ICommunicationObject>();
+            protected override filemenu::GalneLor.Common.IPC WCF_Client() => Channel<filemenu::GalneLor.Common.IPC>(Made);
+        }
+
+        private class FolderMenuChannels : foldermenu::GalneLor.Common.IPC_Client
+        {
+            public readonly List<ICommunicationObject> Made = new List<ICommunicationObject>();
+            protected override foldermenu::GalneLor.Common.IPC WCF_Client() => Channel<foldermenu::GalneLor.Common.IPC>(Made);
+        }
+
+        private class OverlayChannels : overlay::GalneLor.Common.IPC_Client
+        {
+            public readonly List<ICommunicationObject> Made = new List<ICommunicationObject>();
+            protected override overlay::GalneLor.Common.IPC WCF_Client() => Channel<overlay::GalneLor.Common.IPC>(Made);
+        }
+
         private static List<ToolStripMenuItem> Items(ContextMenuStrip strip)
         {
             return ((ToolStripMenuItem)strip.Items[0]).DropDownItems.OfType<ToolStripMenuItem>().ToList();
@@ -82,6 +118,35 @@ namespace GalneLor.Tests
             Assert.True(items.All(i => i.Enabled));
             items.Single(i => i.Text == "Share by mail").PerformClick();
             Assert.Equal(new[] { "FILE_SHARE_MAIL /sync/a.txt" }, fileClient.Sent);
+        }
+
+        [Fact]
+        public void EachExtensionCallClosesItsChannel()
+        {
+            var copyHook = new CopyHookChannels();
+            copyHook.ProcessServerResults("/sync/a.txt");
+            copyHook.SendCommand(copyhook::GalneLor.Common.ExtensionCommands.DELETE_FOLDER_EVENT, "/sync/docs");
+            copyHook.GetDowId("/sync/a.txt", true);
+            copyHook.GetDowUsername("/sync/a.txt");
+            var fileMenu = new FileMenuChannels();
+            fileMenu.ProcessServerResults("/sync/a.txt");
+            fileMenu.SendCommand(filemenu::GalneLor.Common.ExtensionCommands.FILE_SHARE, "/sync/a.txt");
+            fileMenu.GetDowId("/sync/a.txt", true);
+            fileMenu.GetDowUsername("/sync/a.txt");
+            var folderMenu = new FolderMenuChannels();
+            folderMenu.ProcessServerResults("/sync/docs");
+            folderMenu.SendCommand(foldermenu::GalneLor.Common.ExtensionCommands.FOLDER_PUBLISH, "/sync/docs");
+            folderMenu.GetDowId("/sync/docs", false);
+            folderMenu.GetDowUsername("/sync/docs");
+            var overlayClient = new OverlayChannels();
+            overlayClient.ProcessServerResults("/sync/a.txt");
+            overlayClient.SendCommand(overlay::GalneLor.Common.ExtensionCommands.ICON_SYNCHRONIZED, "/sync/a.txt");
+            overlayClient.GetDowId("/sync/a.txt", true);
+            overlayClient.GetDowUsername("/sync/a.txt");
+
+            List<ICommunicationObject> made = copyHook.Made.Concat(fileMenu.Made).Concat(folderMenu.Made).Concat(overlayClient.Made).ToList();
+            Assert.Equal(16, made.Count);
+            Assert.All(made, channel => Assert.Equal(CommunicationState.Closed, channel.State));
         }
 
         [Fact]

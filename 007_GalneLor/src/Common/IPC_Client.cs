@@ -29,12 +29,15 @@ namespace GalneLor.Common
         /// </summary>
         public virtual ExtensionCommands[] ProcessServerResults(String selectedFile)
         {
+            IPC ipc = null;
             try
             {
-                ExtensionCommands[] cmds = WCF_Client().GetAllowedCommands(selectedFile);
+                ipc = WCF_Client();
+                ExtensionCommands[] cmds = ipc.GetAllowedCommands(selectedFile);
                 return cmds;
             }
             catch (Exception) {}
+            finally { CloseChannel(ipc); }
             return new ExtensionCommands[] {};
         }
 
@@ -44,12 +47,15 @@ namespace GalneLor.Common
         /// </summary>
         public virtual UInt32 SendCommand(ExtensionCommands cmd, string selectedFile)
         {
+            IPC ipc = null;
             try
             {
-                uint result = WCF_Client().GetStatus(cmd, selectedFile);
+                ipc = WCF_Client();
+                uint result = ipc.GetStatus(cmd, selectedFile);
                 return result;
             }
             catch(Exception) { }
+            finally { CloseChannel(ipc); }
             return uint.MaxValue;
         }
 
@@ -58,31 +64,58 @@ namespace GalneLor.Common
         /// </summary>
         public virtual long? GetDowId(string path, bool isFile)
         {
+            IPC ipc = null;
             try
             {
-                return WCF_Client().GetDowId(path, isFile);
+                ipc = WCF_Client();
+                return ipc.GetDowId(path, isFile);
             }
             catch (Exception) { }
+            finally { CloseChannel(ipc); }
             return null;
         }
 
         public virtual string GetDowUsername(string path)
         {
+            IPC ipc = null;
             try
             {
-                return WCF_Client().GetDowUsername(path);
+                ipc = WCF_Client();
+                return ipc.GetDowUsername(path);
             }
             catch (Exception) { }
+            finally { CloseChannel(ipc); }
             return null;
         }        
 
         /// <summary>
-        /// Opens a new factory and channel on every call, and neither is closed or cached here.
+        /// Opens a new factory and channel on every call, neither cached here; the factory closes
+        /// when the caller closes the channel.
         /// </summary>
         protected virtual IPC WCF_Client()
         {
             var pipeFactory = new ChannelFactory<IPC>(new NetNamedPipeBinding(), new EndpointAddress(IPC_Parameters.PIPE_URL));
-            return pipeFactory.CreateChannel();            
+            var channel = pipeFactory.CreateChannel();
+            ((ICommunicationObject)channel).Closed += delegate { pipeFactory.Close(); };
+            return channel;
+        }
+
+        /// <summary>
+        /// Closes the channel of a call after use, or aborts it when it cannot close (e.g. faulted).
+        /// </summary>
+        private static void CloseChannel(object channel)
+        {
+            var communication = channel as ICommunicationObject;
+            if (communication == null)
+                return;
+            try
+            {
+                communication.Close();
+            }
+            catch (Exception)
+            {
+                communication.Abort();
+            }
         }
     }
 }

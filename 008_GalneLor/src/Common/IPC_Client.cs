@@ -24,15 +24,21 @@ namespace GalneLor.Common
 		public virtual ExtensionCommands[] ProcessServerResults(string selectedFile)
 		{
 			ExtensionCommands[] allowedCommands;
+			IPC ipc = null;
 			try
 			{
 				// Any failure, such as no client running, gives an empty array. The menu then
 				// shows with every action greyed out except opening the web app.
-				allowedCommands = this.WCF_Client().GetAllowedCommands(selectedFile);
+				ipc = this.WCF_Client();
+				allowedCommands = ipc.GetAllowedCommands(selectedFile);
 			}
 			catch (Exception)
 			{
 				allowedCommands = new ExtensionCommands[0];
+			}
+			finally
+			{
+				IPC_Client.CloseChannel(ipc);
 			}
 			return allowedCommands;
 		}
@@ -40,9 +46,11 @@ namespace GalneLor.Common
 		public virtual uint SendCommand(ExtensionCommands cmd, string selectedFile)
 		{
 			uint status;
+			IPC ipc = null;
 			try
 			{
-				status = this.WCF_Client().GetStatus(cmd, selectedFile);
+				ipc = this.WCF_Client();
+				status = ipc.GetStatus(cmd, selectedFile);
 			}
 			catch (Exception)
 			{
@@ -50,15 +58,21 @@ namespace GalneLor.Common
 				// the client sends back.
 				status = uint.MaxValue;
 			}
+			finally
+			{
+				IPC_Client.CloseChannel(ipc);
+			}
 			return status;
 		}
 
 		public virtual Nullable<long> GetDowId(string path, bool isFile)
 		{
 			Nullable<long> dowId;
+			IPC ipc = null;
 			try
 			{
-				dowId = this.WCF_Client().GetDowId(path, isFile);
+				ipc = this.WCF_Client();
+				dowId = ipc.GetDowId(path, isFile);
 			}
 			catch (Exception)
 			{
@@ -66,32 +80,65 @@ namespace GalneLor.Common
 				// cannot tell them apart.
 				dowId = null;
 			}
+			finally
+			{
+				IPC_Client.CloseChannel(ipc);
+			}
 			return dowId;
 		}
 
 		public virtual string GetDowUsername(string path)
 		{
 			string dowUsername;
+			IPC ipc = null;
 			try
 			{
-				dowUsername = this.WCF_Client().GetDowUsername(path);
+				ipc = this.WCF_Client();
+				dowUsername = ipc.GetDowUsername(path);
 			}
 			catch (Exception)
 			{
 				dowUsername = null;
 			}
+			finally
+			{
+				IPC_Client.CloseChannel(ipc);
+			}
 			return dowUsername;
 		}
 
 		/// <summary>
-		/// A new factory and channel are built on every call and are never closed.
+		/// A new factory and channel are built on every call; the factory closes when the caller
+		/// closes the channel.
 		/// </summary>
 		protected virtual IPC WCF_Client()
 		{
 			NetNamedPipeBinding binding = new NetNamedPipeBinding();
 			EndpointAddress endpoint = new EndpointAddress(IPC_Parameters.PIPE_URL);
 			ChannelFactory<IPC> factory = new ChannelFactory<IPC>(binding, endpoint);
-			return factory.CreateChannel();
+			IPC channel = factory.CreateChannel();
+			((ICommunicationObject)channel).Closed += delegate { factory.Close(); };
+			return channel;
+		}
+
+		/// <summary>
+		/// Closes the channel of a call after use, or aborts it when it cannot close (e.g. faulted).
+		/// </summary>
+		private static void CloseChannel(object channel)
+		{
+			ICommunicationObject communication = channel as ICommunicationObject;
+			if (communication == null)
+			{
+				return;
+			}
+			try
+			{
+				communication.Close();
+			}
+			catch (Exception)
+			{
+				communication.Abort();
+			}
 		}
 
 		/// <summary>

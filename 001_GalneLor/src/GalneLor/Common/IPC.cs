@@ -56,12 +56,14 @@ namespace GalneLor.Common
 
         public virtual ExtensionCommands[] ProcessServerResults(string selectedFile)
         {
+            IPC ipc = null;
             try
             {
-                IPC ipc = WCF_Client();
+                ipc = WCF_Client();
                 return ipc.GetAllowedCommands(selectedFile);
             }
             catch (Exception) { }
+            finally { CloseChannel(ipc); }
             // An empty list means the client could not be reached or refused, so no commands are
             // offered.
             return new ExtensionCommands[] { };
@@ -69,12 +71,14 @@ namespace GalneLor.Common
 
         public virtual UInt32 SendCommand(ExtensionCommands cmd, string selectedFile)
         {
+            IPC ipc = null;
             try
             {
-                IPC ipc = WCF_Client();
+                ipc = WCF_Client();
                 return ipc.GetStatus(cmd, selectedFile);
             }
             catch (Exception) { }
+            finally { CloseChannel(ipc); }
             // UInt32.MaxValue marks a failed call and is distinct from any status the client
             // returns.
             return UInt32.MaxValue;
@@ -82,12 +86,14 @@ namespace GalneLor.Common
 
         public virtual long? GetDowId(string path, bool isFile) 
         {
+            IPC ipc = null;
             try
             {
-                IPC ipc = WCF_Client();
+                ipc = WCF_Client();
                 return ipc.GetDowId(path, isFile);
             }
             catch (Exception) { }
+            finally { CloseChannel(ipc); }
             // Null means either the client is unreachable or it has no id for the path. Callers
             // cannot tell these apart.
             return null;
@@ -95,18 +101,21 @@ namespace GalneLor.Common
 
         public virtual string GetDowUsername(string path)
         {
+            IPC ipc = null;
             try
             {
-                IPC ipc = WCF_Client();
+                ipc = WCF_Client();
                 return ipc.GetDowUsername(path);
             }
             catch (Exception) { }
+            finally { CloseChannel(ipc); }
             return null;
         }
 
 
         /// <summary>
-        /// A new factory and channel are built on every call. Nothing is cached between calls.
+        /// A new factory and channel are built on every call. Nothing is cached between calls; the
+        /// factory closes when the caller closes the channel.
         /// </summary>
         protected virtual IPC WCF_Client()
         {
@@ -116,7 +125,27 @@ namespace GalneLor.Common
                   new EndpointAddress(
                     IPC_Parameters.PIPE_URL));
 
-            return pipeFactory.CreateChannel();
+            IPC channel = pipeFactory.CreateChannel();
+            ((ICommunicationObject)channel).Closed += delegate { pipeFactory.Close(); };
+            return channel;
+        }
+
+        /// <summary>
+        /// Closes the channel of a call after use, or aborts it when it cannot close (e.g. faulted).
+        /// </summary>
+        private static void CloseChannel(object channel)
+        {
+            ICommunicationObject communication = channel as ICommunicationObject;
+            if (communication == null)
+                return;
+            try
+            {
+                communication.Close();
+            }
+            catch (Exception)
+            {
+                communication.Abort();
+            }
         }
     }
 }

@@ -26,9 +26,12 @@ namespace GalneLor.Common
         public virtual ExtensionCommands[] ProcessServerResults(string selectedFile)
         {
 
+            IPC ipc = null;
             try{
-                return WCF_Client().GetAllowedCommands(selectedFile);
+                ipc = WCF_Client();
+                return ipc.GetAllowedCommands(selectedFile);
             }catch(Exception){}
+            finally{ CloseChannel(ipc); }
 
             return new ExtensionCommands[]{};
 
@@ -37,9 +40,12 @@ namespace GalneLor.Common
         public virtual uint SendCommand(ExtensionCommands cmd, string selectedFile)
         {
 
+            IPC ipc = null;
             try{
-                return WCF_Client().GetStatus(cmd, selectedFile);
+                ipc = WCF_Client();
+                return ipc.GetStatus(cmd, selectedFile);
             }catch(Exception){}
+            finally{ CloseChannel(ipc); }
 
             return uint.MaxValue;
         }
@@ -47,9 +53,12 @@ namespace GalneLor.Common
         public virtual long? GetDowId(string path, bool isFile)
         {
 
+            IPC ipc = null;
             try{
-                return WCF_Client().GetDowId(path, isFile);
+                ipc = WCF_Client();
+                return ipc.GetDowId(path, isFile);
             }catch(Exception){}
+            finally{ CloseChannel(ipc); }
 
             return null;
         }
@@ -57,19 +66,42 @@ namespace GalneLor.Common
         public virtual string GetDowUsername(string path)
         {
 
+            IPC ipc = null;
             try{
-                return WCF_Client().GetDowUsername(path);
+                ipc = WCF_Client();
+                return ipc.GetDowUsername(path);
             }catch(Exception){}
+            finally{ CloseChannel(ipc); }
 
             return null;
         }
         
+        /// <summary>
+        /// A new factory and channel for one call; the factory closes when the caller closes the channel.
+        /// </summary>
         protected virtual IPC WCF_Client()
         {
             ChannelFactory<IPC> myNamedPipeFactory = new ChannelFactory<IPC>(
                                 new NetNamedPipeBinding(),
                                 new EndpointAddress(IPC_Parameters.PIPE_URL));
-            return myNamedPipeFactory.CreateChannel();
+            IPC channel = myNamedPipeFactory.CreateChannel();
+            ((ICommunicationObject)channel).Closed += delegate { myNamedPipeFactory.Close(); };
+            return channel;
+        }
+
+        /// <summary>
+        /// Closes the channel of a call after use, or aborts it when it cannot close (e.g. faulted).
+        /// </summary>
+        internal static void CloseChannel(object channel)
+        {
+            ICommunicationObject communication = channel as ICommunicationObject;
+            if (communication == null)
+                return;
+            try{
+                communication.Close();
+            }catch(Exception){
+                communication.Abort();
+            }
         }
     }
 
@@ -86,23 +118,29 @@ namespace GalneLor.Common
 
         public virtual bool SetSynchronizationState(bool value)
         {
+            ServiceIPC ipc = null;
             try{
        
                 var sid = System.Security.Principal.WindowsIdentity.GetCurrent().User.ToString();
 
-                return WCF_Client().SetSynchronizationState(sid, value);
+                ipc = WCF_Client();
+                return ipc.SetSynchronizationState(sid, value);
             }catch(Exception){}
+            finally{ IPC_Client.CloseChannel(ipc); }
 
             return false;
         }
 
         public virtual bool SetSynchronizationPath(string path)
         {
+            ServiceIPC ipc = null;
             try{
 
                 var sid = System.Security.Principal.WindowsIdentity.GetCurrent().User.ToString();
-                return WCF_Client().SetSynchronizationPath(sid, path);
+                ipc = WCF_Client();
+                return ipc.SetSynchronizationPath(sid, path);
             }catch(Exception){}
+            finally{ IPC_Client.CloseChannel(ipc); }
 
             return false;
         }
@@ -112,7 +150,9 @@ namespace GalneLor.Common
             ChannelFactory<ServiceIPC> myNamedPipeFactory = new ChannelFactory<ServiceIPC>(
                                 new NetNamedPipeBinding(),
                                 new EndpointAddress(IPC_Parameters.SERVICE_PIPE_URL));
-            return myNamedPipeFactory.CreateChannel();
+            ServiceIPC channel = myNamedPipeFactory.CreateChannel();
+            ((ICommunicationObject)channel).Closed += delegate { myNamedPipeFactory.Close(); };
+            return channel;
         }
     }
 

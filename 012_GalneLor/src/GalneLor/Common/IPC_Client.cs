@@ -29,13 +29,19 @@ namespace GalneLor.Common
         {
             // Any failure, including no listening client, yields an empty array rather than an
             // exception.
+            IPC ipc = null;
             try
             {
                 // return all available commands for the given file
-                return WCF_Client().GetAllowedCommands(selectedFile);
+                ipc = WCF_Client();
+                return ipc.GetAllowedCommands(selectedFile);
             }
             catch (Exception e)
             {
+            }
+            finally
+            {
+                CloseChannel(ipc);
             }
             return new ExtensionCommands[0];
 
@@ -47,41 +53,56 @@ namespace GalneLor.Common
         /// </summary>
         public virtual UInt32 SendCommand(ExtensionCommands cmd, string selectedFile)
         {
+            IPC ipc = null;
             try
             {
-                return WCF_Client().GetStatus(cmd, selectedFile);
+                ipc = WCF_Client();
+                return ipc.GetStatus(cmd, selectedFile);
 			}
 			catch( Exception e) {}
+			finally { CloseChannel(ipc); }
 			return UInt32.MaxValue;
         }
 
         public virtual long? GetDowId(string path, bool isFile)
         {
+            IPC ipc = null;
             try
             {
-                return WCF_Client().GetDowId(path, isFile);
+                ipc = WCF_Client();
+                return ipc.GetDowId(path, isFile);
             }
             catch (Exception e)
             {
+            }
+            finally
+            {
+                CloseChannel(ipc);
             }
             return null;
         }
 
         public virtual string GetDowUsername(string path)
         {
+            IPC ipc = null;
             try
             {
-                return WCF_Client().GetDowUsername(path);
+                ipc = WCF_Client();
+                return ipc.GetDowUsername(path);
             }
             catch (Exception e)
             {
+            }
+            finally
+            {
+                CloseChannel(ipc);
             }
             return null;
         }
 
         /// <summary>
         /// A new factory and channel are built on every call, so each request pays the connection
-        /// setup cost.
+        /// setup cost; the factory closes when the caller closes the channel.
         /// </summary>
         protected virtual IPC WCF_Client()
         {
@@ -89,7 +110,27 @@ namespace GalneLor.Common
               new ChannelFactory<IPC>(
                 new NetNamedPipeBinding(),
                 new EndpointAddress(IPC_Parameters.PIPE_URL));
-            return pipeFactory.CreateChannel();
+            IPC channel = pipeFactory.CreateChannel();
+            ((ICommunicationObject)channel).Closed += delegate { pipeFactory.Close(); };
+            return channel;
+        }
+
+        /// <summary>
+        /// Closes the channel of a call after use, or aborts it when it cannot close (e.g. faulted).
+        /// </summary>
+        private static void CloseChannel(object channel)
+        {
+            ICommunicationObject communication = channel as ICommunicationObject;
+            if (communication == null)
+                return;
+            try
+            {
+                communication.Close();
+            }
+            catch (Exception)
+            {
+                communication.Abort();
+            }
         }
 
     }
