@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.ServiceModel;
 using System.Threading;
 using System.Windows.Forms;
@@ -110,7 +111,7 @@ namespace GalneLor.Tests
     }
 
     /// <summary>
-    /// The client side of the IPC pipe (005).
+    /// The client side of the IPC pipe and the proxy settings (005).
     /// </summary>
     public class IpcClientTests
     {
@@ -118,6 +119,10 @@ namespace GalneLor.Tests
         {
             public readonly List<ICommunicationObject> Made = new List<ICommunicationObject>();
             protected override IPC WCF_Client() => ShellExtensionTests.Channel<IPC>(Made);
+        }
+
+        private class Proxy : ProxySingleton
+        {
         }
 
         [Fact]
@@ -130,6 +135,15 @@ namespace GalneLor.Tests
             Assert.Null(client.GetDowUsername("/sync/a.txt"));
             Assert.Equal(4, client.Made.Count);
             Assert.All(client.Made, channel => Assert.Equal(CommunicationState.Closed, channel.State));
+        }
+
+        [Fact]
+        public void SetProxyHandsBackTheConfiguredProxy()
+        {
+            IWebProxy proxy = null;
+            new Proxy { server = "proxy.local", port = 3128, login = "bob", password = "pw" }.SetProxy(ref proxy);
+            Assert.Equal(new Uri("http://proxy.local:3128"), ((WebProxy)proxy).Address);
+            Assert.Equal("bob", ((NetworkCredential)proxy.Credentials).UserName);
         }
     }
 

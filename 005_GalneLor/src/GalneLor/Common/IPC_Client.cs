@@ -203,7 +203,7 @@ namespace GalneLor.Common
         public string password { get; set; }
         public int port { get; set; }
 
-        public void SetProxy(System.Net.IWebProxy proxy)
+        public void SetProxy(ref System.Net.IWebProxy proxy)
         {
             if (server == null || "".Equals(server))
                 return;
