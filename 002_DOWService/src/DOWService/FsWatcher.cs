@@ -53,6 +53,8 @@ namespace DOWService
                 watcher.Changed -= Watcher_Changed;
                 watcher.Deleted -= Watcher_Changed;
                 watcher.Renamed -= Watcher_Renamed;
+                watcher.Dispose();
+                watcher = null;
             }
             IsRunning = false;
         }

@@ -16,7 +16,10 @@ namespace DOWService
                 item = new Synchronization(sid, DowClientChecker.GetPath(sid));
                 if (item.StartWatcher())
                 {
-                    SyncList.Add(item);
+                    lock (SyncList)
+                    {
+                        SyncList.Add(item);
+                    }
                 }
             }
             item.Running = value;
@@ -52,7 +55,10 @@ namespace DOWService
             {
                 item.StopWatcher();
             }
-            SyncList.Clear();
+            lock (SyncList)
+            {
+                SyncList.Clear();
+            }
         }
 
         public class Synchronization
@@ -93,7 +99,13 @@ namespace DOWService
                 }
                 lastCheck = DateTime.Now;
 
-                foreach (Synchronization sync in SynchronizationStates.SyncList.Where(s => path.StartsWith(s.RootPath)))
+                // the watcher's thread takes a copy, as IPC calls add to or clear the list meanwhile
+                Synchronization[] syncs;
+                lock (SynchronizationStates.SyncList)
+                {
+                    syncs = SynchronizationStates.SyncList.Where(s => path.StartsWith(s.RootPath)).ToArray();
+                }
+                foreach (Synchronization sync in syncs)
                 {
                     if (!DowClientChecker.IsSynchronizationRunning(sync.SID))
                     {

@@ -35,7 +35,7 @@ namespace GalneLor.FolderExtHandler
 			try
 			{
 				// Zip archives count as folders in Explorer, so they are kept out here.
-				if(Path.GetExtension(SelectedFile.ToString())==".zip") return false;
+				if(string.Equals(Path.GetExtension(SelectedFile.ToString()), ".zip", StringComparison.OrdinalIgnoreCase)) return false;
 			}
 			catch 
 			{}

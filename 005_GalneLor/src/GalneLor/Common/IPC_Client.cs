@@ -180,20 +180,22 @@ namespace GalneLor.Common
                     return instance;
                 
                 // Create instance
-                instance = new ProxySingleton();
+                ProxySingleton created = new ProxySingleton();
 
                 // Open the DOW key
                 Microsoft.Win32.RegistryKey dowKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(DOW_KEY, false);
 
                 if (dowKey != null)
                 {
-                    instance.ReadProxySettings(dowKey);
+                    created.ReadProxySettings(dowKey);
 
                     // Close the key
 
                     dowKey.Close();
                 }
 
+                // published only with its settings read, as the outside if takes it unlocked
+                instance = created;
                 return instance;
             }
         }
