@@ -1041,6 +1041,7 @@ namespace GalneLor.Offline.Synchronization
                             {//No more conflicts with character case on server - problem is corrected
                                 UpdateSameUrlMove(ctx, target);
                                 DbHelper.SaveChanges(ctx, true);
+                                tx.Commit();
                                 return true;
                             }
 
@@ -1183,10 +1184,6 @@ namespace GalneLor.Offline.Synchronization
             // context and the IsUploading flag from being touched by both sides at once.
             lock (DbHelper.Updating)
             {
-                // Clearing IsUploading releases WaitForUpload on the synchronizing thread. It
-                // happens inside the lock, so that thread can continue before the database update
-                // below has been saved.
-                IsUploading = false;
                 bool hasNewContext = false;
                 IDOWContext ctx = null;
 
@@ -1314,6 +1311,9 @@ namespace GalneLor.Offline.Synchronization
                 }
                 finally
                 {
+                    // Clearing IsUploading releases WaitForUpload on the synchronizing thread. It
+                    // happens last, so that thread reads HasError only after it has been set.
+                    IsUploading = false;
                     if (hasNewContext && ctx != null)
                     {
                         ctx.Dispose();
@@ -1995,7 +1995,7 @@ namespace GalneLor.Offline.Synchronization
                             if (file.Length != par.ComEntry.fileSize)
                             {
                                 md.FileSize = file.Length;
-                                ComEntry refreshedEntry = new ComEntry(Manager.GetUrlFromRelativePath(par.RealPath, true), true);
+                                ComEntry refreshedEntry = new ComEntry(Manager.GetUrlFromRelativePath(key, true), true);
                                 /*
                                  *  Timing problem: server entry has been changed after pull was finished - and the entry was not properly updated in database because of unmapping in pull process
                                  *  (MetaData could not be read at this point any files/folder have been unmapped)
@@ -2043,15 +2043,16 @@ namespace GalneLor.Offline.Synchronization
 
                         if (FileSystemService.ExistsFile(par.RealPath))
                         {
-                            // The cast fails if LastSynchronizationRemote is null. The value is
-                            // used only when no ComEntry came back with the callback.
-                            DateTime writeTime = (DateTime)md.LastSynchronizationRemote;
-                            if(par.ComEntry != null)
-                            {
-                                writeTime = par.ComEntry.TryGetLastWriteTime();
-                            }
                             try
                             {
+                                // The cast fails if LastSynchronizationRemote is null, which the
+                                // catch below logs. The value is used only when no ComEntry came
+                                // back with the callback.
+                                DateTime writeTime = (DateTime)md.LastSynchronizationRemote;
+                                if(par.ComEntry != null)
+                                {
+                                    writeTime = par.ComEntry.TryGetLastWriteTime();
+                                }
                                 FileSystemService.SetLastWriteTimeUtc(false, par.RealPath, writeTime);
                                 FileSecurity sec = FileSystemService.GetFileAccessControl(par.RealPath);
                                 using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
