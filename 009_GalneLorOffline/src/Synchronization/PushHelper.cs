@@ -127,7 +127,10 @@ namespace GalneLor.Offline.Synchronization
                             // saved, and the finally block still completes the status.
                             if (result.ServerExceptionType == ServerExceptionType.ServiceNotAvailable)
                             {
-                                OnElementSynchronized(Manager.StatusInfo.CurrentElement);
+                                // The elements not reached yet still wait for their upload, so
+                                // the run counts as failed and the change flag stays set.
+                                HasError = true;
+                                OnElementSynchronized(Manager.StatusInfo?.CurrentElement);
                                 if (hasChanges)
                                 {
                                     Log.Trace(LogSource, "Push aborted: Service not available");
@@ -153,8 +156,7 @@ namespace GalneLor.Offline.Synchronization
                             HasError = true;
                         }
 
-                        // Manager.StatusInfo is used here without the null check applied above.
-                        OnElementSynchronized(Manager.StatusInfo.CurrentElement);
+                        OnElementSynchronized(Manager.StatusInfo?.CurrentElement);
                     }
 
                     // hasChanges becomes true as soon as the loop starts one element, so saving is
@@ -165,7 +167,8 @@ namespace GalneLor.Offline.Synchronization
                         DBHelper.SaveChanges(context, false);
                     }
 
-                    if (!HasError && rTimestamp > DBHelper.LastChanged)
+                    // A stop leaves the rest of the list unpushed, so the change flag stays set.
+                    if (!HasError && !SyncStop && rTimestamp > DBHelper.LastChanged)
                         DBHelper.HasChanges = false;
                 }
             }
