@@ -182,7 +182,7 @@ namespace GalneLor.Offline
         {
             get
             {
-                var regKey = Registry.CurrentUser.OpenSubKey(CONNECTIONS);
+                using var regKey = Registry.CurrentUser.OpenSubKey(CONNECTIONS);
                 if (regKey != null)
                 {
                     var subNames = regKey.GetSubKeyNames();
@@ -379,8 +379,8 @@ namespace GalneLor.Offline
                             }
                             else
                             {
-                                // A folder that is already mapped is left untouched, and its
-                                // transaction is disposed without a commit.
+                                // A folder that is already mapped is left untouched; only the
+                                // parents' entries saved above are committed.
                                 if (!newMData.IsMappedFolder)
                                 {
                                     Log.Trace(OfflineManager.LogSource, "MetaData-entry exists, marking as mapped", toMap.url, toMap.id);
@@ -397,6 +397,10 @@ namespace GalneLor.Offline
                                     DBHelper.UnmapChildren(ctx, newRelPath);
                                     DBHelper.SaveChanges(ctx, true);
                                     Crc = 0; //force folder tree to be resent to server & loaded from server
+                                    transaction.Commit();
+                                }
+                                else
+                                {
                                     transaction.Commit();
                                 }
                             }
@@ -534,6 +538,7 @@ namespace GalneLor.Offline
                         catch (Exception e)
                         {
                             Log.WriteError(OfflineManager.LogSource, "Unmapping path" + path + " Exception: " + e);
+                            return false;
                         }
                         finally
                         {
@@ -624,6 +629,7 @@ namespace GalneLor.Offline
                         catch (Exception e)
                         {
                             Log.WriteError(OfflineManager.LogSource, "Deleting unmapped children in " + path + " Exception: " + e);
+                            return false;
                         }
                         finally
                         {
@@ -899,9 +905,10 @@ namespace GalneLor.Offline
 
         public override bool DoesPathBelongToConnection(String path)
         {
-            // A case-insensitive prefix match against the offline path.
+            // A case-insensitive prefix match against the offline path, up to a separator, so a
+            // sibling folder that begins with the same name does not match.
             path = path.ToLower();
-            if (path.StartsWith(PathConverter.OfflinePath.ToLower()))
+            if ((path + Path.DirectorySeparatorChar).StartsWith(PathConverter.OfflinePath.ToLower() + Path.DirectorySeparatorChar))
             {
                 return true;
             }

@@ -332,5 +332,35 @@ namespace GalneLor.Tests
             Assert.Equal((uint)ExtensionCommandReturnCodes.SET, _connection.ExecuteCommand(ExtensionCommands.FOLDER_OFFLINE_STARTMAPPING, Local("docs")));
             Assert.Equal(Local("docs"), asked);
         }
+
+        [Fact]
+        public void SiblingFolderBeginningWithTheRootsNameIsNotClaimed()
+        {
+            Connect();
+            WaitFor(() => _connection.ExecuteCommand(ExtensionCommands.SYNCHRONIZATIONRUNNING, Local("a.txt")) == (uint)ExtensionCommands.SYNCHRONIZATIONRUNNING, "the running engine");
+            string sibling = Path.Combine(_connection.ConnectionRoot + "2", "a.txt");
+
+            Assert.True(_connection.DoesPathBelongToConnection(Local("a.txt")));
+            Assert.False(_connection.DoesPathBelongToConnection(sibling));
+            Assert.Equal((uint)ExtensionCommandReturnCodes.UNSET, _connection.ExecuteCommand(ExtensionCommands.ICON_SYNCHRONIZED, sibling));
+            Assert.Equal((uint)ExtensionCommandReturnCodes.UNSET, _connection.ExecuteCommand(ExtensionCommands.SYNCHRONIZATIONRUNNING, sibling));
+        }
+
+        [Fact]
+        public void FolderRenamedOnlyInCaseWhileDisconnectedIsNotCreatedAgain()
+        {
+            Connect();
+            Directory.CreateDirectory(Local("Docs"));
+            File.WriteAllText(Local(Path.Combine("Docs", "a.txt")), "a");
+            WaitFor(() => ServerText("/Docs/a.txt") == "a" && Synced(Path.Combine("Docs", "a.txt")), "the first sync");
+            _connection.Disconnect(true);
+
+            Directory.Move(Local("Docs"), Local("renaming"));
+            Directory.Move(Local("renaming"), Local("docs"));
+            Connect();
+            WaitFor(() => _connection.OfflineManager.IsStartupDone, "the startup synchronization");
+            Assert.Null(_connection.DBHelper.GetMetaDataByPath(@"\docs"));
+            Assert.Null(_connection.DBHelper.GetMetaDataByPath(@"\docs\a.txt"));
+        }
     }
 }

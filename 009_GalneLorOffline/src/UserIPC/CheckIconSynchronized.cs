@@ -1,5 +1,6 @@
 using GalneLor.Common;
 using System;
+using System.IO;
 
 namespace GalneLor.Offline.UserIPC
 {
@@ -14,9 +15,10 @@ namespace GalneLor.Offline.UserIPC
 
         public override UInt32 Execute(String path)
         {
-            // Lowercased to match the keys stored by SynchronizedManager.
+            // Lowercased to match the keys stored by SynchronizedManager. The separator keeps a
+            // sibling folder that begins with the root's name out.
             path = path.ToLower();
-            if (!_manager.IsRunning || !path.StartsWith(_manager.RootPath))
+            if (!_manager.IsRunning || !(path + Path.DirectorySeparatorChar).StartsWith(_manager.RootPath + Path.DirectorySeparatorChar))
             {
                 return (UInt32)ExtensionCommandReturnCodes.UNSET;
             }

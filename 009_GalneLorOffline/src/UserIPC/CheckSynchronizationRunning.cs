@@ -1,5 +1,6 @@
 using GalneLor.Common;
 using System;
+using System.IO;
 
 namespace GalneLor.Offline.UserIPC
 {
@@ -15,8 +16,9 @@ namespace GalneLor.Offline.UserIPC
         public override UInt32 Execute(String path)
         {
             path = path.ToLower();
-            // Both checks use lowercase text, and the manager's RootPath is already lowercase.
-            if (!_manager.IsRunning || !path.StartsWith(_manager.RootPath))
+            // Both checks use lowercase text, and the manager's RootPath is already lowercase. The
+            // separator keeps a sibling folder that begins with the root's name out.
+            if (!_manager.IsRunning || !(path + Path.DirectorySeparatorChar).StartsWith(_manager.RootPath + Path.DirectorySeparatorChar))
             {
                 return (UInt32)ExtensionCommandReturnCodes.UNSET;
             }
