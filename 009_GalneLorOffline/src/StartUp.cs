@@ -97,14 +97,14 @@ namespace GalneLor.Offline
         /// <returns>the result dictionary</returns>
         private IDictionary<string, MetaData> MetaDataAsDictionary(IList<MetaData> children)
         {
-            IDictionary<string, MetaData> items = new Dictionary<string, MetaData>(children.Count);
+            IDictionary<string, MetaData> items = new Dictionary<string, MetaData>(children.Count, StringComparer.OrdinalIgnoreCase);
             foreach (MetaData cur in children)
             {
                 // database paths are always relative to root,
                 // so a conversion is needed
                 string relPath = PathConverter.RelativeToAbsolute(cur.PathString);
-                // Add throws on a duplicate key, so two database rows that map to the same
-                // absolute path abort the whole run.
+                // Keys ignore case, as the file system does. Add throws on a duplicate key, so two
+                // database rows that map to the same absolute path abort the whole run.
                 items.Add(relPath, cur);
             }
             return items;
@@ -356,8 +356,8 @@ namespace GalneLor.Offline
                 }
 
                 Send_SHCNE_UPDATEITEM(fileInfo.FullName);
-                // Keys come from MetaDataAsDictionary, and the lookup uses FullName exactly as
-                // enumerated.
+                // Keys come from MetaDataAsDictionary, and the lookup uses FullName as enumerated,
+                // ignoring case, so a folder renamed only in case is still known.
                 MetaData item = items.ContainsKey(fileInfo.FullName) ? items[fileInfo.FullName] : null;
                 if (item == null)
                 {
