@@ -224,11 +224,11 @@ namespace GalneLor.Offline.MetaDataEvent
         /// </summary>
         public bool ProcessQueueIgnoreingSemaphore(bool resetStartupSyncWhenCompleted, bool ignoreConflicts = false, IDOWContext context = null) 
         {
+            // An empty queue returns before the status is reset, so the finally block does not
+            // mark a startup sync complete that never started.
+            if (EventQueue.Count == 0) return true;
             try
             {
-                // An empty queue returns before the status is reset, so the finally block does not
-                // mark a startup sync complete that never started.
-                if (EventQueue.Count == 0) return true;
                 if (resetStartupSyncWhenCompleted)
                 {
                     Status.Reset(false, SyncProcess.LocalDBSync);
@@ -325,15 +325,20 @@ namespace GalneLor.Offline.MetaDataEvent
         }
 
         /// <summary>
-        /// The semaphore is not released if an exception escapes, since there is no try/finally
-        /// here.
+        /// The semaphore is released in finally, so an exception that escapes leaves it free for
+        /// later passes.
         /// </summary>
         public override bool ProcessQueue(bool ignoreConflicts = false, IDOWContext context = null)
         {
             QueueSemaphore.WaitOne();
-            var returnValue = ProcessQueueIgnoreingSemaphore(true, ignoreConflicts, context);
-            QueueSemaphore.Release();
-            return returnValue;
+            try
+            {
+                return ProcessQueueIgnoreingSemaphore(true, ignoreConflicts, context);
+            }
+            finally
+            {
+                QueueSemaphore.Release();
+            }
         }
 
         //Should be executed in synchronized method
