@@ -349,7 +349,7 @@ namespace GalneLor.Offline.Synchronization
                     // Parents contribute only themselves. Only non-parent, that is mapped, folders
                     // pull in their whole subfolder tree, so unmapped siblings under a parent are
                     // never queued.
-                    if (!parentIds.Contains((int)ce.DowId))
+                    if (!parentIds.Contains((long)ce.DowId))
                     {
                         localMetaData.AddRange(this.DBHelper.GetChildrenFoldersWithDowIdFrom(ctx, ce.PathString));
                     }
@@ -1069,9 +1069,11 @@ namespace GalneLor.Offline.Synchronization
                         DataInConflict.Add(result.ConflictObject);
                     }
 
-                    // Only the result of the last synchronized entry is returned. An earlier
-                    // failure is overwritten by a later success.
-                    successfull = result.IsSuccessful;
+                    // Any failed entry fails the folder, so a later success does not hide it.
+                    if (!result.IsSuccessful)
+                    {
+                        successfull = false;
+                    }
                 }
             }
 
