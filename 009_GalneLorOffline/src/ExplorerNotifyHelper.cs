@@ -30,15 +30,18 @@ namespace GalneLor.Offline {
 
         /// <summary>
         /// The path is passed as a UTF-16 string in unmanaged memory, to match the SHCNF_PATH flag;
-        /// the memory from StringToHGlobalUni is not released here.
+        /// the memory from StringToHGlobalUni is released once the call returns.
         /// </summary>
         public static void SendChangeNotify(string path) {
             // SHCNF_FLUSH is not passed, so the shell may queue the notification rather than
             // delivering it at once.
+            IntPtr item = Marshal.StringToHGlobalUni(path);
             try {
-                SHChangeNotify(ExplorerNotifyHelper.SHCNE_UPDATEITEM, ExplorerNotifyHelper.SHCNF_PATH, Marshal.StringToHGlobalUni(path), IntPtr.Zero);
+                SHChangeNotify(ExplorerNotifyHelper.SHCNE_UPDATEITEM, ExplorerNotifyHelper.SHCNF_PATH, item, IntPtr.Zero);
             } catch (DllNotFoundException) {
                 // No shell to notify where Shell32 is missing; synchronization goes on.
+            } finally {
+                Marshal.FreeHGlobal(item);
             }
         }
     }

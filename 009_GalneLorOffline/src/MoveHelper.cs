@@ -39,7 +39,7 @@ namespace GalneLor.Offline {
                 return null;
             }
             // create the new path
-            String newPath = GetPathIfSynchronized(md.DowId.Value, ce.oldname);
+            String newPath = GetPathIfSynchronized(ce.id, ce.oldname);
             if (newPath == null) {
                 Log.Trace(LogSource, "Cannot create new path from local information: " + ce.oldname + " -> ask server for the new path");
                 // … if there is no local path name, ask the server for the clean path name

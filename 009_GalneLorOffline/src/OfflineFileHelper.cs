@@ -26,6 +26,7 @@ namespace GalneLor.Offline {
                 // A failed delete is only logged; creation is still attempted and its result
                 // returned.
                 Log.Write("SYNC", LogLevel.Error, "Error deleting hidden file: " + e.ToString(), null, null, dowId);
+                helper.RemoveIgnoreEvent(MetaDataEventType.Delete, path);
             }
             return CreateByIdAndFolderPath(dowId, pathString);
         }
