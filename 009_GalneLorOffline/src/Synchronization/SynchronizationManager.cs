@@ -96,7 +96,10 @@ namespace GalneLor.Offline.Synchronization
             Synchronizer.ElementChanged += Helper_ElementChanged;
             Synchronizer.ElementSynchronized += Helper_ElementSynchronized;
             Synchronizer.ElementMoved += Helper_ElementMoved;
+            // The synchronizer's status events reach both handlers, which do the same thing, so
+            // each such event is forwarded twice.
             Synchronizer.StatusChanged += PushHelper_ProgressChanged;
+            Synchronizer.StatusChanged += PullHelper_ProgressChanged;
 
             PushHelper.ElementChanged += Helper_ElementChanged;
             PushHelper.ElementSynchronized += Helper_ElementSynchronized;
