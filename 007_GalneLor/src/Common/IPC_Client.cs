@@ -96,7 +96,7 @@ namespace GalneLor.Common
         {
             var pipeFactory = new ChannelFactory<IPC>(new NetNamedPipeBinding(), new EndpointAddress(IPC_Parameters.PIPE_URL));
             var channel = pipeFactory.CreateChannel();
-            ((ICommunicationObject)channel).Closed += delegate { pipeFactory.Close(); };
+            ((ICommunicationObject)channel).Closed += delegate { if (pipeFactory.State == CommunicationState.Opened) pipeFactory.Close(); };
             return channel;
         }
 

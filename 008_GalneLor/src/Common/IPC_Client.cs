@@ -117,7 +117,7 @@ namespace GalneLor.Common
 			EndpointAddress endpoint = new EndpointAddress(IPC_Parameters.PIPE_URL);
 			ChannelFactory<IPC> factory = new ChannelFactory<IPC>(binding, endpoint);
 			IPC channel = factory.CreateChannel();
-			((ICommunicationObject)channel).Closed += delegate { factory.Close(); };
+			((ICommunicationObject)channel).Closed += delegate { if (factory.State == CommunicationState.Opened) factory.Close(); };
 			return channel;
 		}
 

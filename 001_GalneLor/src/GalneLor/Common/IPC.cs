@@ -126,7 +126,7 @@ namespace GalneLor.Common
                     IPC_Parameters.PIPE_URL));
 
             IPC channel = pipeFactory.CreateChannel();
-            ((ICommunicationObject)channel).Closed += delegate { pipeFactory.Close(); };
+            ((ICommunicationObject)channel).Closed += delegate { if (pipeFactory.State == CommunicationState.Opened) pipeFactory.Close(); };
             return channel;
         }
 

@@ -85,7 +85,7 @@ namespace GalneLor.Common
                                 new NetNamedPipeBinding(),
                                 new EndpointAddress(IPC_Parameters.PIPE_URL));
             IPC channel = myNamedPipeFactory.CreateChannel();
-            ((ICommunicationObject)channel).Closed += delegate { myNamedPipeFactory.Close(); };
+            ((ICommunicationObject)channel).Closed += delegate { if (myNamedPipeFactory.State == CommunicationState.Opened) myNamedPipeFactory.Close(); };
             return channel;
         }
 
@@ -151,7 +151,7 @@ namespace GalneLor.Common
                                 new NetNamedPipeBinding(),
                                 new EndpointAddress(IPC_Parameters.SERVICE_PIPE_URL));
             ServiceIPC channel = myNamedPipeFactory.CreateChannel();
-            ((ICommunicationObject)channel).Closed += delegate { myNamedPipeFactory.Close(); };
+            ((ICommunicationObject)channel).Closed += delegate { if (myNamedPipeFactory.State == CommunicationState.Opened) myNamedPipeFactory.Close(); };
             return channel;
         }
     }

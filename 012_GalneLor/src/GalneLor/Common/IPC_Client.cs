@@ -111,7 +111,7 @@ namespace GalneLor.Common
                 new NetNamedPipeBinding(),
                 new EndpointAddress(IPC_Parameters.PIPE_URL));
             IPC channel = pipeFactory.CreateChannel();
-            ((ICommunicationObject)channel).Closed += delegate { pipeFactory.Close(); };
+            ((ICommunicationObject)channel).Closed += delegate { if (pipeFactory.State == CommunicationState.Opened) pipeFactory.Close(); };
             return channel;
         }
 
