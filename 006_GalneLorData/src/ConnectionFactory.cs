@@ -77,16 +77,16 @@ namespace GalneLor.Data
         // Ajout simple
         public Connection Add(Connection con)
         {
-            // The lookup and the insert take the lock separately, so two threads adding the same
-            // name at once can both insert.
-            Connection existingCon = FindByName(con.ConType, con.name);
-            if (existingCon != null)
-            {
-                return existingCon;
-            }
-
+            // The lookup and the insert hold the lock together (FindByName takes it again), so two
+            // threads adding the same name at once insert it once.
             lock (familyLock)
             {
+                Connection existingCon = FindByName(con.ConType, con.name);
+                if (existingCon != null)
+                {
+                    return existingCon;
+                }
+
                 connList.Add(con);
             }
 

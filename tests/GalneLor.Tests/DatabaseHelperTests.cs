@@ -84,6 +84,24 @@ namespace GalneLor.Tests
         }
 
         [Fact]
+        public void AMoveBackClearsTheOldPathAndAFolderMoveKeepsADeeperRepeat()
+        {
+            Add(@"\a.txt", false, dowId: 20);
+            Add(@"\docs", true);
+            Add(@"\docs\x\docs\b.txt", false);
+            using (IDOWContext ctx = _db.GetNewContext())
+            {
+                _db.MoveMetaData(ctx, @"\a.txt", @"\c.txt");
+                _db.SaveChanges(ctx);
+                _db.MoveMetaData(ctx, @"\c.txt", @"\a.txt");
+                _db.MoveMetaData(ctx, @"\docs", @"\papers");
+                _db.SaveChanges(ctx);
+            }
+            Assert.Null(_db.GetMetaDataByPath(@"\a.txt").OldPathString);
+            Assert.NotNull(_db.GetMetaDataByPath(@"\papers\x\docs\b.txt"));
+        }
+
+        [Fact]
         public void StatusQueriesFindTheRowsTheEngineMarks()
         {
             var uploading = Add(@"\up.txt", false, dowId: 1);

@@ -279,7 +279,7 @@ namespace GalneLor.Data.Database
                 md.OldPathString = null;
             else if (md.DowId.HasValue && string.IsNullOrEmpty(md.OldPathString))
                 md.OldPathString = md.PathString;
-            else if (string.Equals(md.OldPathString, md.PathString))
+            else if (string.Equals(md.OldPathString, newPath))
                 md.OldPathString = null;
 
 
@@ -295,12 +295,12 @@ namespace GalneLor.Data.Database
 
                 foreach (MetaData child in GetChildrenFrom(ctx, old_base))
                 {
-                    // Replace rewrites every occurrence, not just the leading one, so a repeated
-                    // segment deeper in a child path is also changed.
-                    child.PathString = child.PathString.Replace(old_base, newPath);
+                    // Only the leading folder part is rewritten, so a repeated segment deeper in a
+                    // child path stays.
+                    child.PathString = newPath + child.PathString.Substring(old_base.Length);
 
-                    if (child.OldPathString != null)
-                        child.OldPathString = child.OldPathString.Replace(old_base, newPath);
+                    if (child.OldPathString != null && child.OldPathString.StartsWith(old_base))
+                        child.OldPathString = newPath + child.OldPathString.Substring(old_base.Length);
                 }
             }
         }

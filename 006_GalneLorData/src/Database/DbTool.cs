@@ -103,15 +103,22 @@ namespace GalneLor.Data.Database
                 // its own.
                 var con = connection ?? OpenConnection();
 
-                DbCommand com = new SQLiteCommand(con);
-                com.CommandText = command;
+                try
+                {
+                    using (DbCommand com = new SQLiteCommand(con))
+                    {
+                        com.CommandText = command;
 
-                com.ExecuteNonQuery();
-
-                // A connection passed in is left open for the caller. If the command throws, a
-                // connection opened here is not closed.
-                if (connection == null)
-                    CloseConnection(con);
+                        com.ExecuteNonQuery();
+                    }
+                }
+                finally
+                {
+                    // A connection passed in is left open for the caller. One opened here is
+                    // closed, also when the command throws.
+                    if (connection == null)
+                        CloseConnection(con);
+                }
             }
         }
 
@@ -125,22 +132,28 @@ namespace GalneLor.Data.Database
                 var cn = connection ?? OpenConnection();
 
 
-                using (var cmd = new SQLiteCommand(command, cn))
-                using (SQLiteDataReader reader = cmd.ExecuteReader())
-                    while (reader.Read())
-                    {
-                        // Rows with no columns are skipped, so the result holds one object array
-                        // per row that has at least one value. DBNull values are kept as they are.
-                        if (reader.FieldCount <= 0) continue;
-                        var values = new object[reader.FieldCount];
-                        for (var i = 0; i < reader.FieldCount; i++)
+                try
+                {
+                    using (var cmd = new SQLiteCommand(command, cn))
+                    using (SQLiteDataReader reader = cmd.ExecuteReader())
+                        while (reader.Read())
                         {
-                            values[i] = reader.GetValue(i);
+                            // Rows with no columns are skipped, so the result holds one object array
+                            // per row that has at least one value. DBNull values are kept as they are.
+                            if (reader.FieldCount <= 0) continue;
+                            var values = new object[reader.FieldCount];
+                            for (var i = 0; i < reader.FieldCount; i++)
+                            {
+                                values[i] = reader.GetValue(i);
+                            }
+                            res.Add(values);
                         }
-                        res.Add(values);
-                    }
-                if (connection == null)
-                    CloseConnection(cn);
+                }
+                finally
+                {
+                    if (connection == null)
+                        CloseConnection(cn);
+                }
             }
             return res;
         }
@@ -151,7 +164,9 @@ namespace GalneLor.Data.Database
         /// </summary>
         protected void InitDatabase()
         {
-            var connection = OpenConnection();
+            // Disposed at the end of the method, so the connection is closed also when a statement
+            // throws.
+            using var connection = OpenConnection();
             var command =
                 "CREATE TABLE IF NOT EXISTS [MetaData] ([Id] INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL,[DowId] INTEGER NULL,[PathString] TEXT NOT NULL,[LastModified] INTEGER NOT NULL,[HashValue] TEXT NULL,[LastSynchronizationRemote] INTEGER NULL,[LastSynchronizationLocal] INTEGER NULL,[OldPathString] TEXT NULL,[FileSize] integer NULL,[IsFolder] BOOLEAN NOT NULL DEFAULT 0,[IsMappedFolder] BOOLEAN NOT NULL DEFAULT 0,[Status] integer NOT NULL DEFAULT 0,[WDPathString] TEXT NULL);";
             ExecuteNonQuery(command, connection);
