@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Xml;
 using GalneLor.Common;
 using GalneLor.Common.ServerData;
 using GalneLor.WebCommunication;
@@ -256,9 +258,106 @@ namespace GalneLor.Tests
             Assert.Equal(@"1\docs", folder.oldname);
             Assert.Equal(ServerExceptionType.NotFound, _client.GetInfo(new ComEntry(1, Url(""), false)).ServerEx.Code);
 
+            // a connection set after a REST call is the one the next REST call uses
+            WebCommunicationService other = _store.Client("alice", "wrong");
+            Assert.NotNull(other.GetInfo(folder).ServerEx);
+            other.connInfo = new ConnectionInfo("alice", "secret", "test", _store.RootUrl, StorageServerFixture.StartPath);
+            Assert.Null(other.GetInfo(folder).ServerEx);
+
             var rest = new RalraRo.Rest.RestService(_store.RootUrl.Replace("/probdav", ""), "alice", "secret");
             Assert.Equal(ClientVersionState.OK, rest.CheckWindowsClientVersion("2.1").State);
             Assert.Equal(ClientVersionState.INVALID, rest.CheckWindowsClientVersion("1.9").State);
+        }
+
+        [Fact]
+        public void CommandsSendWellFormedXmlAndTakeTheAnswersOfOtherServers()
+        {
+            // a server that parses the PROPFIND body gets well-formed XML
+            var propfind = new CannedRequest("<D:multistatus xmlns:D='DAV:'/>");
+            new PropfindProbe(_client.connInfo).Send(propfind);
+            var body = new XmlDocument();
+            body.LoadXml(propfind.Sent);
+            Assert.Equal("DAV:", body.DocumentElement.NamespaceURI);
+
+            // the newest version of a version tree has an empty successor set
+            string tree = "<D:multistatus xmlns:D='DAV:'>" + Version("1", "<D:href>/probdav/a.txt?version=2</D:href>") + Version("2", "") + "</D:multistatus>";
+            var report = new ReportProbe(_client.connInfo);
+            report.Send(new CannedRequest(tree));
+            Assert.Equal(new[] { "1", "2" }, ((List<FileVersion>)report.GetResult()).Select(v => v.Label));
+
+            // an OPTIONS answer without Allow offers nothing
+            var options = new OptionsProbe(_client.connInfo);
+            options.Send(new CannedRequest(""));
+            Assert.Empty((ComEntryOptions[])options.GetResult());
+        }
+
+        private static string Version(string number, string successors)
+        {
+            return "<D:response><D:propstat><D:prop><D:version-name>" + number + "</D:version-name><D:creator-displayname>alice</D:creator-displayname>"
+                + "<D:label-name-set><D:label-name>" + number + "</D:label-name></D:label-name-set><D:successor-set>" + successors + "</D:successor-set>"
+                + "</D:prop><D:status>HTTP/1.1 200 OK</D:status></D:propstat></D:response>";
+        }
+
+        /// <summary>
+        /// A request that keeps the body it is given and answers with the given body and no
+        /// headers, as another server may.
+        /// </summary>
+        private sealed class CannedRequest : WebRequest
+        {
+            private readonly MemoryStream _sent = new MemoryStream();
+            private readonly string _answer;
+
+            public CannedRequest(string answer)
+            {
+                _answer = answer;
+            }
+
+            public string Sent => Encoding.UTF8.GetString(_sent.ToArray());
+
+            public override WebHeaderCollection Headers { get; set; } = new WebHeaderCollection();
+
+            public override Stream GetRequestStream() => _sent;
+
+            public override WebResponse GetResponse() => new CannedResponse(_answer);
+        }
+
+        private sealed class CannedResponse : WebResponse
+        {
+            private readonly string _body;
+
+            public CannedResponse(string body)
+            {
+                _body = body;
+            }
+
+            public override WebHeaderCollection Headers { get; } = new WebHeaderCollection();
+
+            public override Stream GetResponseStream() => new MemoryStream(Encoding.UTF8.GetBytes(_body));
+
+            public override void Close()
+            {
+            }
+        }
+
+        private sealed class PropfindProbe : PropfindDav
+        {
+            public PropfindProbe(ConnectionInfo connInfo) : base(connInfo, new List<ComEntry>(), false, 1) { }
+
+            public void Send(WebRequest request) => DoSend(request);
+        }
+
+        private sealed class ReportProbe : ReportDav
+        {
+            public ReportProbe(ConnectionInfo connInfo) : base(connInfo) { }
+
+            public void Send(WebRequest request) => DoSend(request);
+        }
+
+        private sealed class OptionsProbe : OptionsDav
+        {
+            public OptionsProbe(ConnectionInfo connInfo) : base(connInfo) { }
+
+            public void Send(WebRequest request) => DoSend(request);
         }
     }
 }

@@ -26,8 +26,8 @@ namespace GalneLor.WebCommunication
         protected override WebResponse DoSend(WebRequest request)
         {
             WebResponse response = CreateResponse(request);
-            // A missing Allow header yields null here, which GetOptions cannot split.
-            string allowStr = response.Headers["Allow"];
+            // A missing Allow header is taken as an empty one, which gives no options.
+            string allowStr = response.Headers["Allow"] ?? "";
             result = GetOptions(allowStr);
             return response;
         }

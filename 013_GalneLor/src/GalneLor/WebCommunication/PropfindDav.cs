@@ -210,7 +210,7 @@ namespace GalneLor.WebCommunication
 
         protected override WebResponse DoSend(WebRequest request)
         {
-            string sBody = "<?xml version='1.0' encoding='utf-8'?><D:propfind><D:prop><D:creationdate/><D:getlastmodified/><D:getcontentlength/><DOW:dow_creationdate/><DOW:dow_getlastmodified/><DOW:lastwritetime/><DOW:oid/><DOW:ETag/><D:resourcetype/></D:prop></D:propfind>\n";
+            string sBody = "<?xml version='1.0' encoding='utf-8'?><D:propfind xmlns:D='DAV:' xmlns:DOW='urn:GalneLor:'><D:prop><D:creationdate/><D:getlastmodified/><D:getcontentlength/><DOW:dow_creationdate/><DOW:dow_getlastmodified/><DOW:lastwritetime/><DOW:oid/><DOW:ETag/><D:resourcetype/></D:prop></D:propfind>\n";
             // The depth value is mapped to a header: any non-zero value sends "1", meaning the
             // item and its direct children, and 0 sends only the item itself.
             request.Headers.Add("Depth", depth != 0 ? "1" : "0");
@@ -232,7 +232,15 @@ namespace GalneLor.WebCommunication
 
             // Sende die Anfrage und bekomme die Antwort
             WebResponse response = CreateResponse(request);
-            ParseXml(response.GetResponseStream());
+            try
+            {
+                ParseXml(response.GetResponseStream());
+            }
+            catch
+            {
+                response.Close();
+                throw;
+            }
             return response;
         }
     }

@@ -217,8 +217,7 @@ namespace GalneLor.WebCommunication
         {
             // Clean up
             webClient.CancelAsync();
-            // The delegate type differs from the one subscribed in DoCommand.
-            webClient.UploadDataCompleted -= new UploadDataCompletedEventHandler(AsyncUploadCompleted);
+            webClient.UploadFileCompleted -= new UploadFileCompletedEventHandler(AsyncUploadCompleted);
             webClient.UploadProgressChanged -= new UploadProgressChangedEventHandler(WebClient_UploadProgressChanged);
 
             lock (locker)

@@ -31,9 +31,9 @@ namespace GalneLor.WebCommunication
 
             XmlNamespaceManager nsmnr = XmlSetNameSpaces(doc);
 
-            // An element is kept only when version name, creator, label set and a successor href
-            // are all present. If any one is missing, the whole version is skipped silently. An
-            // empty history therefore gives an empty list, not null.
+            // An element is kept only when version name, creator, label set and successor set are
+            // all present. If any one is missing, the whole version is skipped silently. An empty
+            // history therefore gives an empty list, not null.
             for (XmlNode child = doc.DocumentElement.FirstChild; child != null; child = child.NextSibling)
             {
                 string versionname = "";
@@ -77,12 +77,10 @@ namespace GalneLor.WebCommunication
                 if ((successorNode == null))
                     continue;
 
-                // Only the first successor href is kept.
+                // Only the first successor href is kept; the newest version has none.
                 XmlNode hrefNode = successorNode.SelectSingleNode("webdav:href", nsmnr);
-                if ((hrefNode == null))
-                    continue;
-
-                successor = hrefNode.InnerText;
+                if ((hrefNode != null))
+                    successor = hrefNode.InnerText;
                 var version = new FileVersion();
                 version.Label = labels;
                 version.VersionName = versionname;

@@ -106,8 +106,8 @@ namespace GalneLor.WebCommunication
             {
                 return _connInfo;
             }
-            // Any assignment drops the cookie jar, because cookies belong to the previous
-            // connection.
+            // Any assignment drops the cookie jar and the REST service, because both belong to
+            // the previous connection.
             set
             {
                 if (value != _connInfo &&
@@ -115,6 +115,7 @@ namespace GalneLor.WebCommunication
                     _connInfo.CredentialsChanged -= ConnInfo_CredentialsChanged;
                 _connInfo = value;
                 Cookies = new CookieContainer();
+                _restService = null;
                 if (_connInfo != null)
                     _connInfo.CredentialsChanged += ConnInfo_CredentialsChanged;
             }
@@ -123,8 +124,9 @@ namespace GalneLor.WebCommunication
         #region Rest
         RestService _restService = null;
         /// <summary>
-        /// Built lazily from the current connection and cleared in ConnInfo_CredentialsChanged, so
-        /// the next access uses the new login and password.
+        /// Built lazily from the current connection and cleared when the connection is assigned and
+        /// in ConnInfo_CredentialsChanged, so the next access uses the new server, login and
+        /// password.
         /// </summary>
         private RestService RestService
         {
