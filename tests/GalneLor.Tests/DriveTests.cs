@@ -22,7 +22,27 @@ namespace GalneLor.Tests
         private const uint OPEN = MyWorkerClass.FILE_OPEN, CREATE = MyWorkerClass.FILE_CREATE;
         private readonly StorageServerFixture _store = new StorageServerFixture(quota: 1000);
         private readonly WebCommunicationService _server;
+        private readonly FlakyService _service = new FlakyService();
         private readonly COnlineConnection _connection;
+
+        /// <summary>
+        /// The drive's service, whose next upload call can be made to throw as on a network
+        /// failure.
+        /// </summary>
+        private sealed class FlakyService : WebCommunicationService, ICommunicationService
+        {
+            public bool FailNextUpload;
+
+            Result ICommunicationService.Upload(ComEntry ce, string filePath, Action<EntryServerInfo> execute, bool async, bool copyForUpload, bool skipProppatch)
+            {
+                if (FailNextUpload)
+                {
+                    FailNextUpload = false;
+                    throw new System.Net.WebException("The network is down");
+                }
+                return Upload(ce, filePath, execute, async, copyForUpload, skipProppatch);
+            }
+        }
 
         public DriveTests()
         {
@@ -33,7 +53,7 @@ namespace GalneLor.Tests
             _server.MkDir(new ComEntry(_store.RootUrl + "/empty", false));
             Upload("/docs/a.txt", "hello");
 
-            _connection = (COnlineConnection)ConnectionFactory.GetInstance().Create(ConnectionType.WEBDAV, new WebCommunicationService(),
+            _connection = (COnlineConnection)ConnectionFactory.GetInstance().Create(ConnectionType.WEBDAV, _service,
                 "drive" + Guid.NewGuid().ToString("N").Substring(0, 8), "alice", "secret", 10000, _store.RootUrl, "K", "DAM alice");
             Assert.Equal(0, _connection.Connect());
             Assert.Equal(1, _connection.loaded);
@@ -129,6 +149,33 @@ namespace GalneLor.Tests
             Assert.Equal(MyWorkerClass.STATUS_ACCESS_DENIED, Ecvfs.Close(file));
             Assert.Equal(new object[] { GalneLor.Common.Messages.ConnectionMessage.UPLOAD_FAILED }, messages);
             Assert.Null(ServerText("/big.bin"));
+        }
+
+        private static int WriteAndClose(string path, string content)
+        {
+            EcvfsFile file = Open(path, CREATE);
+            Assert.Equal(0, Ecvfs.Write(file, 0, Encoding.UTF8.GetBytes(content)));
+            return Ecvfs.Close(file);
+        }
+
+        [Fact]
+        public void AnUploadCallThatThrowsFailsItsCloseAndLaterUploadsStillRun()
+        {
+            _service.FailNextUpload = true;
+            Assert.Equal(MyWorkerClass.STATUS_ACCESS_DENIED, WriteAndClose("K:\\docs\\failed.txt", "failed"));
+            // the file waits in the delayed list, which takes files last changed a while ago
+            System.Threading.Thread.Sleep(2000);
+            Assert.Equal(0, WriteAndClose("K:\\docs\\next.txt", "next"));
+            Assert.Equal("next", ServerText("/docs/next.txt"));
+            SyncEngineTests.WaitFor(() => ServerText("/docs/failed.txt") == "failed", "the retried upload");
+        }
+
+        [Fact]
+        public void AListedFileOpensUnderAnotherLetterCase()
+        {
+            List("K:\\docs");
+            Assert.Equal(0, Ecvfs.Create("K:\\docs\\A.TXT", MyWorkerClass.FILE_OPEN_IF, false, out EcvfsFile file));
+            Assert.Equal(0, Ecvfs.Close(file));
         }
 
         [Fact]

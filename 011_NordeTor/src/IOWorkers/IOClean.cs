@@ -34,8 +34,8 @@ namespace NordeTor.IOWorkers
             {
                 sBlck->Status = MyWorkerClass.STATUS_SUCCESS;
 
-                // Skips the remote delete when the only flag set is cDirDeleted.
-                if (0 != (dir.Options & ~DirEntry.OverlayOption.cDirDeleted))
+                // Skips the remote delete when the entry is already deleted on the server.
+                if (0 == (dir.Options & DirEntry.OverlayOption.cDirDeleted))
                 {
                     if (conn.CheckDeletedElement(dir))
                     {

@@ -129,9 +129,10 @@ namespace GalneLor.Online {
     public DirEntry AddDirEntry(DirEntry entry) {
       lock (entriesLock) {
         // When Add fails, the entry already stored is returned, so callers must use the result and
-        // not their own object.
+        // not their own object. It is found by the set's own order, which ignores case and a
+        // trailing backslash.
         if (!entries.Add(entry)) {
-          return FindDirEntryByName(entry.path);
+          return entries.FirstOrDefault(e => new ByPath().Compare(e, entry) == 0);
         }
         return entry;
       }

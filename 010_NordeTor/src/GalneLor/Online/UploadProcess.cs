@@ -54,7 +54,7 @@ namespace GalneLor.Online {
           var md = conn.DBHelper.GetMetaDataByPath(pdir.path);
           // This counter counts uploads that are still pending; finalizeUpload processes the
           // delayed list only once it drops back to zero.
-          this.uploadEventCount++;
+          Interlocked.Increment(ref uploadEventCount);
           ComEntryUpload(dir, md);
         }
       }
@@ -133,7 +133,7 @@ namespace GalneLor.Online {
     private bool ComEntryUpload(ComEntry ce, MetaData md) {
       // Held until Completed or a failure path releases it, so only one upload runs at a time.
       UploadSemaphore.WaitOne();
-      uploadEventCount--;
+      Interlocked.Decrement(ref uploadEventCount);
       if (queue.ContainsKey(md.WDPathString)) {
         // Releases the semaphore here because no upload callback will follow.
         UploadSemaphore.Release();
@@ -179,6 +179,12 @@ namespace GalneLor.Online {
       catch (Exception ex) {
         Log.Write("ONLINE ", GalneLor.Logging.LogLevel.Error,
             "Upload exception 1: path" + md.WDPathString + "\n trace:" + ex.StackTrace);
+        // No upload callback follows: the path leaves the queue, the semaphore is released and a
+        // waiting close is failed as for an upload that reports an error.
+        queue.TryRemove(md.WDPathString, out _);
+        releaseUploadSemaphore();
+        if (dir != null)
+          conn.EndOfTheClosePending(dir.pirp, dir, 0xc0000022 /* ACCESS_DENIED */);
         return false;
       }
       return true;
