@@ -284,13 +284,16 @@ namespace GalneLor.Offline
                 {
                         // Taking and at once releasing ConflictSolving waits for any
                         // SolveConflicts thread still running to finish before synchronization
-                        // resumes.
+                        // resumes. The flag is read and cleared while it is held, so of two
+                        // resumes for the same conflicts (Stop during an automatic solve) only
+                        // one releases Synchronizing.
                         ConflictSolving.WaitOne();
-                        ConflictSolving.Release();
+                        bool hadConflicts = HasConflicts;
                         HasConflicts = false;
+                        ConflictSolving.Release();
                         // Synchronizing is only released while the synchronized manager runs, so a
                         // resume after the manager stopped does not raise the semaphore count.
-                        if (SyncManager.IsRunning)
+                        if (hadConflicts && SyncManager.IsRunning)
                         {
                                 Synchronizing.Release();
                         }

@@ -153,7 +153,15 @@ namespace GalneLor.Tests
 
         private static string LocalText(string path)
         {
-            return File.Exists(path) ? File.ReadAllText(path) : null;
+            try
+            {
+                return File.Exists(path) ? File.ReadAllText(path) : null;
+            }
+            catch (IOException)
+            {
+                // the engine is still writing the file
+                return null;
+            }
         }
 
         [Fact]
