@@ -104,14 +104,6 @@ namespace GalneLor.ViewModel
         {
             Log.Trace(Data.Global.LOG_SOURCE, "Processing update " + file);
 
-            // An update whose server info has no checksum is not run.
-            if (string.IsNullOrEmpty(UpdateInfo.CRC))
-            {
-                HasError = true;
-                Log.WriteWarning(GalneLor.Data.Global.LOG_SOURCE, "Update has no crc!");
-                return;
-            }
-
             if (!string.IsNullOrEmpty(UpdateInfo.CRC))
             {
                 Log.Trace(GalneLor.Data.Global.LOG_SOURCE, "Update server crc: " + UpdateInfo.CRC);
@@ -137,6 +129,13 @@ namespace GalneLor.ViewModel
                     Log.WriteWarning(GalneLor.Data.Global.LOG_SOURCE, "Update CRCs are not equal!");
                     return;
                 }
+            }
+            else
+            {
+                // An update whose server info has no checksum is not run.
+                HasError = true;
+                Log.WriteWarning(GalneLor.Data.Global.LOG_SOURCE, "Update has no crc!");
+                return;
             }
 
             Process updateProcess = new Process();

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Windows.Input;
 using GalneLor.Common;
 using GalneLor.Common.Tools;
@@ -116,7 +115,7 @@ namespace GalneLor.ViewModel
                 if (string.IsNullOrWhiteSpace(OfflinePath) || !Path.IsPathRooted(OfflinePath))
                     return Strings.ErrorNoValidSynchronizationPath;
                 string accountFolder = Path.Combine(OfflinePath, AccountName.Trim());
-                if (_fileSystemService.ExistsDirectory(accountFolder) && Directory.EnumerateFileSystemEntries(accountFolder).Any())
+                if (_fileSystemService.ExistsDirectory(accountFolder) && !_fileSystemService.IsFolderEmpty(accountFolder))
                     return Strings.FolderIsNotEmpty + Environment.NewLine + accountFolder;
             }
             return null;
@@ -138,7 +137,6 @@ namespace GalneLor.ViewModel
 
             RegistryHelper.SettingOfflinePath = OfflinePath.TrimEnd('\\', '/');
             var connection = new UiConnection(ConnectionRegistryHelper.GetNextConnectionKey(), AccountName.Trim());
-            connection.Name = AccountName.Trim();
             connection.Login = Login.Trim();
             connection.Password = Password;
             connection.AutoconnectSync = StartSynchronization;
