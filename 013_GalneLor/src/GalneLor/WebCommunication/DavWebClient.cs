@@ -20,13 +20,12 @@ namespace GalneLor.WebCommunication
         }
 
         /// <summary>
-        /// A new client for each transfer, with the connection's credentials, proxy and cookies.
+        /// A new client for each transfer, with the connection's proxy and cookies.
         /// </summary>
         protected DOWWebClient CreateWebClient(CookieContainer cookieContainer)
         {
             var client = new DOWWebClient(this, cookieContainer, timeout);
             client.Proxy = GetProxy();
-            AddHeaders(client.Headers, 0, null);
             return client;
         }
     }

@@ -39,6 +39,7 @@ namespace GalneLor.WebCommunication.Dav
             using (DOWWebClient client = CreateWebClient(cookieContainer))
             using (var done = new ManualResetEvent(false))
             {
+                AddHeaders(client.Headers, 0, null);
                 if (progressChanged != null)
                     client.DownloadProgressChanged += (s, e) => progressChanged(e);
                 client.DownloadFileCompleted += (s, e) =>

@@ -10,23 +10,20 @@ namespace GalneLor.WebCommunication.Dav
     /// </summary>
     public class HeadDav : DavCommand
     {
-        private readonly ComEntry ce;
-
         public HeadDav(ConnectionInfo connInfo, ComEntry ce) : base(connInfo, "HEAD")
         {
-            this.ce = ce;
         }
 
         protected override WebResponse DoSend(WebRequest request)
         {
-            if (!String.IsNullOrEmpty(ce.label))
-                request.Headers["Label"] = ce.label;
+            if (!String.IsNullOrEmpty(entry.label))
+                request.Headers["Label"] = entry.label;
             WebResponse response = CreateResponse(request);
             // Size and time of the element, or of the version asked for.
-            if (ce.isfile)
-                ce.fileSize = response.ContentLength;
+            if (entry.isfile)
+                entry.fileSize = response.ContentLength;
             if (response.Headers["Last-Modified"] != null)
-                ce.changeDate = DavConverHelper.GetDateTimeFromGMT(response.Headers["Last-Modified"]);
+                entry.changeDate = DavConverHelper.GetDateTimeFromGMT(response.Headers["Last-Modified"]);
             return response;
         }
     }
