@@ -77,7 +77,8 @@ namespace NordeTor
         {
             ComEntry ce = Entry(dir, url);
             int x = ToStatus(service.MkDir(ce));
-            if (x == MyWorkerClass.STATUS_SUCCESS && ToStatus(service.Exists(ce)) == MyWorkerClass.STATUS_SUCCESS)
+            // The MKCOL answer carries the new folder's id.
+            if (x == MyWorkerClass.STATUS_SUCCESS)
                 dir.id = ce.id;
             return x;
         }
@@ -113,7 +114,7 @@ namespace NordeTor
             if (!bUpload || !dir.isfile || dir.dref > 0 || 0 == (dir.Options & (DirEntry.OverlayOption.cFlaggedDirty | DirEntry.OverlayOption.cFlaggedAdded)))
                 return MyWorkerClass.STATUS_SUCCESS;
 
-            FileHelper.CloseCacheFile(conn, dir);
+            // Reads the size through the open write handle and closes it.
             FileHelper.SetRealCacheFileSize(conn, dir);
             dir.url = new string(url);
             dir.CreateMeta(conn.DBHelper, true);
@@ -181,14 +182,12 @@ namespace NordeTor
         }
 
         /// <summary>
-        /// Forgets the lock flag here; bUnlock also releases the server's lock.
+        /// Forgets the lock flag and token here; the server's lock is given back by Unlock.
         /// </summary>
         public void ReleaseLockToken(DirEntry dir, EnumLockFlag flag, int bUnlock)
         {
             if (dir.LockToken != flag)
                 return;
-            if (bUnlock != 0 && dir.locktoken != null)
-                service.Unlock(new ComEntry(dir.id, dir.url, dir.isfile) { locktoken = dir.locktoken });
             dir.locktoken = null;
             dir.LockToken = EnumLockFlag.cNone;
         }
