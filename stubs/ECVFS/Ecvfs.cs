@@ -159,8 +159,6 @@ namespace NordeTor
 
         [ThreadStatic] private static uint lastError;
 
-        internal static void SetLastError(uint error) { lastError = error; }
-
         public static uint GetLastError() { return lastError; }
 
         public static void Sleep(int milliseconds) { Thread.Sleep(milliseconds); }
@@ -203,11 +201,6 @@ namespace NordeTor
             return Kernel32.SetFilePointer((IntPtr)h, distance, high, method);
         }
 
-        public static unsafe bool ReadFile(void* h, byte* buffer, uint count, uint* done, void* overlapped)
-        {
-            return Kernel32.ReadFile((IntPtr)h, buffer, count, done, overlapped) != 0;
-        }
-
         public static unsafe bool WriteFile(void* h, byte* buffer, uint count, uint* done, void* overlapped)
         {
             return Kernel32.WriteFile((IntPtr)h, buffer, count, done, overlapped) != 0;
@@ -230,9 +223,6 @@ namespace NordeTor
 
             [DllImport("kernel32.dll", SetLastError = true)]
             public static extern uint SetFilePointer(IntPtr h, int distance, int* high, uint method);
-
-            [DllImport("kernel32.dll", SetLastError = true)]
-            public static extern int ReadFile(IntPtr h, byte* buffer, uint count, uint* done, void* overlapped);
 
             [DllImport("kernel32.dll", SetLastError = true)]
             public static extern int WriteFile(IntPtr h, byte* buffer, uint count, uint* done, void* overlapped);
@@ -288,7 +278,6 @@ namespace NordeTor
         {
             public readonly BlockingCollection<Request> Queue = new BlockingCollection<Request>();
             public readonly CancellationTokenSource Stop = new CancellationTokenSource();
-            public DateTime LastPing = DateTime.UtcNow;
         }
 
         private static readonly ConcurrentDictionary<char, Volume> volumes = new ConcurrentDictionary<char, Volume>();
@@ -341,15 +330,12 @@ namespace NordeTor
                 case conn_state.cs_notdefined:
                     return volumes.TryAdd(drive, new Volume()) ? 0 : ERROR_ALREADY_ASSIGNED;
                 case conn_state.cs_ping:
-                    foreach (Volume v in volumes.Values)
-                        v.LastPing = DateTime.UtcNow;
                     return 0;
                 case conn_state.cs_stopHost:
                     if (!volumes.TryRemove(drive, out Volume volume))
                         return ERROR_NOT_READY;
                     volume.Stop.Cancel();
-                    foreach (Request r in volume.Queue)
-                        Finish(r, MyWorkerClass.STATUS_NO_SUCH_DEVICE, 0, null);
+                    // Every request still queued is also in flight.
                     foreach (Request r in inFlight.Values)
                         if (BitConverter.ToChar(r.Buffer, 52) == drive)
                             Finish(r, MyWorkerClass.STATUS_NO_SUCH_DEVICE, 0, null);

@@ -2,8 +2,9 @@
  * Stand-in for the Windows host's kernel32 file calls that the drive (011) makes through
  * P/Invoke: FileHelper's CloseHandle, GetFileSize, SetFilePointer and SetEndOfFile, and the
  * file calls of MyWorkerClass. A handle is a POSIX file descriptor; errors are left in errno,
- * which Mono hands on as the last Win32 error. ECVFS.dll.config and NordeTor.dll.config map
- * "kernel32.dll" to this library under Mono; Windows uses its own kernel32.
+ * which Mono hands on as the last Win32 error. ECVFS.dll.config, copied beside 011 as
+ * NordeTor.dll.config too, maps "kernel32.dll" to this library under Mono; Windows uses its own
+ * kernel32.
  */
 #include <errno.h>
 #include <fcntl.h>
@@ -66,13 +67,6 @@ int SetEndOfFile(intptr_t h)
 {
     off_t at = lseek((int)h, 0, SEEK_CUR);
     return at >= 0 && ftruncate((int)h, at) == 0;
-}
-
-int ReadFile(intptr_t h, void *buffer, uint32_t count, uint32_t *done, void *overlapped)
-{
-    ssize_t n = read((int)h, buffer, count);
-    if (done) *done = n < 0 ? 0 : (uint32_t)n;
-    return n >= 0;
 }
 
 int WriteFile(intptr_t h, const void *buffer, uint32_t count, uint32_t *done, void *overlapped)

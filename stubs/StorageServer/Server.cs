@@ -312,7 +312,7 @@ namespace StorageServer
 
         private void Put(HttpListenerRequest request, HttpListenerResponse response, string path, Element element, string user)
         {
-            Element parent = store.Get(ParentOf(path));
+            Element parent = store.Get(Store.ParentOf(path));
             long length;
             if (!long.TryParse(request.Headers["X-DOWFILELENGTH"], out length))
                 length = request.ContentLength64;
@@ -348,7 +348,7 @@ namespace StorageServer
 
         private void Mkcol(HttpListenerResponse response, string path, Element element)
         {
-            Element parent = store.Get(ParentOf(path));
+            Element parent = store.Get(Store.ParentOf(path));
             if (element != null)
                 response.StatusCode = 405;
             else if (parent == null || !parent.IsFolder)
@@ -427,7 +427,7 @@ namespace StorageServer
                 return;
             }
 
-            Element parent = store.Get(ParentOf(destinationPath));
+            Element parent = store.Get(Store.ParentOf(destinationPath));
             if (element.Path == "/" || destinationPath.StartsWith(element.Path + "/", StringComparison.Ordinal))
                 response.StatusCode = 403;
             else if (store.Get(destinationPath) != null)
@@ -570,12 +570,6 @@ namespace StorageServer
         {
             string href = DAV_ROOT + string.Join("/", path.Split('/').Select(Uri.EscapeDataString));
             return isFolder && !href.EndsWith("/") ? href + "/" : href;
-        }
-
-        private static string ParentOf(string path)
-        {
-            int index = path.LastIndexOf('/');
-            return index <= 0 ? "/" : path.Substring(0, index);
         }
 
         private static void WriteMultistatus(HttpListenerResponse response, Action<XmlWriter> writeResponses)

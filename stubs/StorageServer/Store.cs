@@ -46,7 +46,7 @@ namespace StorageServer
         public string Name => Path == "/" ? "" : Path.Substring(Path.LastIndexOf('/') + 1);
 
         [JsonIgnore]
-        public string ParentPath => Path == "/" ? null : (Path.LastIndexOf('/') == 0 ? "/" : Path.Substring(0, Path.LastIndexOf('/')));
+        public string ParentPath => Path == "/" ? null : Store.ParentOf(Path);
     }
 
     public class Store
@@ -66,6 +66,15 @@ namespace StorageServer
             if (File.Exists(indexFile))
                 JsonConvert.PopulateObject(File.ReadAllText(indexFile), this);
             Scan();
+        }
+
+        /// <summary>
+        /// The path of the folder that holds path; "/" for an element of the root.
+        /// </summary>
+        public static string ParentOf(string path)
+        {
+            int index = path.LastIndexOf('/');
+            return index <= 0 ? "/" : path.Substring(0, index);
         }
 
         /// <summary>
