@@ -51,7 +51,7 @@ namespace GalneLor.Tests
             _server.MkDir(new ComEntry(_store.RootUrl + "/docs", false));
             _server.MkDir(new ComEntry(_store.RootUrl + "/docs/sub", false));
             _server.MkDir(new ComEntry(_store.RootUrl + "/empty", false));
-            Upload("/docs/a.txt", "hello");
+            _store.Upload(_server, "/docs/a.txt", "hello");
 
             _connection = (COnlineConnection)ConnectionFactory.GetInstance().Create(ConnectionType.WEBDAV, _service,
                 "drive" + Guid.NewGuid().ToString("N").Substring(0, 8), "alice", "secret", 10000, _store.RootUrl, "K", "DAM alice");
@@ -65,14 +65,6 @@ namespace GalneLor.Tests
             _connection.Disconnect(true);
             Assert.False(Ecvfs.IsMounted('K'));
             _store.Dispose();
-        }
-
-        private void Upload(string path, string content)
-        {
-            string file = Path.GetTempFileName();
-            File.WriteAllText(file, content);
-            Assert.Null(_server.Upload(new ComEntry(_store.RootUrl + path, true), file, null, false, false, false).ServerEx);
-            File.Delete(file);
         }
 
         private string ServerText(string path)
@@ -212,7 +204,7 @@ namespace GalneLor.Tests
         public void AFolderMarkedByTheCopyHookGoesWithItsContent()
         {
             _server.MkDir(new ComEntry(_store.RootUrl + "/newdir", false));
-            Upload("/newdir/n.txt", "n");
+            _store.Upload(_server, "/newdir/n.txt", "n");
             Assert.Equal(0u, new IPC_Message().GetStatus(ExtensionCommands.DELETE_FOLDER_EVENT, "K:\\newdir"));
 
             EcvfsFile file = Open("K:\\newdir\\n.txt");
@@ -282,7 +274,7 @@ namespace GalneLor.Tests
             Assert.Equal(1u, ipc.GetStatus(ExtensionCommands.FILE_CHECKOUT, "K:\\docs\\a.txt"));
             Assert.Equal(1u, ipc.GetStatus(ExtensionCommands.FILE_CHECKIN, "K:\\docs\\a.txt"));
 
-            Upload("/docs/a.txt", "second");
+            _store.Upload(_server, "/docs/a.txt", "second");
             Assert.Equal(1u, ipc.GetStatus(ExtensionCommands.FILE_RESTORE, "K:\\docs\\a.txt"));
             Assert.Equal("hello", ServerText("/docs/a.txt"));
         }

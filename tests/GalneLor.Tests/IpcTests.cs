@@ -38,10 +38,7 @@ namespace GalneLor.Tests
         {
             WebCommunicationService server = _store.Client();
             server.MkDir(new ComEntry(_store.RootUrl + "/docs", false));
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            File.WriteAllText(file, "a");
-            server.Upload(new ComEntry(_store.RootUrl + "/docs/a.txt", true), file, null, false, false, false);
-            File.Delete(file);
+            _store.Upload(server, "/docs/a.txt", "a");
 
             _connection = (OfflineConnectionImpl)ConnectionFactory.GetInstance().Create(ConnectionType.OFFLINE, new WebCommunicationService(),
                 "ipc" + Guid.NewGuid().ToString("N").Substring(0, 8), "alice", "secret", 10000, _store.RootUrl, _startPath, "OFFLINE alice");
@@ -179,16 +176,6 @@ namespace GalneLor.Tests
                 return key.GetValue("NeedsStartupSync");
         }
 
-        private void WaitForDirtyFlag()
-        {
-            DateTime end = DateTime.Now.AddSeconds(20);
-            while (DirtyFlag() == null)
-            {
-                Assert.True(DateTime.Now < end, "timed out waiting for NeedsStartupSync");
-                Thread.Sleep(200);
-            }
-        }
-
         [Fact]
         public void ChangeWhileTheClientDoesNotSyncMarksTheUser()
         {
@@ -196,7 +183,7 @@ namespace GalneLor.Tests
             _server.SetSynchronizationState(_sid, false);
             _server.IsAlive();
             File.WriteAllText(Path.Combine(_first, "a.txt"), "a");
-            WaitForDirtyFlag();
+            SyncEngineTests.WaitFor(() => DirtyFlag() != null, "NeedsStartupSync");
             Assert.Equal(1, DirtyFlag());
 
             // the watch moves with the folder
@@ -208,7 +195,7 @@ namespace GalneLor.Tests
             Thread.Sleep(1500);
             Assert.Null(DirtyFlag());
             File.WriteAllText(Path.Combine(_second, "c.txt"), "c");
-            WaitForDirtyFlag();
+            SyncEngineTests.WaitFor(() => DirtyFlag() != null, "NeedsStartupSync");
         }
     }
 }

@@ -143,14 +143,6 @@ namespace GalneLor.Tests
             WaitFor(() => ServerText("/docs/a.txt") == "second version", "the second upload");
         }
 
-        private void ServerUpload(string path, string content)
-        {
-            string file = Path.Combine(_startPath, Guid.NewGuid().ToString("N") + ".upload");
-            File.WriteAllText(file, content);
-            Assert.False(_server.Upload(new ComEntry(_store.RootUrl + path, true), file, null, false, false, false).ServerEx != null);
-            File.Delete(file);
-        }
-
         private static string LocalText(string path)
         {
             try
@@ -169,10 +161,10 @@ namespace GalneLor.Tests
         {
             Connect();
             _server.MkDir(new ComEntry(_store.RootUrl + "/docs", false));
-            ServerUpload("/docs/b.txt", "from server");
+            _store.Upload(_server, "/docs/b.txt", "from server");
             WaitFor(() => LocalText(Local(Path.Combine("docs", "b.txt"))) == "from server", "the download");
 
-            ServerUpload("/docs/b.txt", "changed on server");
+            _store.Upload(_server, "/docs/b.txt", "changed on server");
             WaitFor(() => LocalText(Local(Path.Combine("docs", "b.txt"))) == "changed on server", "the second download");
         }
 
@@ -181,7 +173,7 @@ namespace GalneLor.Tests
         {
             Connect();
             File.WriteAllText(Local("local.txt"), "l");
-            ServerUpload("/server.txt", "s");
+            _store.Upload(_server, "/server.txt", "s");
             WaitFor(() => ServerText("/local.txt") == "l" && LocalText(Local("server.txt")) == "s" && Synced("local.txt") && Synced("server.txt"), "both files on both sides");
 
             File.Delete(Local("local.txt"));
@@ -198,7 +190,7 @@ namespace GalneLor.Tests
             Connect();
             Directory.CreateDirectory(Local("docs"));
             File.WriteAllText(Local("a.txt"), "a");
-            ServerUpload("/b.txt", "b");
+            _store.Upload(_server, "/b.txt", "b");
             WaitFor(() => ServerText("/a.txt") == "a" && LocalText(Local("b.txt")) == "b" && _server.Exists(new ComEntry(_store.RootUrl + "/docs", false)).code == 0 && Synced("a.txt") && Synced("b.txt"), "the first sync");
 
             File.Move(Local("a.txt"), Local(Path.Combine("docs", "renamed.txt")));
@@ -219,7 +211,7 @@ namespace GalneLor.Tests
             _connection.Disconnect(true);
             // server times have whole seconds: each change lands in a later second
             Thread.Sleep(1100);
-            ServerUpload("/c.txt", "server side");
+            _store.Upload(_server, "/c.txt", "server side");
             Thread.Sleep(1100);
             File.WriteAllText(Local("c.txt"), "local side");
             Connect(true, mode, onConflict);
@@ -299,8 +291,8 @@ namespace GalneLor.Tests
         {
             _server.MkDir(new ComEntry(_store.RootUrl + "/docs", false));
             _server.MkDir(new ComEntry(_store.RootUrl + "/docs/sub", false));
-            ServerUpload("/docs/sub/s.txt", "s");
-            ServerUpload("/other.txt", "o");
+            _store.Upload(_server, "/docs/sub/s.txt", "s");
+            _store.Upload(_server, "/other.txt", "o");
             Connect(false);
 
             var root = new ComEntry(_store.RootUrl, false);

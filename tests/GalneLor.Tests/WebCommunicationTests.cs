@@ -42,6 +42,17 @@ namespace GalneLor.Tests
             return new WebCommunicationService(login, password, "test", RootUrl, StartPath);
         }
 
+        /// <summary>
+        /// Puts a file with the content at the path (below the root) through the client.
+        /// </summary>
+        public void Upload(WebCommunicationService client, string path, string content)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, content);
+            Assert.Null(client.Upload(new ComEntry(RootUrl + path, true), file, null, false, false, false).ServerEx);
+            File.Delete(file);
+        }
+
         public void Dispose()
         {
             _server.Stop();
