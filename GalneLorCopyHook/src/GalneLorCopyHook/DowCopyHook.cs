@@ -37,7 +37,7 @@ namespace GalneLorCopyHook
     [Guid("3DBFE143-A692-4708-A04C-0BD1FCAC1B1D")]
     public class DowCopyHook : ICopyHook
     {
-        public object m_object_SynchronizationObject = new object();
+        public object SynchronizationObject = new object();
 
         public DowCopyHook()
         {
