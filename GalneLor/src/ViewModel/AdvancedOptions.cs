@@ -29,7 +29,7 @@ namespace GalneLor.ViewModel
         private string _offlinePath;
         private bool _useProxy = false;
         private string _proxyServer = "";
-        private System.Int32 _proxyPort = 0;
+        private int _proxyPort = 0;
         private string _proxyLogin = "";
         private string _proxyPassword = "";
         private bool _autostart;

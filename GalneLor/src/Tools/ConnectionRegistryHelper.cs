@@ -18,20 +18,20 @@ namespace GalneLor.Tools
 
         public static void InitializeRegistry()
         {
-            RegistryKey _dowKey = Registry.CurrentUser.OpenSubKey(DOW_VELVAZA);
+            RegistryKey dowKey = Registry.CurrentUser.OpenSubKey(DOW_VELVAZA);
             // Default values are written only when the key is first created; an existing key keeps
             // its values.
-            if (_dowKey == null)
+            if (dowKey == null)
             {
-                _dowKey = Registry.CurrentUser.CreateSubKey(DOW_VELVAZA, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                dowKey = Registry.CurrentUser.CreateSubKey(DOW_VELVAZA, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 ChangeValue(DOWRegistryKeys.OfflinePath, DEFAULT_OFFLINE_PATH);
                 ChangeValue(DOWRegistryKeys.OfflineFilterElements, 1);
                 ChangeValue(DOWRegistryKeys.ShowWizard, 1);
             }
 
-            if (_dowKey != null)
+            if (dowKey != null)
             {
-                _dowKey.Close();
+                dowKey.Close();
             }
         }
 
@@ -115,20 +115,19 @@ namespace GalneLor.Tools
 
             // A value still stored under Password is encrypted into PasswordEncrypted and then blanked,
             // so this migration runs only once per connection.
-            var oldPassEnc = GetValue(con, DOWRegistryKeys.Password, null);
-            if (oldPassEnc != null)
+            var oldPasswordValue = GetValue(con, DOWRegistryKeys.Password, null);
+            if (oldPasswordValue != null)
             {
-                string pwenc = (string)oldPassEnc;
-                if (!string.IsNullOrEmpty(pwenc))
+                string oldPassword = (string)oldPasswordValue;
+                if (!string.IsNullOrEmpty(oldPassword))
                 {
-                    ChangeValue(con, DOWRegistryKeys.PasswordEncrypted, AESEncryptor.Encrypt(pwenc));
+                    ChangeValue(con, DOWRegistryKeys.PasswordEncrypted, AESEncryptor.Encrypt(oldPassword));
                     ChangeValue(con, DOWRegistryKeys.Password, "");
                 }
             }
             // A connection without PasswordEncrypted gets an empty string, which is then passed to
             // Decrypt.
-            var ennEncObj = GetValue(con, DOWRegistryKeys.PasswordEncrypted, "");
-            string encPw = (string)ennEncObj;
+            string encPw = (string)GetValue(con, DOWRegistryKeys.PasswordEncrypted, "");
             conInfo.password = AESEncryptor.Decrypt(encPw);
 
             int idx = conInfo.rootUrl.LastIndexOf('/');

@@ -835,7 +835,7 @@ namespace GalneLor.Data
 				// The result code decides the outcome. 0 is success, 5 opens the sync start error
 				// window, and any other value shows the generic message. -5 also opens the
 				// dashboard.
-				int soi = impl.Connect();
+				int connectResult = impl.Connect();
 				this.RefreshConnectionState();
 
 				// Raised whatever the connect result was, so listeners also see failed starts.
@@ -845,7 +845,7 @@ namespace GalneLor.Data
 				}
 
 				_connectionManager.CheckFavorite();
-				if (soi == 0)
+				if (connectResult == 0)
 				{
 					impl.OfflineManager.GuiHelper = new GuiHelper();
 				}
@@ -854,7 +854,7 @@ namespace GalneLor.Data
 					Log.WriteError(Global.LOG_SOURCE, "Error starting synchronization");
 					ServiceIPC_Client.GetInstance().SetSynchronizationState(false);
 					this.IsConnectingCache = false;
-					if (soi == 5)
+					if (connectResult == 5)
 					{
 						this.ShowSyncStartError();
 					}
@@ -862,7 +862,7 @@ namespace GalneLor.Data
 					{
 						DOWMessageBox.ShowDialog(Strings.ErrorStartingSynchronization, Strings.Error,
 							DOWMessageBox.Buttons.Ok, DOWMessageBox.Icons.Warning);
-                        if (soi == -5)
+                        if (connectResult == -5)
                         {
                             this.ShowDashboardWithConnection();
                         }

@@ -8,17 +8,17 @@ namespace GalneLor.Views
     {
         private ViewModel.Options _vm { get; set; }
 
-        public Options(IUiConnection cacheConnection)
+        public Options(IUiConnection connection)
         {
             InitializeComponent();
             // The view model gets this window as well as the connection.
-            _vm = new ViewModel.Options(this, cacheConnection);
+            _vm = new ViewModel.Options(this, connection);
             DataContext = _vm;
             // The view model closes the window by raising CloseEvent.
-            _vm.CloseEvent += new EventHandler(Adm_CloseEvent);
+            _vm.CloseEvent += new EventHandler(ViewModelClosed);
         }
 
-        void Adm_CloseEvent(object sender, EventArgs e)
+        void ViewModelClosed(object sender, EventArgs e)
         {
             Close();
         }

@@ -36,9 +36,9 @@ namespace GalneLor.FolderTree.Model
 
         public IFolder RootFolder { get; set; }
         
-        public List<IFolder> GetFolders(string rootPath, IFolder _parent)
+        public List<IFolder> GetFolders(string rootPath, IFolder parent)
         {
-            return RecursePath(rootPath, _parent);
+            return RecursePath(rootPath, parent);
         }
 
         /// <summary>

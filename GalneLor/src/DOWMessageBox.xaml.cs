@@ -73,7 +73,7 @@ namespace GalneLor
                 msgBox.saveDecisionCheckbox.Visibility = saveDecisionCheckbox ? Visibility.Visible : Visibility.Collapsed;
                 // Anything but button1, including Cancel or closing the window, is reported as No.
                 result.dialogResult = msgBox.ShowDialog() == true ? System.Windows.Forms.DialogResult.Yes : System.Windows.Forms.DialogResult.No;
-                result.applyToAll = msgBox.saveDecisionCheckbox.IsChecked == true ? true : false;
+                result.applyToAll = msgBox.saveDecisionCheckbox.IsChecked == true;
             });
             return result;
         }

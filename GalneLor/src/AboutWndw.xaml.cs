@@ -23,10 +23,10 @@ namespace GalneLor
         {
             get
             {
-                var appPath = RegistryHelper.GetCurrentVersion();
+                var version = RegistryHelper.GetCurrentVersion();
                 // When no version is found, the version line stays empty instead of showing
                 // "Version ".
-                return (appPath == null) ? "" : "Version " + appPath;
+                return (version == null) ? "" : "Version " + version;
             }
         }
 
