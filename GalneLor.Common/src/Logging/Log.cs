@@ -224,13 +224,11 @@ namespace GalneLor.Logging
             }
             if (errorCode != null)
             {
-                String errorcode = "; Code " + errorCode;
-                message = message + errorcode;
+                message = message + "; Code " + errorCode;
             }
             if (dowId != null)
             {
-                String idDow = "; ID " + dowId;
-                message = message + idDow;
+                message = message + "; ID " + dowId;
             }
             Write(name, level, message);
         }
@@ -255,13 +253,11 @@ namespace GalneLor.Logging
             }
             if (warning.ErrorCode != null)
             {
-                String errorcode = "; Code " + warning.ErrorCode;
-                message = message + errorcode;
+                message = message + "; Code " + warning.ErrorCode;
             }
             if (warning.DowID != null)
             {
-                String idDow = "; ID " + warning.DowID;
-                message = message + idDow;
+                message = message + "; ID " + warning.DowID;
             }
             Write(name, level, message);
         }

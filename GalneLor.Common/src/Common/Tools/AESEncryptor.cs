@@ -19,7 +19,7 @@ namespace GalneLor.Common.Tools
 
                 using(var MemStream = new MemoryStream())
                 {
-                    using (var CryptStream = new CryptoStream((Stream)MemStream, aes.CreateEncryptor(), CryptoStreamMode.Write))
+                    using (var CryptStream = new CryptoStream(MemStream, aes.CreateEncryptor(), CryptoStreamMode.Write))
                     {
                         CryptStream.Write(encrypted, 0, encrypted.Length);
                         CryptStream.Close();

@@ -98,7 +98,7 @@ namespace GalneLor.Common
             : this(ce.url.ToString(), ce.isfile, ce.creationDate, ce.changeDate, ce.lastWriteTime, ce.fileSize)
         {
             id = ce.id;
-            hash = ce.hash == null ? null : ce.hash.ToString();
+            hash = ce.hash;
         }
 
         public override bool Equals(Object _obj)
@@ -115,8 +115,7 @@ namespace GalneLor.Common
 
         public DateTime TryGetLastWriteTime()
         {
-            DateTime time = lastWriteTime;
-            return time;
+            return lastWriteTime;
         }
 
         public DateTime TryGetChangeDate()
@@ -214,7 +213,6 @@ namespace GalneLor.Common
 
         public static void DbgPrintCli(string format, object[] args)
         {
-            bool flag = (logLevel & 2) != 0;
         }
 
         /// <summary>

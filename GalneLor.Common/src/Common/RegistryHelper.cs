@@ -60,9 +60,7 @@ namespace GalneLor.Common
         {
             using (RegistryKey regKey = Registry.CurrentUser.OpenSubKey(registryNode, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
-                Object storedValue = null;
-
-                storedValue = regKey.GetValue(key.GetDescription());
+                Object storedValue = regKey.GetValue(key.GetDescription());
 
                 if (storedValue == null && createValue != null)
                 {
@@ -110,9 +108,7 @@ namespace GalneLor.Common
 
         public static void DeleteValue(DOWRegistryKeys key)
         {
-            string registryNode = DOW_VELVAZA;
-
-            using (RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryNode, RegistryKeyPermissionCheck.ReadWriteSubTree))
+            using (RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(DOW_VELVAZA, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 // This overload throws when the value does not exist, so the value must be
                 // present.
