@@ -452,9 +452,7 @@ namespace GalneLor.Data.Database
 
             long nowDelayed = (time.Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerSecond;
 
-            List<MetaData> rslt;
-
-            rslt = (from md in ctx.MetaData
+            return (from md in ctx.MetaData
                    where
                    (md.Status & (long)FileStatus.UPLOAD_PENDING) != 0    //status upload pending
                    && (md.Status & (long)FileStatus.PLACEHOLDER) ==0     //pas un placeholder
@@ -462,7 +460,6 @@ namespace GalneLor.Data.Database
                    orderby md.LastModifiedLong
                    select md)
                    .ToList<MetaData>();
-            return rslt;
         }
 
         public void UnmapChildren(IDOWContext ctx, string path)

@@ -53,8 +53,8 @@ namespace GalneLor.Data.Database
         /// </summary>
         public DateTime LastModified
         {
-            get { return TicksToTime(LastModifiedLong); }
-            set { LastModifiedLong = DateTimeToTicks(value); }
+            get { return SecondsToTime(LastModifiedLong); }
+            set { LastModifiedLong = DateTimeToSeconds(value); }
         }
 
         public DateTime? LastSynchronizationRemote
@@ -62,7 +62,7 @@ namespace GalneLor.Data.Database
             get
             {
                 if (LastSynchronizationRemoteLong != null)
-                    return TicksToTime((long)LastSynchronizationRemoteLong);
+                    return SecondsToTime((long)LastSynchronizationRemoteLong);
                 return null;
             }
             set
@@ -70,7 +70,7 @@ namespace GalneLor.Data.Database
                 if (value == null)
                     LastSynchronizationRemoteLong = null;
                 else
-                    LastSynchronizationRemoteLong = DateTimeToTicks((DateTime)value);
+                    LastSynchronizationRemoteLong = DateTimeToSeconds((DateTime)value);
             }
         }
 
@@ -79,7 +79,7 @@ namespace GalneLor.Data.Database
             get
             {
                 if (LastSynchronizationLocalLong != null)
-                    return TicksToTime((long)LastSynchronizationLocalLong);
+                    return SecondsToTime((long)LastSynchronizationLocalLong);
                 return null;
             }
             set
@@ -87,7 +87,7 @@ namespace GalneLor.Data.Database
                 if (value == null)
                     LastSynchronizationLocalLong = null;
                 else
-                    LastSynchronizationLocalLong = DateTimeToTicks((DateTime)value);
+                    LastSynchronizationLocalLong = DateTimeToSeconds((DateTime)value);
             }
         }
 
@@ -96,7 +96,7 @@ namespace GalneLor.Data.Database
             get
             {
                 if (LastWriteTimeLong != null)
-                    return TicksToTime((long)LastWriteTimeLong);
+                    return SecondsToTime((long)LastWriteTimeLong);
                 return null;
             }
             set
@@ -104,7 +104,7 @@ namespace GalneLor.Data.Database
                 if (value == null)
                     LastWriteTimeLong = null;
                 else
-                    LastWriteTimeLong = DateTimeToTicks((DateTime)value);
+                    LastWriteTimeLong = DateTimeToSeconds((DateTime)value);
             }
         }
 
@@ -215,16 +215,16 @@ namespace GalneLor.Data.Database
         /// 86400 gives 1970-01-02 00:00:00. The rounding line has no effect on an exact second
         /// count.
         /// </summary>
-        public DateTime TicksToTime(long ticks)
+        public DateTime SecondsToTime(long seconds)
         {
             var epoch = new DateTime(1970, 1, 1);
-            var span = ticks*TimeSpan.TicksPerSecond;
+            var span = seconds*TimeSpan.TicksPerSecond;
             var d = new DateTime(epoch.Ticks + span);
             d = d.AddTicks(-(d.Ticks%TimeSpan.TicksPerSecond));
             return d;
         }
 
-        private static long DateTimeToTicks(DateTime date)
+        private static long DateTimeToSeconds(DateTime date)
         {
             // Truncates any sub-second part before converting, so 1970-01-01 00:00:01.999 gives 1.
             // Dates before 1970 give negative values, and the Kind of the input is ignored.
