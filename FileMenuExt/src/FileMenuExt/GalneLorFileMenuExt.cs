@@ -38,7 +38,7 @@ namespace GalneLor.FileMenuExt
 
             // Hidden when the client is unreachable (empty array) or its first entry is RESERVED
             // (0), which acts as a "no actions" reply.
-            if (serverCommands == null || serverCommands.Length == 0 || serverCommands[0] == 0) { return false; }
+            if (serverCommands == null || serverCommands.Length == 0 || serverCommands[0] == ExtensionCommands.RESERVED) { return false; }
             
             return true;
         }

@@ -33,8 +33,7 @@ namespace GalneLor.Common
             try
             {
                 ipc = WCF_Client();
-                ExtensionCommands[] cmds = ipc.GetAllowedCommands(selectedFile);
-                return cmds;
+                return ipc.GetAllowedCommands(selectedFile);
             }
             catch (Exception) {}
             finally { CloseChannel(ipc); }
@@ -51,8 +50,7 @@ namespace GalneLor.Common
             try
             {
                 ipc = WCF_Client();
-                uint result = ipc.GetStatus(cmd, selectedFile);
-                return result;
+                return ipc.GetStatus(cmd, selectedFile);
             }
             catch(Exception) { }
             finally { CloseChannel(ipc); }
