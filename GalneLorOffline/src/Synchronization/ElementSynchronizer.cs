@@ -138,8 +138,7 @@ namespace GalneLor.Offline.Synchronization
                 return Synchronize(path, ctx, md, ce, false);
             }
             //MetaData md does not exists
-            bool t = PerformPullAction(ServerAction.Pull, ctx, ce);
-            return new ElementSynchronizerResult(path, t);
+            return new ElementSynchronizerResult(path, PerformPullAction(ServerAction.Pull, ctx, ce));
         }
 
         #endregion
@@ -181,8 +180,7 @@ namespace GalneLor.Offline.Synchronization
             {
                 return SynchronizeLocallyExistingElement(relativePath, ctx, md, ce, serverPathExists, isParentOfMappedFolder);
             }
-            // Presumably locates the element by its DowId on the server when it is not at its
-            // local path. MoveHelper is not shown in this file.
+            // Locates the element by its DowId on the server when it is not at its local path.
             ServerPath serverPath = MoveHelper.GetInstance(Manager, ctx).GetServerPath(md, ce.id, LogSource);
             if (serverPath == null)
             {
@@ -267,8 +265,7 @@ namespace GalneLor.Offline.Synchronization
             if (!md.IsMappedFolder && !isParentOfMappedFolder && !serverPath.IsSelectedForSynchronization)
             {
                 Log.Trace(LogSource, "Server Move (1): new path is not selected for synchronization: deleting element " + relativePath);
-                bool tt = PerformPullAction(ServerAction.PullDelete, ctx, Manager.GetComEntry(md, false));
-                return new ElementSynchronizerResult(relativePath, tt);
+                return new ElementSynchronizerResult(relativePath, PerformPullAction(ServerAction.PullDelete, ctx, Manager.GetComEntry(md, false)));
             }
             if (md.IsDeleted)
             {
@@ -410,8 +407,7 @@ namespace GalneLor.Offline.Synchronization
             }
             Log.Trace(LogSource, "CheckClientMove (8) - moved element not exists on server: " + md.PathString + " - " + md.DowId + " oldPath=" + md.OldPathString);
             resetOldPathes(ctx, md);
-            bool t = PerformPushAction(ServerAction.Push, ctx, md);
-            return new ElementSynchronizerResult(relativePath, t);
+            return new ElementSynchronizerResult(relativePath, PerformPushAction(ServerAction.Push, ctx, md));
         }
 
         /// <summary>
@@ -510,8 +506,7 @@ namespace GalneLor.Offline.Synchronization
                     {
                         Log.Trace(LogSource, "CompareElements (1) - SHOULD NOT HAPPEN detected: folder with ID pushed ", md.PathString, md.DowId);
                     }
-                    bool t = PerformPushAction(ServerAction.Push, ctx, md);
-                    return new ElementSynchronizerResult(relativePath, t);
+                    return new ElementSynchronizerResult(relativePath, PerformPushAction(ServerAction.Push, ctx, md));
                 }
 
                 //Next bit of code checks for parent folder, which could not be created before, 
@@ -551,8 +546,7 @@ namespace GalneLor.Offline.Synchronization
                         DbHelper.SaveChanges(ctx, false);
                     }
                     Log.Trace(LogSource, "CONFLICT detected (4): element locally deleted <-> element on server changed: solve conflict by downloading file", md.PathString, md.DowId);
-                    bool t = PerformPullAction(ServerAction.Pull, ctx, ce);
-                    return new ElementSynchronizerResult(relativePath, t);
+                    return new ElementSynchronizerResult(relativePath, PerformPullAction(ServerAction.Pull, ctx, ce));
                 }
                 if (SyncHelper.CheckFileHasChanges(LogSource, PathConverter, FileSystemService, md, ce))
                 {
@@ -602,8 +596,7 @@ namespace GalneLor.Offline.Synchronization
                     md.IsSynchronizeWithNextPull = true;
                 }
                 DbHelper.SaveChanges(ctx, true);
-                bool t = PerformPullAction(ServerAction.Pull, ctx, ce);
-                return new ElementSynchronizerResult(relativePath, t);
+                return new ElementSynchronizerResult(relativePath, PerformPullAction(ServerAction.Pull, ctx, ce));
             }
 
             if (isFile)
@@ -616,8 +609,7 @@ namespace GalneLor.Offline.Synchronization
                     // conflict.
                     if (md.FileSize == file.Length)
                     {//Pull
-                        bool t = PerformPullAction(ServerAction.Pull, ctx, ce);
-                        return new ElementSynchronizerResult(relativePath, t);
+                        return new ElementSynchronizerResult(relativePath, PerformPullAction(ServerAction.Pull, ctx, ce));
                     }
                     Log.Trace(LogSource, "CONFLICT detected (8): unrecognized local change <-> element on server changed. ", md.PathString, md.DowId);
                     FileSystemInfo fsi = FileSystemService.GetFileSystemInfo(md.IsFolder, real);
@@ -626,8 +618,7 @@ namespace GalneLor.Offline.Synchronization
                 }
                 else if (timeCompare == ETimeCompare.PUSH)
                 {
-                    bool t = PerformPushAction(ServerAction.Push, ctx, md);
-                    return new ElementSynchronizerResult(relativePath, t);
+                    return new ElementSynchronizerResult(relativePath, PerformPushAction(ServerAction.Push, ctx, md));
                 }
                 else if (timeCompare == ETimeCompare.EQUAL)
                 {
@@ -635,8 +626,7 @@ namespace GalneLor.Offline.Synchronization
                     // Equal times but a changed local size is treated as a local edit and pushed.
                     if (md.FileSize != file.Length)
                     {// 'fixes' changed FileSize
-                        bool t = PerformPushAction(ServerAction.Push, ctx, md);
-                        return new ElementSynchronizerResult(relativePath, t);
+                        return new ElementSynchronizerResult(relativePath, PerformPushAction(ServerAction.Push, ctx, md));
                     }
                     // Local size equals the recorded size but the server size differs, so the user
                     // has to decide.
@@ -677,14 +667,14 @@ namespace GalneLor.Offline.Synchronization
 
         private ElementSynchronizerResult PushDelete(IDOWContext ctx, MetaData md, string relativePath)
         {
-            bool t = PerformPushAction(ServerAction.PushDelete, ctx, md);
+            bool succeeded = PerformPushAction(ServerAction.PushDelete, ctx, md);
             // A recreated element is pushed again right after its server delete. DeleteObject
             // keeps its row for that purpose.
-            if (t && md.IsRecreated)
+            if (succeeded && md.IsRecreated)
             {// after delete this element has been recreated by the offline handling -> push and may offer conflict
-                t = PerformPushAction(ServerAction.Push, ctx, md);
+                succeeded = PerformPushAction(ServerAction.Push, ctx, md);
             }
-            return new ElementSynchronizerResult(relativePath, t);
+            return new ElementSynchronizerResult(relativePath, succeeded);
         }
 
         private bool CheckHasChanges(MetaData md, ComEntry ce)
@@ -2074,9 +2064,8 @@ namespace GalneLor.Offline.Synchronization
                     // The permanent Change ignore set in PullEntry ends 100 ms from now instead of
                     // immediately, so late timestamp events from the write are still swallowed.
                     FileSystemHelper.TerminatePermanentIgnoreEvent(MetaDataEventType.Change, par.RealPath, DateTime.Now.AddMilliseconds(100));//use little delay (beause of expanding OS timestamps after file system changed event)
-                    // Presumably hands the file-system events held back during the download to the
-                    // watcher queue, now that the ignore window is set. FillQueue's behaviour is
-                    // not shown in this file.
+                    // Hands the file-system events held back during the download to the event queue,
+                    // now that the ignore window is set.
                     FileSystemHelper.FillQueue();
 
                     return;
@@ -2224,8 +2213,7 @@ namespace GalneLor.Offline.Synchronization
             {
                 foreach (ConflictObject o in conflicts)
                 {
-                    ConflictObject.SolveAction toDo = o.Solution;
-                    switch (toDo)
+                    switch (o.Solution)
                     {
                         case ConflictObject.SolveAction.PushToServer: // Move or overwrite server file with local change
                             {

@@ -63,7 +63,7 @@ namespace GalneLor.Offline.Synchronization
                 }
 
                 // Check whether enough disk space is available
-                if (FileSystemService.GetFreeSpace(PathConverter.DriveLetter) < 20971520L)
+                if (FileSystemService.GetFreeSpace(PathConverter.DriveLetter) < OfflineManager.MIN_FREE_BYTES)
                 {
                     Log.WriteWarning(LogSource, "Not enough disk space, skipping pull.");
                     Log.WarnUser(new Warning(WarningEnum.NotEnoughDiskSpace) { ShowBalloon = true });
@@ -82,7 +82,7 @@ namespace GalneLor.Offline.Synchronization
                 var mappedIds = new HashSet<long>();
 
                 var currentCrc = 0L;
-                var crc2 = 0L;
+                var serverCrc = 0L;
 
                 // The CRC check runs in two phases: first a refresh of the root only, and a full
                 // refresh of the mapped folders follows only when the root CRC differs. Refresh
@@ -106,7 +106,7 @@ namespace GalneLor.Offline.Synchronization
                     currentCrc = this.Communication.connInfo.Crc;
                     // 2) Get new CRC
                     Result result = this.Communication.Refresh(mappedChanged, true);
-                    crc2 = this.Communication.connInfo.Crc;
+                    serverCrc = this.Communication.connInfo.Crc;
                     // Restore the old CRC at once, so that an early return below never leaves the
                     // new server CRC recorded as already synchronized.
                     this.Communication.connInfo.Crc = currentCrc;
@@ -120,7 +120,7 @@ namespace GalneLor.Offline.Synchronization
                     // An equal CRC means nothing changed on the server. Only the folders
                     // explicitly flagged for the next pull are processed then, and the stored CRC
                     // stays untouched.
-                    if (currentCrc == crc2)
+                    if (currentCrc == serverCrc)
                     {
                         // no change, proceed folders marked to synchronize
                         this.ProcessFoldersMarkedToSynchronize();
@@ -144,8 +144,8 @@ namespace GalneLor.Offline.Synchronization
                     // get changed entries
                     currentCrc = this.Communication.connInfo.Crc;
                     result = this.Communication.Refresh(listComEntriesToProcess, false);
-                    crc2 = this.Communication.connInfo.Crc;
-                    // The same save and restore as before. crc2 now holds the CRC the server
+                    serverCrc = this.Communication.connInfo.Crc;
+                    // The same save and restore as before. serverCrc now holds the CRC the server
                     // reported for the changed entries, and it is stored only at the very end if
                     // the whole cycle succeeded.
                     this.Communication.connInfo.Crc = currentCrc;
@@ -194,10 +194,10 @@ namespace GalneLor.Offline.Synchronization
                     // The new CRC is stored only when every step succeeded and no stop was
                     // requested. A failed or stopped pull keeps the old CRC, so the next cycle
                     // sees the change again and retries.
-                    if (this.bSuccess && currentCrc != crc2)
+                    if (this.bSuccess && currentCrc != serverCrc)
                     {
-                        this.Communication.connInfo.Crc = crc2;
-                        Log.Trace(LogSource, "Set CRC to " + crc2);
+                        this.Communication.connInfo.Crc = serverCrc;
+                        Log.Trace(LogSource, "Set CRC to " + serverCrc);
                     }
                 }
             }
@@ -228,7 +228,7 @@ namespace GalneLor.Offline.Synchronization
 
             try
             {
-                if (((GalneLor.Data.Connection)this.Manager.Connection).NeedsStartUpSynch)
+                if (this.Manager.Connection.NeedsStartUpSynch)
                 {
                     Log.Write(LogSource, LogLevel.Info, "Starting startup synchronization...");
 
@@ -243,7 +243,7 @@ namespace GalneLor.Offline.Synchronization
                     Log.Write(LogSource, LogLevel.Info, "Startup synchronization finished");
                 }
 
-                ((GalneLor.Data.Connection)this.Manager.Connection).NeedsStartUpSynch = true;
+                this.Manager.Connection.NeedsStartUpSynch = true;
             }
             finally
             {
@@ -661,7 +661,7 @@ namespace GalneLor.Offline.Synchronization
                     }
                     else
                     {
-                        Log.Trace(LogSource, "Element still not exists", md.PathString, (long?)md.DowId);
+                        Log.Trace(LogSource, "Element still not exists", md.PathString, md.DowId);
                         if (!this.FileSystemService.ExistsFile(this.PathConverter.RelativeToAbsolute(md.PathString)))
                         {
                             ctx.MetaData.DeleteObject(md);
@@ -884,7 +884,7 @@ namespace GalneLor.Offline.Synchronization
                     }
 
                     // 404: folder not found, 403: folder deleted
-                    if ((int)resultLocalDirectory.ServerEx.Code != 404 && (int)resultLocalDirectory.ServerEx.Code != 403)
+                    if (resultLocalDirectory.ServerEx.Code != ServerExceptionType.NotFound && resultLocalDirectory.ServerEx.Code != ServerExceptionType.Forbidden)
                     {
                         Log.Write(LogSource, LogLevel.Warning, resultLocalDirectory.ServerEx.ToString());
                         return false;

@@ -46,7 +46,7 @@ namespace GalneLor.Offline
         {
             RootPath = connection.ConnectionRoot;
             FileSystemAdjustment = connection.OfflineManager.GuiHelper.GetResourceString("FileSystemAdjustment");
-            LogSource = ((Connection)connection).LogSource;
+            LogSource = connection.LogSource;
             DBHelper = dBHelper;
             FileSystemService = fileSystemService;
             FSHelper = fSHelper;

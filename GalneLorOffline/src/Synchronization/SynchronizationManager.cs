@@ -162,14 +162,14 @@ namespace GalneLor.Offline.Synchronization
         private void Run()
         {
             IsRunning = true;
-            var minuteElapsed = 0;
+            var pushTimeElapsed = 0;
             // Starting at PullTime makes the first tick pull at once, while the first push waits
             // for PushTime seconds.
             var pullTimeElapsed = PullTime;
             while (!_shouldStop)
             {
                 Thread.Sleep(2000);
-                minuteElapsed += 2;
+                pushTimeElapsed += 2;
                 pullTimeElapsed += 2;
 
                 if (_shouldStop)
@@ -179,12 +179,12 @@ namespace GalneLor.Offline.Synchronization
 
                 try
                 {
-                    if (minuteElapsed >= PushTime)
+                    if (pushTimeElapsed >= PushTime)
                     {
                         Push();
                         // The counter resets after the attempt, even when the semaphore was busy
                         // and nothing ran, so a skipped push waits a full interval.
-                        minuteElapsed = 0;
+                        pushTimeElapsed = 0;
                     }
 
                     if (_shouldStop)

@@ -745,7 +745,7 @@ namespace GalneLor.Offline
             var ret = Communication.Exists(entry);
             // HTTP 401 means the credentials were rejected. Any other error still counts as a
             // successful login.
-            if (ret.ServerEx != null && (int)ret.ServerEx.Code == 401)
+            if (ret.ServerEx != null && ret.ServerEx.Code == ServerExceptionType.Unauthorized)
             {
                 Log.Write(OfflineManager.LogSource, LogLevel.Error, "Login failed");
                 return false;

@@ -100,7 +100,7 @@ namespace GalneLor.Offline
 
                         var offConn = offconn as OfflineConnectionImpl;
                         this.Connection = offconn as OfflineConnectionImpl;
-                        this.Communication = ((Connection)offConn).Communication;
+                        this.Communication = offConn.Communication;
                         this.LogSource = offconn.LogSource;
                         this.Synchronizing = offConn.Synchronizing;
                         this.ConflictSolving = new Semaphore(1, 1);
@@ -141,22 +141,22 @@ namespace GalneLor.Offline
                 {
                         this.IsSynchronizationRunning = true;
                         //Check Casesensitivity change of Rootfolder
-                        string properRootCapitalization = FileSystemService.GetProperDirectoryCapitalization(new DirectoryInfo(((ConnectionInfo)Connection).startPath));
+                        string properRootCapitalization = FileSystemService.GetProperDirectoryCapitalization(new DirectoryInfo(Connection.startPath));
                         // startPath may carry a trailing backslash that the corrected name lacks;
                         // it is re-appended so a path differing only by that slash is not treated
                         // as a case change.
-                        if (((ConnectionInfo)Connection).startPath.EndsWith("\\"))
+                        if (Connection.startPath.EndsWith("\\"))
                                 properRootCapitalization += "\\";
                         // Only a case-only rename of the root folder reaches this branch. The
                         // registry value, the in-memory start path and the stored root paths are
                         // all rewritten, so later comparisons against startPath match the names
                         // the file system reports.
-                        if (!properRootCapitalization.Equals(((ConnectionInfo)Connection).startPath))
+                        if (!properRootCapitalization.Equals(Connection.startPath))
                         {
                                 //StartPath is not in proper capitalization
-                                string oldRoot = ((ConnectionInfo)Connection).startPath;
+                                string oldRoot = Connection.startPath;
                                 RegistryHelper.ChangeValue(DOWRegistryKeys.OfflinePath, properRootCapitalization);
-                                ((ConnectionInfo)Connection).startPath = properRootCapitalization;
+                                Connection.startPath = properRootCapitalization;
                                 DBHelper.UpdateRootPath(oldRoot, properRootCapitalization);
                         }
 
