@@ -130,7 +130,7 @@ namespace GalneLor.Online {
     /// - !!! does not clean anything else !!!
     /// </summary>
     /// <param name="dbhelper">DataObject</param>
-    public void DeleteMetaFromDatabaseCompileError(IDatabaseHelper dbhelper) {
+    public void DeleteMetaFromDatabase(IDatabaseHelper dbhelper) {
       // Every database helper locks on the entry itself, so two metadata updates for one path run
       // one after the other.
       lock (this) {
@@ -178,7 +178,7 @@ namespace GalneLor.Online {
     public void CreateMeta(IDatabaseHelper dbhelper, bool isUploading = false) {
       lock (this) {
         using (var context = dbhelper.GetNewContext()) {
-          var isExistJd = false;
+          var foundById = false;
           MetaData mdbe = null;
           // An id of 0 means the entry has no server id yet, so lookup falls back to the path.
           if (id != 0)
@@ -186,7 +186,7 @@ namespace GalneLor.Online {
           if (mdbe == null)
             mdbe = dbhelper.GetMetaDataByPath(context, path);
           else
-            isExistJd = true;
+            foundById = true;
           if (mdbe != null) {
             // Do no delete entry from database if the position of working file is changed
             // - just clean it uncoditionaly;
@@ -203,7 +203,7 @@ namespace GalneLor.Online {
             mdbe.IsFolder = !isfile;
             // Found by server id: a separate record that still holds this path would clash after
             // the rename, so it is removed first and the path moved onto the id record.
-            if (isExistJd) {
+            if (foundById) {
               var cmdbe = dbhelper.GetMetaDataByPath(context, path);
               if (cmdbe != null && cmdbe.Id != mdbe.Id) {
                 dbhelper.DeleteMetaData(context, cmdbe);

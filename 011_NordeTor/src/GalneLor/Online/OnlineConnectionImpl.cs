@@ -56,7 +56,7 @@ namespace GalneLor.Online {
 
       // A second Connect keeps the existing database and only registers the connection again.
       if (DBHelper != null) { // already connected
-        return (int)0;
+        return 0;
       }
 
       string path = System.IO.Path.Combine(GalneLor.Common.Data.MainDirectory, "OnlineDBs");
@@ -73,12 +73,12 @@ namespace GalneLor.Online {
       // Start the order processing
       upload = UploadProcess.GetInstance(this, Communication);
 
-      return (int)0;
+      return 0;
     }
 
     public override int Disconnect(bool bhard) {
       if (DBHelper == null) { // does not connect
-        return (int)0;
+        return 0;
       }
 
       using (var context = DBHelper.GetNewContext()) {
@@ -98,7 +98,7 @@ namespace GalneLor.Online {
 
       ConnectionFactory.GetInstance().Delete(this);
 
-      return (int)0;
+      return 0;
     }
 
 

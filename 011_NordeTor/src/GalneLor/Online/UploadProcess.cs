@@ -209,19 +209,19 @@ namespace GalneLor.Online {
             // A failed Thumbs.db upload shows no message and keeps its uploading flag.
             if (esi.HasError && !esi.RealPath.EndsWith(@"\Thumbs.db")) {
               conn.OnShowMessage(UPLOAD_FAILED, esi.RealPath);
-              var dowId = (mdout == null ? "" : mdout.PathString);
+              var metaPath = (mdout == null ? "" : mdout.PathString);
               if (esi.CustomException != null) {
                 Log.Write("ONLINE ", LogLevel.Error,
-                  "Upload exception 11: " + esi.DowId + "\n trace:" + esi.CustomException, esi.CustomException + " " + dowId);
+                  "Upload exception 11: " + esi.DowId + "\n trace:" + esi.CustomException, esi.CustomException + " " + metaPath);
               }
               else if (esi.ServerException.GetNumericCode() == 507) {
                 Log.Write("ONLINE ", LogLevel.Error,
-                  "Upload exception 21: " + esi.DowId + "\n trace:" + esi.ServerException, esi.ServerException + " " + dowId, esi.ServerException.GetNumericCode());
+                  "Upload exception 21: " + esi.DowId + "\n trace:" + esi.ServerException, esi.ServerException + " " + metaPath, esi.ServerException.GetNumericCode());
                 Log.WarnUser(esi.ServerException, "Quota exceeded", esi.RealPath, 507, esi.DowId, false);
               }
-              else if (dowId != null && dowId.IndexOf(':') == -1) { //We have no local path - no need to mount again.
+              else if (metaPath != null && metaPath.IndexOf(':') == -1) { //We have no local path - no need to mount again.
                 Log.Write("ONLINE ", LogLevel.Error,
-                  "Upload exception 21: " + esi.DowId + "\n trace:" + esi.ServerException, esi.ServerException + " " + dowId, esi.ServerException.GetNumericCode());
+                  "Upload exception 21: " + esi.DowId + "\n trace:" + esi.ServerException, esi.ServerException + " " + metaPath, esi.ServerException.GetNumericCode());
 
                 Log.WarnUser(esi.ServerException, esi.ServerException.Message, esi.RealPath, null, esi.DowId, false);
               }
