@@ -58,8 +58,8 @@ namespace NordeTor
             NordeTorDrive drv = new NordeTorDrive(con, service);
             System.Threading.Thread drvThread = new System.Threading.Thread(drv.StartDriverService);
             drvThread.Priority = System.Threading.ThreadPriority.AboveNormal;
-            int succeded = SendConnectionMessage(con, conn_state.cs_notdefined, 0, false);
-            if (succeded != ERROR_SUCCESS)
+            int error = SendConnectionMessage(con, conn_state.cs_notdefined, 0, false);
+            if (error != ERROR_SUCCESS)
             {
                 return null;
             }

@@ -14,14 +14,13 @@ namespace NordeTor.IOWorkers
             {
                 // and requested creating NOT A DIRECTORY (so it is a file) - then check if this file already exists on server
                 if (-1 == dir.path.LastIndexOf('.'))
-                    return 0;
+                    return MyWorkerClass.STATUS_SUCCESS;
 
                 dir.Options |= DirEntry.OverlayOption.cCheckedExists;
-                int x = chService.Head(dir, url);
-                return x;
+                return chService.Head(dir, url);
             }
 
-            return 0;
+            return MyWorkerClass.STATUS_SUCCESS;
         }
 
         /// <summary>

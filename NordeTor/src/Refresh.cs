@@ -84,7 +84,7 @@ namespace NordeTor
                 if (COnlineConnection.lastTimeF5Clicked == 0)
                     return false;
 
-                DateTime curTime = (DateTime)ConvertHelper.FromFileTime(COnlineConnection.lastTimeF5Clicked, DateTime.UtcNow);
+                DateTime curTime = ConvertHelper.FromFileTime(COnlineConnection.lastTimeF5Clicked, DateTime.UtcNow);
                 DateTime lastTime = dir.refreshStamp;
                 TimeSpan ts = curTime - lastTime;
                 long seconds = (long)ts.TotalSeconds;

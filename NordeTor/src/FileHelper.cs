@@ -74,10 +74,10 @@ namespace NordeTor
                 uint size = GetFileSize(h, IntPtr.Zero);
                 // Files already at or under the required size are left as they are; this never
                 // grows a file.
-                if ((long)size > filesize)
+                if (size > filesize)
                 {
                     // seek to offset 
-                    uint retval = SetFilePointer(h, (int)filesize, IntPtr.Zero, 0);
+                    uint retval = SetFilePointer(h, (int)filesize, IntPtr.Zero, MyWorkerClass.FILE_BEGIN);
                     // 0xFFFFFFFF is the Win32 failure value for SetFilePointer, so the file is cut
                     // only after the seek succeeds.
                     if (retval != 0xFFFFFFFF)
@@ -108,9 +108,9 @@ namespace NordeTor
                 {
                     filesize = GetFileSize(h, IntPtr.Zero);
                     // Returns true only when the recorded size actually changed.
-                    if (dir.fileSize != (long)filesize)
+                    if (dir.fileSize != filesize)
                     {
-                        dir.fileSize = (long)filesize;
+                        dir.fileSize = filesize;
                         retval = true;
                     }
                 }

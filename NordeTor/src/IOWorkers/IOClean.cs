@@ -72,7 +72,7 @@ namespace NordeTor.IOWorkers
             sBlck->Status = s;
             if (s != MyWorkerClass.STATUS_PENDING)
             {
-                sBlck->Status = s != MyWorkerClass.STATUS_SUCCESS ? 0 : sBlck->Status;
+                sBlck->Status = s != MyWorkerClass.STATUS_SUCCESS ? MyWorkerClass.STATUS_SUCCESS : sBlck->Status;
             }
 
             if (0 == (dir.Options & (DirEntry.OverlayOption.cFlaggedDirty | DirEntry.OverlayOption.cFlaggedAdded)))

@@ -17,7 +17,7 @@ namespace NordeTor.IOWorkers
 
         public override unsafe int ProcessIO(_IO_STACK_LOCATION* io, _COMM_BUFFER_OUT* pcomOutBuf, _COMM_BUFFER_IN* pcomInBuf, _IO_STATUS_BLOCK* sBlck)
         {
-            return unchecked((int)0xC0000010);
+            return MyWorkerClass.STATUS_INVALID_DEVICE_REQUEST;
         }
     }
 
@@ -79,11 +79,11 @@ namespace NordeTor.IOWorkers
 
                 // Walks entries sorted after this path. The walk stops at the first entry that is
                 // outside this directory and has a different parent.
-                using (IEnumerator<DirEntry> it2 = conn.Upper_bound(dir.path, true).GetEnumerator())
+                using (IEnumerator<DirEntry> it = conn.Upper_bound(dir.path, true).GetEnumerator())
                 {
-                    while (it2.MoveNext())
+                    while (it.MoveNext())
                     {
-                        mchild = it2.Current;
+                        mchild = it.Current;
 
                         if (conn.FindParent(mchild) != dir && mchild.path.IndexOf(dir.path) == -1)
                         {
@@ -112,9 +112,9 @@ namespace NordeTor.IOWorkers
             // An entry already set to delete on close is refused with an access error.
             if (0 != (dir.Options & DirEntry.OverlayOption.cFlaggedDeleteWhenClose))
             {
-                sBlck->Status = unchecked((int)0xC0000022);
+                sBlck->Status = MyWorkerClass.STATUS_ACCESS_DENIED;
 
-                return unchecked((int)0xC0000022);
+                return MyWorkerClass.STATUS_ACCESS_DENIED;
             }
 
             // A delete lock is taken before the entry is marked deleted.
@@ -223,7 +223,7 @@ namespace NordeTor.IOWorkers
             }
             else
             {
-                return unchecked((int)0xC0000010);
+                return MyWorkerClass.STATUS_INVALID_DEVICE_REQUEST;
             }
         }
     }

@@ -8,7 +8,7 @@ namespace NordeTor.IOWorkers
     partial class IOWrite : AIOBase
     {
         /// <summary>
-        /// The worker for write requests; its ProcessIO is defined in another part of this class.
+        /// The worker for write requests.
         /// </summary>
         public IOWrite(ValueType pars) : base(pars)
         {

@@ -10,8 +10,7 @@ namespace NordeTor.IOWorkers
     partial class IODirectory : AIOBase
     {
         /// <summary>
-        /// The worker for directory control requests; its ProcessIO is defined in another part of
-        /// this class.
+        /// The worker for directory control requests.
         /// </summary>
         public IODirectory(ValueType pars) : base(pars)
         {
