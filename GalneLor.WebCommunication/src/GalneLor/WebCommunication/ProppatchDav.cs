@@ -48,7 +48,7 @@ namespace GalneLor.WebCommunication
             // are always sent.
             if (ppparam.lastWriteTime != null)
             {
-                string lastWriteTime = "<DOW:lastwritetime>" + DavConverHelper.GetGMTStringFromDateTime((DateTime)ppparam.lastWriteTime) + "</DOW:lastwritetime>";
+                string lastWriteTime = "<DOW:lastwritetime>" + DavConverHelper.GetGMTStringFromDateTime(ppparam.lastWriteTime) + "</DOW:lastwritetime>";
                 sFirstBody += lastWriteTime;
             }
 

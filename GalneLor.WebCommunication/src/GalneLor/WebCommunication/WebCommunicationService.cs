@@ -299,7 +299,7 @@ namespace GalneLor.WebCommunication
 
                 try
                 {
-                    var r = DoCommand(ce, dav);
+                    DoCommand(ce, dav);
                     result = (EntryServerInfo)dav.GetResult();
                 }
                 catch (WebCommunicationException wex)
@@ -334,7 +334,7 @@ namespace GalneLor.WebCommunication
         {
             GetRangeDav dav = new GetRangeDav(this.connInfo, range);
 
-            var r = DoCommand(ce, dav);
+            DoCommand(ce, dav);
             stream = (Stream)dav.GetResult();
 
             // NOTE: DO NOT DISPOSE THE RESPONSE HERE!!! Its needed by the upstreaming single file task
@@ -353,7 +353,7 @@ namespace GalneLor.WebCommunication
                 var dav = new LockDav(this.connInfo);
                 dav.FileLocked += LockDav_FileLocked;
 
-                var r = DoCommand(ce, dav);
+                DoCommand(ce, dav);
                 // The returned token is kept on the entry so later requests for it, such as
                 // PROPPATCH and UNLOCK, can present it.
                 ce.locktoken = (String)dav.GetResult();
@@ -427,7 +427,7 @@ namespace GalneLor.WebCommunication
             Result res = new Result();
             try 
             {
-                var r = DoCommand(ce, dav);
+                DoCommand(ce, dav);
                 options = (ComEntryOptions[])dav.GetResult();
             }
             catch (WebCommunicationException ex)
@@ -472,7 +472,7 @@ namespace GalneLor.WebCommunication
             Result res = new Result();
             try
             {
-                var r = DoCommand(ce, dav);
+                DoCommand(ce, dav);
                 resultList = (List<FileVersion>)dav.GetResult();
 
                 // Each version gets its own entry with the version label, and Exists fills in the
@@ -511,7 +511,7 @@ namespace GalneLor.WebCommunication
                 {
                     ComEntry ce = new ComEntry(connInfo.rootUrl, false);
                     QuotaDav dav = new QuotaDav(connInfo);
-                    var r = DoCommand(ce, dav);
+                    DoCommand(ce, dav);
                     quotaInfo = (QuotaInfo)dav.GetResult();
                 }
                 catch (WebCommunicationException ex)
@@ -548,12 +548,11 @@ namespace GalneLor.WebCommunication
                 exception = ex;
             }
 
-            var res = new Result()
+            return new Result()
             {
                 obj = shareInfo,
                 ServerEx = ServerException.CreateFromException(exception)
             };
-            return res;
         }
 
         public Result Share(ComEntry ce, String password, DateTime? expirationDate)
@@ -575,12 +574,11 @@ namespace GalneLor.WebCommunication
                 exception = ex;
             }
 
-            var res = new Result()
+            return new Result()
             {
                 obj = shareUri,
                 ServerEx = ServerException.CreateFromException(exception)
             };
-            return res;
         }
 
         #region Droppoints
@@ -660,12 +658,12 @@ namespace GalneLor.WebCommunication
                 if (ex is WebException &&
                     (ex as WebException).Response is HttpWebResponse)
                 {
-                    HttpStatusCode ret = ((HttpWebResponse)(ex as WebException).Response).StatusCode;
-                    dav.httpStatus = ret;
+                    HttpStatusCode status = ((HttpWebResponse)(ex as WebException).Response).StatusCode;
+                    dav.httpStatus = status;
 
-                    Log.Trace(LogSource, "Exception:(DAV) status=" + ret + " " + ex.Message, ce.url, ce.id);
+                    Log.Trace(LogSource, "Exception:(DAV) status=" + status + " " + ex.Message, ce.url, ce.id);
 
-                    throw new WebCommunicationException("Exception:" + dav.ToString() + " status=" + ret.ToString(), (int)(ret), ex);
+                    throw new WebCommunicationException("Exception:" + dav.ToString() + " status=" + status.ToString(), (int)(status), ex);
                 }
                 else
                     if (ex is WebException)

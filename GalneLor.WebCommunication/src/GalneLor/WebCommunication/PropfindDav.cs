@@ -105,18 +105,18 @@ namespace GalneLor.WebCommunication
 
                 if ((getlastmodifiedNode2 != null))
                 {
-                    DateTime lm1 = DavConverHelper.GetDateTimeFromGMT(getlastmodifiedNode2.FirstChild.Value);
-                    DateTime lm2;
+                    DateTime lastModified = DavConverHelper.GetDateTimeFromGMT(getlastmodifiedNode2.FirstChild.Value);
+                    DateTime lastWriteTime;
 
                     // Without a lastwritetime, the write time is a copy of the last-modified time,
                     // so both are always set.
                     if ((!bLastWriteTime))
                     {
-                        lm2 = new DateTime(lm1.Ticks);
+                        lastWriteTime = new DateTime(lastModified.Ticks);
                     }
                     else
                     {
-                        lm2 = DavConverHelper.GetDateTimeFromGMT(lastWriteTimeNode.FirstChild.Value);
+                        lastWriteTime = DavConverHelper.GetDateTimeFromGMT(lastWriteTimeNode.FirstChild.Value);
                     }
 
                     DateTime creationDate;
@@ -180,7 +180,7 @@ namespace GalneLor.WebCommunication
                     }
 
                     // create entry
-                    ComEntry entry = new ComEntry(clientPath, isDocument, creationDate, lm1, lm2, filesize);
+                    ComEntry entry = new ComEntry(clientPath, isDocument, creationDate, lastModified, lastWriteTime, filesize);
 
                     XmlNode hashNode = propNode.SelectSingleNode("webdav:ETag", nsmnr);
                     if (hashNode != null)

@@ -347,7 +347,7 @@ namespace GalneLor.WebCommunication
             {
                 int id = 0;
                 // A missing or non-numeric X-DOWID leaves DowId unset.
-                if (wc.ResponseHeaders["X-DOWID"] != null && Int32.TryParse(wc.ResponseHeaders["X-DOWID"], out id))
+                if (wc.ResponseHeaders[ID_HEADER] != null && Int32.TryParse(wc.ResponseHeaders[ID_HEADER], out id))
                 {
                     uploadCompletedInfo.DowId = id;
                 }

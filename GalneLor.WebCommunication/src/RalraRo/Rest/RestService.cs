@@ -131,7 +131,7 @@ namespace RalraRo.Rest {
                 if (accessLifeExpirationSeconds < 0) {
                     accessLifeExpirationSeconds = 0;
                 }
-                this.AccessTokenExpirationDate = new DateTime?(DateTime.Now.AddSeconds(accessLifeExpirationSeconds));
+                this.AccessTokenExpirationDate = DateTime.Now.AddSeconds(accessLifeExpirationSeconds);
             } catch (Exception e) {
                 Log.WriteError(_logSource, "Error getting Authentication token: " + e.ToString());
                 return false;
